@@ -1,0 +1,21 @@
+namespace ELVAZO.NetworkClient.Model.Enums
+{
+    /// <summary>
+    /// Markiert die Verarbeitung von Satzlisten auf der Clientseite anhand der Satzlisteninformationen. Letztendlich ist auch eine Serverunterstï¿½tzung notwendig.
+    /// </summary>
+    public enum RecordActionMarkierung
+    {
+        /// <summary>
+        /// Einzelsatz mit eigener ActionId
+        /// </summary>
+        Einzelrecord,
+        /// <summary>
+        /// Der erste Satz einer von mehreren Sï¿½tzen
+        /// </summary>
+        ErsterVonMehreren,
+        /// <summary>
+        /// Der nachfolgende Satz einer von mehreren Sï¿½tzen
+        /// </summary>
+        NachfolgenderVomMehreren
+    }
+}

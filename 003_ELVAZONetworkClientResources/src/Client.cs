@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Resources;
+using System.ServiceModel;
+using ELVAZO.NetworkClient.Model;
+using ELVAZO.NetworkClient.Resources.Elevation;
+using ElvazoHelper;
+
+namespace ELVAZO.NetworkClient.Resources
+{
+    public class Client
+    {
+        private static readonly IElvazoClientLog _logger = ElvazoClientLogger.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+        private static IManager TryConnect()
+        {
+            IManager manager = null;
+            ChannelFactory<IManager> channel = null;
+            EndpointAddress endPoint = null;
+            System.ServiceModel.Channels.Binding binding = null;
+
+            try
+            {
+                endPoint = new EndpointAddress("net.pipe://localhost/ElvazoClientNET_Manager_" + LookupAccountName.GetLogonId());
+                binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                binding.OpenTimeout = TimeSpan.FromSeconds(2);
+
+                channel = new ChannelFactory<IManager>(binding, endPoint);
+                manager = channel.CreateChannel();
+
+                _logger.DebugFormat("Versuche auf Manager zu verbinden: '{0}'", endPoint.ToString());
+
+                manager.Ping();
+
+                _logger.Debug("Verbindung zu Manager erfolgreich.");
+                ResourceMultiSizeImage.Converter = manager;
+                return manager;
+            }        
+            catch (EndpointNotFoundException ex)
+            {
+                _logger.DebugException(ex, "Verbindung zu Manager nicht erfolgreich.");
+                return null;
+            }
+        }
+
+        private static IManager RetryConnect()
+        {
+            int maxtry = 3;
+            IManager manager = null;
+
+            while (maxtry > 0 && manager == null)
+            {
+                manager = TryConnect();
+                maxtry--;
+            }
+            return manager;
+        }
+
+        public static SessionInfo[] GetActiveSessions()
+        {
+            IManager manager = TryConnect();
+            if (manager != null)
+            {
+                _logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
+                return manager.GetAllInstances();
+            }
+            else
+            {
+                _logger.Debug("Kein Manager aktiv, keine aktive Sitzung vorhanden.");
+                return new SessionInfo[0];
+            }
+        }
+
+        public static SessionInfo GetInstanceByPid(int pid)
+        {
+            IManager manager = RetryConnect();
+            if (manager != null)
+            {
+                _logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
+                return manager.GetInstanceByPid(pid);
+            }
+            else
+            {
+                _logger.Debug("Kein Manager aktiv, keine aktive Sitzung vorhanden.");
+                return null;
+            }
+        }
+
+        public static bool RegisterInstance(SessionInfo sessionInfo)  
+        {
+            int maxtry = 3;
+            IManager manager = TryConnect();
+            while (maxtry > 0 && manager == null)
+            {
+                if (manager == null)
+                {
+                    _logger.DebugFormat("Kein Manager aktiv, der Manager wird gestartet, Versuch {0}...", 4 - maxtry);
+                    Process proc = Process.Start(System.Reflection.Assembly.GetEntryAssembly().CodeBase, "/manager");
+                    proc.WaitForInputIdle();
+                    _logger.Debug("Der Manager wurde gestartet.");
+                    manager = RetryConnect();
+                }
+                maxtry--;
+            }
+
+            if (manager == null)
+            {
+                throw new Exception("Die aktive Session konnte nicht registiert werden.");
+            }
+
+            return manager.RegisterInstance(sessionInfo);
+        }
+    }
+}
