@@ -888,7 +888,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             case ScreenCellEffect.Italic:
                                 tmpFont = this.fontItalic;
                                 break;
-                            case ScreenCellEffect.Strikethrough:
+                            case ScreenCellEffect.StrikeThru:
                                 tmpFont = this.fontStrikethrough;
                                 break;
                             case ScreenCellEffect.Bold:

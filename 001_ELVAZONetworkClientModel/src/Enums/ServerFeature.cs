@@ -26,6 +26,21 @@ namespace ELVAZO.NetworkClient.Model.Enums
         /// <summary>
         /// Das Hauptmenï¿½ wird nicht verwendet und somit auch deaktiviert.
         /// </summary>
-        NoMenuProgram = 0x200000000
+        NoMenuProgram = 0x200000000,
+
+        /// <summary>
+        /// Die Konfiguration wird vom Server verwaltet (keine VB6 Registry).
+        /// </summary>
+        Config = 0x4,
+
+        /// <summary>
+        /// Bilder aus dem IFS werden als Web-Ressource geladen.
+        /// </summary>
+        IFS_IMAGE = 0x8,
+
+        /// <summary>
+        /// Zusätzliche Programminformationen (Network Client 1.3).
+        /// </summary>
+        ADDITIONAL_PROGRAM_INFO = 0x10
     }
 }
