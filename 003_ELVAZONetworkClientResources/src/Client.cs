@@ -23,7 +23,7 @@ namespace ELVAZO.NetworkClient.Resources
             try
             {
                 endPoint = new EndpointAddress("net.pipe://localhost/ElvazoClientNET_Manager_" + LookupAccountName.GetLogonId());
-                binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { TransferMode = TransferMode.Streamed };
                 binding.OpenTimeout = TimeSpan.FromSeconds(2);
 
                 channel = new ChannelFactory<IManager>(binding, endPoint);

@@ -6,6 +6,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Reflection;
 using ELVAZO.NetworkClient.Resources.Elevation;
+using ElvazoHelper;
 
 namespace ELVAZO.NetworkClient.Resources {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
@@ -26,7 +27,7 @@ namespace ELVAZO.NetworkClient.Resources {
 
             logger.DebugFormat("Named Pipe wird registriert: '{0}'", namePipeUri.ToString());
             host = new ServiceHost(typeof(Manager));
-            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), namePipeUri);
+            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { TransferMode = TransferMode.Streamed }, namePipeUri);
             host.Open();
         }
 
