@@ -124,7 +124,7 @@ namespace ELVAZO.NetworkClient.Resources
                 // (Die Datei kann den Parameter /AUTOLOGIN= , auswerten, der oben ausgewertet wurde)
                 if (commandLine.IndexOf(".elvazo400") > 0)
                 {
-                    String sdiasfile = commandLine.Substring(0, commandLine.IndexOf(".elvazo400") + 8).Trim().Replace("\"", "");
+                    String sdiasfile = commandLine.Substring(0, commandLine.IndexOf(".elvazo400") + 10).Trim().Replace("\"", "");
                     logger.DebugFormat(".elvazo400 Datei gefunden: {0}", sdiasfile);
                     String[] lines = File.ReadAllLines(sdiasfile);
                     logger.DebugFormat(".elvazo400 Program: {0}", lines[0]);
@@ -310,7 +310,7 @@ namespace ELVAZO.NetworkClient.Resources
                 resource.Origin += String.Format("?lib={0}&usr={1}", sessionData.SessionLibrary, sessionData.LoginUserId);
 
             logger.Client("Die Menudatei wird geladen...");
-            byte[] data = LoadResource(resource);
+            byte[] data = LoadResource(resource) ?? File.ReadAllBytes(resource.FullPath);
 
             menufileStream = new MemoryStream(data);
 

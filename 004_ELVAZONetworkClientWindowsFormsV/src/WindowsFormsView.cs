@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using ELVAZO.NetworkClient.Controller;
+using ELVAZO.NetworkClient.Model;
+using ELVAZO.NetworkClient.Model.Actions;
+using ELVAZO.NetworkClient.Model.Enums;
+using ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer;
+
+namespace ELVAZO.NetworkClient.WindowsFormsView
+{
+    /// <summary>
+    /// Die Windows Forms Anzeige einer Session: ein Fenster mit Menübaum, Feldern, Funktionstasten,
+    /// Container und Statuszeile.
+    /// </summary>
+    public class WindowsFormsView : INetworkClientView
+    {
+        private const int CharWidth = 8;
+        private const int RowHeight = 24;
+
+        private Form form;
+        private Panel screenPanel;
+        private Label statusLabel;
+        private Container container;
+        private readonly Dictionary<ScreenField, TextBox> fieldBoxes = new Dictionary<ScreenField, TextBox>();
+        private ScreenAction action;
+
+        public void Init(SessionData sessionData)
+        {
+            form = new Form { Text = "ELVAZO", Size = new Size(800, 600), StartPosition = FormStartPosition.CenterScreen };
+            screenPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+            statusLabel = new Label { Dock = DockStyle.Bottom, Height = 20 };
+            form.Controls.Add(screenPanel);
+            form.Controls.Add(statusLabel);
+        }
+
+        public void Uninit()
+        {
+            form.Dispose();
+        }
+
+        public void DisplayError(SessionData sessionData, string message)
+        {
+            MessageBox.Show(message, "ELVAZO", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        public ScreenAction RequestLoginData(LoginInformation loginInformation, SessionData sessionData)
+        {
+            using (var login = new Form { Text = "Anmeldung", Size = new Size(360, 190), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen })
+            {
+                var configs = new ComboBox { Left = 110, Top = 10, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+                configs.Items.AddRange(loginInformation.Configurations.ToArray());
+                configs.SelectedItem = loginInformation.Configurations.FirstOrDefault(x => x == loginInformation.LastUsedConfiguration) ?? loginInformation.Configurations.FirstOrDefault();
+                var user = new TextBox { Left = 110, Top = 40, Width = 220, Text = sessionData.LoginUserId ?? (configs.SelectedItem as ConfigClient)?.LastUserId };
+                var password = new TextBox { Left = 110, Top = 70, Width = 220, UseSystemPasswordChar = true };
+                var ok = new Button { Text = "OK", Left = 170, Top = 110, DialogResult = DialogResult.OK };
+                var cancel = new Button { Text = "Abbrechen", Left = 255, Top = 110, DialogResult = DialogResult.Cancel };
+                login.Controls.AddRange(new Control[] {
+                    new Label { Text = "Konfiguration", Left = 10, Top = 13 }, configs,
+                    new Label { Text = "Benutzer", Left = 10, Top = 43 }, user,
+                    new Label { Text = "Passwort", Left = 10, Top = 73 }, password, ok, cancel });
+                login.AcceptButton = ok;
+                login.CancelButton = cancel;
+                if (login.ShowDialog() == DialogResult.OK && configs.SelectedItem != null)
+                {
+                    sessionData.ConfigClient = (ConfigClient)configs.SelectedItem;
+                    sessionData.LoginUserId = user.Text;
+                    sessionData.LoginPassword = password.Text;
+                    return new EnterAction();
+                }
+                return new MessageAction { Answer = MessageAnswer.Cancel };
+            }
+        }
+
+        public void ShowStatus(SessionData sessionData)
+        {
+            statusLabel.Text = sessionData.Status != null ? sessionData.Status.Text : "";
+            statusLabel.Refresh();
+        }
+
+        public int BuildScreenAndCalcContainerSize(SessionData sessionData)
+        {
+            BuildScreen(sessionData.Screens.Last());
+            return container != null ? container.GetContainerSizeInSingleLineRecords(0) : 0;
+        }
+
+        public ScreenAction RequestScreen(SessionData sessionData)
+        {
+            if (sessionData.Message != null)
+            {
+                return ShowMessage(sessionData.Message);
+            }
+            var screen = sessionData.Screens.Last();
+            BuildScreen(screen);
+            form.Text = screen.ProgramName + " " + screen.MaskName;
+            action = null;
+            form.ShowDialog();
+            foreach (var pair in fieldBoxes)
+            {
+                pair.Key.Data = pair.Value.Text;
+            }
+            return action ?? new EnterAction { FunctionKey = "F3" };
+        }
+
+        public ScreenAction ShowDialog(SessionData sessionData, ScreenDialogSave dialog)
+        {
+            using (var save = new SaveFileDialog { Title = dialog.Title, FileName = dialog.Filename, Filter = dialog.Filter, InitialDirectory = dialog.InitialDir, FilterIndex = Math.Max(dialog.FilterIndex, 1) })
+            {
+                if (save.ShowDialog() == DialogResult.OK)
+                {
+                    return new DialogAction { File = save.FileName, FilterIndex = save.FilterIndex };
+                }
+                return null;
+            }
+        }
+
+        private static MessageAction ShowMessage(ScreenMessage message)
+        {
+            var buttons = (MessageBoxButtons)Enum.Parse(typeof(MessageBoxButtons), message.Buttons.ToString());
+            var icon = message.MessageType == MessageType.Error ? MessageBoxIcon.Error : message.MessageType == MessageType.Warning ? MessageBoxIcon.Warning
+                : message.MessageType == MessageType.Question ? MessageBoxIcon.Question : MessageBoxIcon.Information;
+            var result = MessageBox.Show(message.Text, "ELVAZO", buttons, icon);
+            return new MessageAction { Answer = (MessageAnswer)Enum.Parse(typeof(MessageAnswer), result.ToString()) };
+        }
+
+        private void Finish(ScreenAction result)
+        {
+            action = result;
+            form.DialogResult = DialogResult.OK;
+        }
+
+        private void BuildScreen(ScreenStructure screen)
+        {
+            screenPanel.Controls.Clear();
+            fieldBoxes.Clear();
+            container = null;
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 32 };
+            foreach (var element in screen.Elements)
+            {
+                if (element is ScreenMenuTree)
+                {
+                    var tree = new TreeView { Dock = DockStyle.Fill };
+                    AddMenuNodes(tree.Nodes, ((ScreenMenuTree)element).Menufile);
+                    tree.NodeMouseDoubleClick += (s, e) => { if (e.Node.Tag is MenufileItem) Finish(new EnterAction { MenuItem = (MenufileItem)e.Node.Tag }); };
+                    screenPanel.Controls.Add(tree);
+                }
+                else if (element is ScreenField)
+                {
+                    AddField((ScreenField)element);
+                }
+                else if (element is ScreenFunction)
+                {
+                    var function = (ScreenFunction)element;
+                    var button = new Button { Text = function.Name + " " + function.Text, AutoSize = true };
+                    button.Click += (s, e) => Finish(new EnterAction { FunctionKey = function.Name });
+                    buttons.Controls.Add(button);
+                }
+                else if (element is ScreenContainer)
+                {
+                    var position = element.Position ?? new Position { Row = 3, Width = 80, Height = 10 };
+                    container = new Container { ScreenContainer = (ScreenContainer)element, Left = position.Column * CharWidth, Top = position.Row * RowHeight, Width = Math.Max(position.Width, 40) * CharWidth, Height = Math.Max(position.Height, 5) * RowHeight };
+                    container.UpdateColumns();
+                    container.UpdateRecords();
+                    screenPanel.Controls.Add(container);
+                }
+                else if (element is ScreenImage && ((ScreenImage)element).Image != null && element.Position != null)
+                {
+                    var image = (ScreenImage)element;
+                    var size = new Size(Math.Max(element.Position.Width, 1) * CharWidth, Math.Max(element.Position.Height, 1) * RowHeight);
+                    screenPanel.Controls.Add(new PictureBox { Left = element.Position.Column * CharWidth, Top = element.Position.Row * RowHeight, Size = size, Image = image.Image.Status == AsyncResourceStatus.Success || image.Image.Status == AsyncResourceStatus.NewData ? image.Image.GetImage(size.Width, size.Height) : null });
+                }
+            }
+            var enter = new Button { Text = "Enter", AutoSize = true };
+            enter.Click += (s, e) => Finish(new EnterAction());
+            buttons.Controls.Add(enter);
+            form.AcceptButton = enter;
+            screenPanel.Controls.Add(buttons);
+        }
+
+        private void AddField(ScreenField field)
+        {
+            var position = field.Position ?? new Position { Row = fieldBoxes.Count, Width = 20 };
+            var top = position.Row * RowHeight;
+            var label = new Label { Text = field.Description, Left = position.Column * CharWidth, Top = top + 3, AutoSize = true, Visible = !field.Invisible };
+            var box = new TextBox { Text = field.Data, Left = position.Column * CharWidth + 160, Top = top, Width = Math.Max(position.Width, 2) * CharWidth, Visible = !field.Invisible,
+                ReadOnly = field.DisplayMode == FieldDisplayMode.ProtectedField, UseSystemPasswordChar = field.Hidden };
+            if (field.ColorField.HasValue) box.BackColor = field.ColorField.Value;
+            if (field.ColorText.HasValue) box.ForeColor = field.ColorText.Value;
+            if (field.ColorTitle.HasValue) label.ForeColor = field.ColorTitle.Value;
+            if (!string.IsNullOrEmpty(field.InfoBox)) new ToolTip().SetToolTip(box, field.InfoBox);
+            fieldBoxes[field] = box;
+            screenPanel.Controls.Add(label);
+            screenPanel.Controls.Add(box);
+        }
+
+        private static void AddMenuNodes(TreeNodeCollection nodes, MenufileEntry group)
+        {
+            foreach (var entry in group.Entries)
+            {
+                var node = nodes.Add(entry.Beschreibung);
+                node.Tag = entry;
+                AddMenuNodes(node.Nodes, entry);
+            }
+        }
+    }
+}
