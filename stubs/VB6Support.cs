@@ -8,13 +8,15 @@ namespace Microsoft.VisualBasic.Compatibility.VB6
     {
         private const float TwipsPerInch = 1440f;
 
-        private static SizeF Dpi()
+        private static readonly System.Lazy<SizeF> dpi = new System.Lazy<SizeF>(() =>
         {
             using (var graphics = Graphics.FromHwnd(System.IntPtr.Zero))
             {
                 return new SizeF(graphics.DpiX, graphics.DpiY);
             }
-        }
+        });
+
+        private static SizeF Dpi() { return dpi.Value; }
 
         public static float TwipsToPixelsX(double twips) { return (float)(twips * Dpi().Width / TwipsPerInch); }
         public static float TwipsToPixelsY(double twips) { return (float)(twips * Dpi().Height / TwipsPerInch); }

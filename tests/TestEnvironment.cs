@@ -1,10 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
-using System.Net;
-using System.Net.Sockets;
-using ELVAZO.NetworkClient.Resources;
 
 namespace ELVAZO.NetworkClient.Tests
 {
@@ -21,7 +16,6 @@ namespace ELVAZO.NetworkClient.Tests
             Directory.CreateDirectory(Path.Combine(Root, "appdata"));
             Environment.SetEnvironmentVariable("TEMP", Path.Combine(Root, "temp"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
-
         }
 
         public static string NewFolder()
@@ -29,15 +23,6 @@ namespace ELVAZO.NetworkClient.Tests
             var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
