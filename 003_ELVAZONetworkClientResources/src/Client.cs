@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Resources;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Resources.Elevation;
 using ElvazoHelper;
@@ -31,7 +32,11 @@ namespace ELVAZO.NetworkClient.Resources
 
                 _logger.DebugFormat("Versuche auf Manager zu verbinden: '{0}'", endPoint.ToString());
 
-                manager.Ping();
+                // Mono's pipe connect waits for ever when no manager listens: bound it by the OpenTimeout
+                Task ping = Task.Run(() => manager.Ping());
+                if (Task.WaitAny(new[] { ping }, binding.OpenTimeout) < 0)
+                    throw new EndpointNotFoundException(endPoint.ToString());
+                ping.GetAwaiter().GetResult();
 
                 _logger.Debug("Verbindung zu Manager erfolgreich.");
                 ResourceMultiSizeImage.Converter = manager;
@@ -96,7 +101,7 @@ namespace ELVAZO.NetworkClient.Resources
                 if (manager == null)
                 {
                     _logger.DebugFormat("Kein Manager aktiv, der Manager wird gestartet, Versuch {0}...", 4 - maxtry);
-                    Process proc = Process.Start(System.Reflection.Assembly.GetEntryAssembly().CodeBase, "/manager");
+                    Process proc = Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location, "/manager");
                     proc.WaitForInputIdle();
                     _logger.Debug("Der Manager wurde gestartet.");
                     manager = RetryConnect();
