@@ -89,13 +89,13 @@ namespace ELVAZO.NetworkClient.Stubs
                 case "Menu": sessionData.Screens.Add(new ScreenStructureMenu { ProgramName = line[1], MaskName = line[2] }); break;
                 case "Screen": sessionData.Screens.Add(new ScreenStructure { ProgramName = line[1], MaskName = line[2] }); break;
                 case "Field":
-                    screen.Elements.Add(new ScreenField { Name = line[1], Position = At(line, 2), Description = line[5], Data = line[6] });
+                    screen.Elements.Add(new ScreenField { Name = line[1], Position = At(line, 2, false), Description = line[5], Data = line[6] });
                     break;
                 case "Function": screen.Elements.Add(new ScreenFunction { Name = line[1], Text = line[2] }); break;
                 case "Image":
-                    screen.Elements.Add(new ScreenImage { Name = line[1], IfsImage = line[2] == "1", Size = long.Parse(line[3]), Position = At(line, 4) });
+                    screen.Elements.Add(new ScreenImage { Name = line[1], IfsImage = line[2] == "1", Size = long.Parse(line[3]), Position = At(line, 4, true) });
                     break;
-                case "Container": screen.Elements.Add(new ScreenContainer { Position = At(line, 1) }); break;
+                case "Container": screen.Elements.Add(new ScreenContainer { Position = At(line, 1, true) }); break;
                 case "Column":
                     Container(screen).Columns.Add(new ScreenColumn { Name = line[1], Width = int.Parse(line[2]), TextSmall = line[3], TextWide = line[3] });
                     break;
@@ -179,9 +179,9 @@ namespace ELVAZO.NetworkClient.Stubs
             }
         }
 
-        private static Position At(string[] line, int start)
+        private static Position At(string[] line, int start, bool hasHeight)
         {
-            return new Position { Row = int.Parse(line[start]), Column = int.Parse(line[start + 1]), Width = int.Parse(line[start + 2]), Height = line.Length > start + 3 ? int.Parse(line[start + 3]) : 1 };
+            return new Position { Row = int.Parse(line[start]), Column = int.Parse(line[start + 1]), Width = int.Parse(line[start + 2]), Height = hasHeight ? int.Parse(line[start + 3]) : 1 };
         }
 
         private static ScreenContainer Container(ScreenStructure screen)

@@ -32,11 +32,11 @@ namespace ELVAZO.NetworkClient.Resources
 
                 _logger.DebugFormat("Versuche auf Manager zu verbinden: '{0}'", endPoint.ToString());
 
-                // Mono's pipe connect waits for ever when no manager listens: bound it by the OpenTimeout
+                // Mono's pipe connect waits for ever when no manager listens, or fails while one starts:
+                // bound it by the OpenTimeout and count both as no manager
                 Task ping = Task.Run(() => manager.Ping());
-                if (Task.WaitAny(new[] { ping }, binding.OpenTimeout) < 0)
-                    throw new EndpointNotFoundException(endPoint.ToString());
-                ping.GetAwaiter().GetResult();
+                if (Task.WaitAny(new[] { ping }, binding.OpenTimeout) < 0 || ping.IsFaulted)
+                    throw new EndpointNotFoundException(endPoint.ToString(), ping.Exception);
 
                 _logger.Debug("Verbindung zu Manager erfolgreich.");
                 ResourceMultiSizeImage.Converter = manager;

@@ -169,7 +169,20 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                 {
                     var image = (ScreenImage)element;
                     var size = new Size(Math.Max(element.Position.Width, 1) * CharWidth, Math.Max(element.Position.Height, 1) * RowHeight);
-                    screenPanel.Controls.Add(new PictureBox { Left = element.Position.Column * CharWidth, Top = element.Position.Row * RowHeight, Size = size, Image = image.Image.Status == AsyncResourceStatus.Success || image.Image.Status == AsyncResourceStatus.NewData ? image.Image.GetImage(size.Width, size.Height) : null });
+                    var box = new PictureBox { Left = element.Position.Column * CharWidth, Top = element.Position.Row * RowHeight, Size = size };
+                    // The image loads and scales in the background: paint what GetImage has, repaint when its state changes or a scaled copy is ready
+                    box.Paint += (s, e) =>
+                    {
+                        var status = image.Image.Status;
+                        if ((status != AsyncResourceStatus.Success && status != AsyncResourceStatus.NewData && status != AsyncResourceStatus.Cached) || image.Image.OriginalImage == null) return;
+                        var shown = image.Image.GetImage(size.Width, size.Height);
+                        if (shown != null) e.Graphics.DrawImage(shown, 0, 0);
+                    };
+                    EventHandler repaint = (s, e) => { if (box.IsHandleCreated) box.Invalidate(); };
+                    image.Image.StateChanged += repaint;
+                    image.Image.Reload += repaint;
+                    box.Disposed += (s, e) => { image.Image.StateChanged -= repaint; image.Image.Reload -= repaint; };
+                    screenPanel.Controls.Add(box);
                 }
             }
             var enter = new Button { Text = "Enter", AutoSize = true };
