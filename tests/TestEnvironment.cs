@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ELVAZO.NetworkClient.Resources;
 
 namespace ELVAZO.NetworkClient.Tests
 {
@@ -9,6 +10,7 @@ namespace ELVAZO.NetworkClient.Tests
     internal static class TestEnvironment
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "elvazo-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly Lazy<bool> manager = new Lazy<bool>(() => { ResourceProvider.SetupManager(); return true; });
 
         static TestEnvironment()
         {
@@ -16,6 +18,27 @@ namespace ELVAZO.NetworkClient.Tests
             Directory.CreateDirectory(Path.Combine(Root, "appdata"));
             Environment.SetEnvironmentVariable("TEMP", Path.Combine(Root, "temp"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
+        }
+
+        /// <summary>
+        /// The folder that holds stubs/, found upwards from the test assembly.
+        /// </summary>
+        public static string Repository
+        {
+            get
+            {
+                var folder = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
+                return folder;
+            }
+        }
+
+        /// <summary>
+        /// The session manager runs in the test process, so sessions register with it and do not start the runner with "/manager".
+        /// </summary>
+        public static void StartManager()
+        {
+            var started = manager.Value;
         }
 
         public static string NewFolder()

@@ -34,7 +34,7 @@ namespace ELVAZO.NetworkClient.Resources
 
                 // Mono's pipe connect waits for ever when no manager listens, or fails while one starts:
                 // bound it by the OpenTimeout and count both as no manager
-                Task ping = Task.Run(() => manager.Ping());
+                Task ping = Task.Run(() => Call(() => { manager.Ping(); return true; }));
                 if (Task.WaitAny(new[] { ping }, binding.OpenTimeout) < 0 || ping.IsFaulted)
                     throw new EndpointNotFoundException(endPoint.ToString(), ping.Exception);
 
@@ -46,6 +46,22 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 _logger.DebugException(ex, "Verbindung zu Manager nicht erfolgreich.");
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Mono's pipe server now and then resets a new connection before it reads the request: such a call is sent once more.
+        /// </summary>
+        private static T Call<T>(Func<T> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (System.IO.IOException ex)
+            {
+                _logger.DebugException(ex, "Verbindung zu Manager unterbrochen, neuer Versuch.");
+                return call();
             }
         }
 
@@ -68,7 +84,7 @@ namespace ELVAZO.NetworkClient.Resources
             if (manager != null)
             {
                 _logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
-                return manager.GetAllInstances();
+                return Call(() => manager.GetAllInstances());
             }
             else
             {
@@ -83,7 +99,7 @@ namespace ELVAZO.NetworkClient.Resources
             if (manager != null)
             {
                 _logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
-                return manager.GetInstanceByPid(pid);
+                return Call(() => manager.GetInstanceByPid(pid));
             }
             else
             {
@@ -114,7 +130,7 @@ namespace ELVAZO.NetworkClient.Resources
                 throw new Exception("Die aktive Session konnte nicht registiert werden.");
             }
 
-            return manager.RegisterInstance(sessionInfo);
+            return Call(() => manager.RegisterInstance(sessionInfo));
         }
     }
 }
