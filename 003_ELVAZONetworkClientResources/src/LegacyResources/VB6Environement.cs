@@ -323,10 +323,11 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
             if (string.IsNullOrEmpty(presentationConfig.FullscreenDevice))
             {
               // -1 in all four values marks full-screen mode as off; the reader checks only PosX.
-              hkmod.SetValue("PosX", -1, RegistryValueKind.String);
-              hkmod.SetValue("PosY", -1, RegistryValueKind.String);
-              hkmod.SetValue("SizX", -1, RegistryValueKind.String);
-              hkmod.SetValue("SizY", -1, RegistryValueKind.String);
+              // Values of kind String are passed as strings: Mono's registry converts nothing
+              hkmod.SetValue("PosX", Convert.ToString(-1), RegistryValueKind.String);
+              hkmod.SetValue("PosY", Convert.ToString(-1), RegistryValueKind.String);
+              hkmod.SetValue("SizX", Convert.ToString(-1), RegistryValueKind.String);
+              hkmod.SetValue("SizY", Convert.ToString(-1), RegistryValueKind.String);
             }
             else
             {
@@ -334,10 +335,10 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
               // An unknown device name writes nothing and leaves the previous values in place.
               if (screen != null)
               {
-                hkmod.SetValue("PosX", Support.PixelsToTwipsY(screen.WorkingArea.X), RegistryValueKind.String);
-                hkmod.SetValue("PosY", Support.PixelsToTwipsY(screen.WorkingArea.Y), RegistryValueKind.String);
-                hkmod.SetValue("SizX", Support.PixelsToTwipsY(screen.WorkingArea.Width), RegistryValueKind.String);
-                hkmod.SetValue("SizY", Support.PixelsToTwipsY(screen.WorkingArea.Height), RegistryValueKind.String);
+                hkmod.SetValue("PosX", Convert.ToString(Support.PixelsToTwipsY(screen.WorkingArea.X)), RegistryValueKind.String);
+                hkmod.SetValue("PosY", Convert.ToString(Support.PixelsToTwipsY(screen.WorkingArea.Y)), RegistryValueKind.String);
+                hkmod.SetValue("SizX", Convert.ToString(Support.PixelsToTwipsY(screen.WorkingArea.Width)), RegistryValueKind.String);
+                hkmod.SetValue("SizY", Convert.ToString(Support.PixelsToTwipsY(screen.WorkingArea.Height)), RegistryValueKind.String);
               }
             }
           }          
@@ -527,7 +528,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           hkwin = hkcu.CreateSubKey(REG_CLIENT_WINDOWS),
           hkfld = hkcu.CreateSubKey(REG_CLIENT_FIELDTIPS))
             {
-          hkcts.SetValue(subkeyRecord, maskPresentationConfig.ContainerSize, RegistryValueKind.String);
+          hkcts.SetValue(subkeyRecord, Convert.ToString(maskPresentationConfig.ContainerSize), RegistryValueKind.String);
 
           if (maskPresentationConfig.ColumnOrders != null && maskPresentationConfig.ColumnOrders.Length > 0)
           {
@@ -559,7 +560,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           }
 
           hkgro.SetValue(subkeyRecord, maskPresentationConfig.ExpandRecords ? "1" : "0", RegistryValueKind.String);
-          hkint.SetValue(subkeyRecord, maskPresentationConfig.RefreshTimer, RegistryValueKind.String);
+          hkint.SetValue(subkeyRecord, Convert.ToString(maskPresentationConfig.RefreshTimer), RegistryValueKind.String);
 
           // This writes the same nine fields in the same order the reader parses them; change both
           // together.
@@ -609,16 +610,16 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
         using (var hkmen = hkcu.CreateSubKey(REG_CLIENT_MENUTREE))
         {
           hkmen.SetValue("AutoHide", menuMaskPresentationConfig.AutoHide ? "Wahr" : "Falsch", RegistryValueKind.String);
-          hkmen.SetValue("IconSize", (short)menuMaskPresentationConfig.DisplayMode, RegistryValueKind.String);
+          hkmen.SetValue("IconSize", Convert.ToString((short)menuMaskPresentationConfig.DisplayMode), RegistryValueKind.String);
           hkmen.SetValue("OpenGroups", menuMaskPresentationConfig.OpenGroups ? "1" : "0", RegistryValueKind.String);
           hkmen.SetValue("MinimizeToSystrayNET", menuMaskPresentationConfig.MinimizeToSystray ? "1" : "0", RegistryValueKind.String);
 
-          hkmen.SetValue("PosX", Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowPosition.X), NumberFormatInfo.InvariantInfo), RegistryValueKind.String);
+          hkmen.SetValue("PosX", Convert.ToString(Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowPosition.X), NumberFormatInfo.InvariantInfo)), RegistryValueKind.String);
           // Y and the size values are converted with the X factor here, while the reader uses the
           // Y factor for Y and height.
-          hkmen.SetValue("PosY", Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowPosition.Y), NumberFormatInfo.InvariantInfo), RegistryValueKind.String);
-          hkmen.SetValue("SizeX", Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowSize.Width), NumberFormatInfo.InvariantInfo), RegistryValueKind.String);
-          hkmen.SetValue("SizeY", Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowSize.Height), NumberFormatInfo.InvariantInfo), RegistryValueKind.String);
+          hkmen.SetValue("PosY", Convert.ToString(Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowPosition.Y), NumberFormatInfo.InvariantInfo)), RegistryValueKind.String);
+          hkmen.SetValue("SizeX", Convert.ToString(Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowSize.Width), NumberFormatInfo.InvariantInfo)), RegistryValueKind.String);
+          hkmen.SetValue("SizeY", Convert.ToString(Convert.ToInt32(Support.PixelsToTwipsX(menuMaskPresentationConfig.WindowSize.Height), NumberFormatInfo.InvariantInfo)), RegistryValueKind.String);
         }
       }
     }
