@@ -1,5 +1,12 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using ELVAZO.NetworkClient.Exceptions;
 using ELVAZO.NetworkClient.Model;
+using ELVAZO.NetworkClient.Model.Enums;
 using ELVAZO.NetworkClient.Resources;
 using Xunit;
 
@@ -39,6 +46,67 @@ namespace ELVAZO.NetworkClient.Tests
             config.GetModifiedValuesAndReset();
             config.LastUsedSavePath = "a";
             Assert.False(config.HasModified());
+        }
+
+        [Fact]
+        public void MaskFileStartsItsProgramWithItsFieldData()
+        {
+            var folder = TestEnvironment.NewFolder();
+            var mask = new MaskFile { ProgramName = "PGKUNDE001", MaskName = "KUNDE" };
+            mask.FieldData.Add("KUNDE", "1000");
+            MaskFileProvider.WriteNcm(mask, Path.Combine(folder, "kunde.ncm"));
+
+            var session = ResourceProvider.ParseCommandLine(Path.Combine(folder, "kunde.ncm"));
+            Assert.Equal("PGKUNDE001", session.LoginProgram);
+            Assert.Equal("KUNDE", session.LoginNcm.MaskName);
+            Assert.Equal("1000", session.LoginNcm.FieldData["KUNDE"]);
+
+            File.WriteAllLines(Path.Combine(folder, "fremd.ncm"), new[] { "[KUNDE]" });
+            Assert.Throws<ParseCommandLineException>(() => ResourceProvider.ParseCommandLine(Path.Combine(folder, "fremd.ncm")));
+        }
+
+        [Fact]
+        public void LoginInformationIsSavedWithoutDuplicatesAndLoadedBack()
+        {
+            var info = new LoginInformation();
+            info.Configurations.Add(new ConfigClient { Name = "A", ServerAddress = "host:1", Library = "LIB" });
+            info.Configurations.Add(new ConfigClient { Name = "B", ServerAddress = "host:1", Library = "LIB" });
+            info.Configurations.Add(new ConfigClient { Name = "C", ServerAddress = "host:1", Library = "LIB2" });
+            ResourceProvider.SaveLoginInformation(info);
+
+            Assert.Equal(new[] { "A", "C" }, ResourceProvider.AssembleLoginInformation().Configurations.Select(x => x.Name));
+        }
+
+        [Fact]
+        public void LegacyPresentationConfigIsWrittenToTheRegistryAndReadBack()
+        {
+            var session = new SessionData { ConfigClient = new ConfigClient { Name = "Test-" + Guid.NewGuid().ToString("N") } };
+            var config = new ConfigPresentation { FontNormal = "Arial", FontFixed = "Courier", FontSizeDelta = 1.5f, RecognitionText = "TEST", RecognitionColor = Color.Red };
+            ResourceProvider.VB6WritePresentationConfig(session, config);
+
+            var read = ResourceProvider.VB6ReadPresentationConfiguration(session);
+            Assert.Equal(new object[] { "Arial", "Courier", 1.5f, "TEST", Color.Red.ToArgb(), null }, new object[] { read.FontNormal, read.FontFixed, read.FontSizeDelta, read.RecognitionText, read.RecognitionColor.Value.ToArgb(), read.FullscreenDevice });
+            Assert.False(read.HasModified());
+        }
+
+        [Fact]
+        public void ImageResourceIsScaledDownOnceItsDataArrives()
+        {
+            var image = ResourceMultiSizeImage.GetResoure("bild-" + Guid.NewGuid().ToString("N") + ".png", TestEnvironment.NewFolder());
+            using (var bitmap = new Bitmap(120, 40))
+            using (var data = new MemoryStream())
+            {
+                bitmap.Save(data, ImageFormat.Png);
+                image.UpdateCache(data.ToArray(), DateTime.Now);
+            }
+            Assert.Equal(AsyncResourceStatus.NewData, image.Status);
+            Assert.Equal(new Size(120, 40), image.GetImage(200, 200).Size);
+
+            var scaled = new ManualResetEvent(false);
+            image.Reload += (s, e) => scaled.Set();
+            Assert.Null(image.GetImage(60, 60));
+            Assert.True(scaled.WaitOne(10000));
+            Assert.Equal(new Size(60, 20), image.GetImage(60, 60).Size);
         }
     }
 }
