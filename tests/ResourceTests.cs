@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -8,6 +9,7 @@ using ELVAZO.NetworkClient.Exceptions;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Enums;
 using ELVAZO.NetworkClient.Resources;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ELVAZO.NetworkClient.Tests
@@ -107,6 +109,21 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.Null(image.GetImage(60, 60));
             Assert.True(scaled.WaitOne(10000));
             Assert.Equal(new Size(60, 20), image.GetImage(60, 60).Size);
+        }
+
+        [Fact]
+        public void OfficePathOfTheRegistryStartsAnOfficeCommand()
+        {
+            var folder = TestEnvironment.NewFolder() + "/";
+            File.WriteAllText(folder + "office.sh", "#!/bin/sh\ntouch \"$1\"\n");
+            Process.Start("chmod", "+x " + folder + "office.sh").WaitForExit();
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\VB and VBA Program Settings\ELVAZOClient\Installer")) key.SetValue("OutlookVersion", "16.0");
+            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Microsoft\Office\16.0\Common\InstallRoot")) key.SetValue("Path", folder);
+
+            ResourceProvider.ExecuteCommand(new SessionData(), "%OFFICEPATH%office.sh " + folder + "brief.txt");
+
+            for (int i = 0; i < 50 && !File.Exists(folder + "brief.txt"); i++) Thread.Sleep(100);
+            Assert.True(File.Exists(folder + "brief.txt"));
         }
     }
 }

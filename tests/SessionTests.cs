@@ -6,6 +6,7 @@ using System.Threading;
 using ELVAZO.NetworkClient.Controller;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Actions;
+using ELVAZO.NetworkClient.Model.Enums;
 using ELVAZO.NetworkClient.Stubs;
 using Xunit;
 
@@ -21,6 +22,11 @@ namespace ELVAZO.NetworkClient.Tests
             public readonly List<string> Errors = new List<string>();
             public readonly List<ScreenStructure> Screens = new List<ScreenStructure>();
             private int logins;
+
+            public TestView(bool wrongPasswordFirst)
+            {
+                logins = wrongPasswordFirst ? 0 : 1;
+            }
 
             public void Init(SessionData sessionData) { }
             public void Uninit() { }
@@ -54,7 +60,7 @@ namespace ELVAZO.NetworkClient.Tests
                 "Login|demo|geheim", "Version|4.1", "Menu|PGZAGNMENU|MENU", "Show",
                 "Screen|KUNDEN0001|KUNDE", "Field|KUNDE|1|0|10|Kunde|1000", "Show",
                 "Command|touch " + folder + "/%usr%-%lib%" });
-            var view = new TestView();
+            var view = new TestView(true);
             var adapter = new ScriptAdapter { ScriptFile = script, WebFolder = Path.Combine(TestEnvironment.Repository, "stubs", "web") };
 
             new NetworkClientController { Adapter = adapter, View = view }.StartProgram("PGZAGNMENU-300 /LOGIN");
@@ -66,6 +72,26 @@ namespace ELVAZO.NetworkClient.Tests
             var command = Path.Combine(folder, "demo-ELVLIB");
             for (int i = 0; i < 50 && !File.Exists(command); i++) Thread.Sleep(100);
             Assert.True(File.Exists(command));
+        }
+
+        [Fact]
+        public void PolicyOfTheScreenHidesProtectsAndRenamesFields()
+        {
+            TestEnvironment.StartManager();
+            var script = Path.Combine(TestEnvironment.NewFolder(), "session.txt");
+            File.WriteAllLines(script, new[] {
+                "Login|demo|geheim", "Version|4.1",
+                "Policy|W KUNDEN0002 KUNDE|W KUNDEN0001 KUNDE|P KUNDE      PR Kundennummer|P NAME       IV|W KUNDEN0003 KUNDE|P ORT        HI",
+                "Screen|KUNDEN0001|KUNDE", "Field|KUNDE|1|0|10|Kunde|1000", "Field|NAME|2|0|30|Name|Muster AG", "Field|ORT|3|0|20|Ort|Bern", "Show" });
+            var view = new TestView(false);
+
+            new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = script }, View = view }.StartProgram("KUNDEN0001-300 /LOGIN");
+
+            var fields = view.Screens.Single().Elements.OfType<ScreenField>().ToDictionary(x => x.Name);
+            Assert.Equal(FieldDisplayMode.ProtectedField, fields["KUNDE"].DisplayMode);
+            Assert.Equal("Kundennummer", fields["KUNDE"].Description);
+            Assert.True(fields["NAME"].Invisible);
+            Assert.False(fields["ORT"].Hidden);
         }
     }
 }

@@ -5,7 +5,7 @@ using ELVAZO.NetworkClient.Resources;
 namespace ELVAZO.NetworkClient.Tests
 {
     /// <summary>
-    /// TEMP and APPDATA point at a fresh folder before ResourceProvider reads them.
+    /// TEMP, APPDATA and the machine registry point at a fresh folder before ResourceProvider reads them.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -18,6 +18,8 @@ namespace ELVAZO.NetworkClient.Tests
             Directory.CreateDirectory(Path.Combine(Root, "appdata"));
             Environment.SetEnvironmentVariable("TEMP", Path.Combine(Root, "temp"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
+            // Mono keeps the machine's registry there; the user's stays in ~/.mono
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         }
 
         /// <summary>
