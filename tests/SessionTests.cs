@@ -33,7 +33,9 @@ namespace ELVAZO.NetworkClient.Tests
             public void DisplayError(SessionData sessionData, string message) { Errors.Add(message); }
             public void ShowStatus(SessionData sessionData) { }
             public int BuildScreenAndCalcContainerSize(SessionData sessionData) { return 10; }
-            public ScreenAction ShowDialog(SessionData sessionData, ScreenDialogSave dialog) { return null; }
+            public string SaveAs;
+
+            public ScreenAction ShowDialog(SessionData sessionData, ScreenDialogSave dialog) { return new DialogAction { File = SaveAs }; }
 
             public ScreenAction RequestLoginData(LoginInformation loginInformation, SessionData sessionData)
             {
@@ -92,6 +94,21 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.Equal("Kundennummer", fields["KUNDE"].Description);
             Assert.True(fields["NAME"].Invisible);
             Assert.False(fields["ORT"].Hidden);
+        }
+
+        [Fact]
+        public void DelayedDownloadIsSavedWhereTheUserChooses()
+        {
+            TestEnvironment.StartManager();
+            var folder = TestEnvironment.NewFolder();
+            var script = Path.Combine(folder, "session.txt");
+            File.WriteAllLines(script, new[] { "Login|demo|geheim", "Version|4.1", "Screen|KUNDEN0001|KUNDE", "DelayedDownload|readme.txt|1" });
+            var web = Path.Combine(TestEnvironment.Repository, "stubs", "web");
+            var view = new TestView(false) { SaveAs = Path.Combine(folder, "liesmich.txt") };
+
+            new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = script, WebFolder = web }, View = view }.StartProgram("KUNDEN0001-300 /LOGIN");
+
+            Assert.Equal(File.ReadAllText(Path.Combine(web, "readme.txt")), File.ReadAllText(view.SaveAs));
         }
     }
 }
