@@ -89,6 +89,10 @@ namespace ELVAZO.NetworkClient.Tests
             var read = ResourceProvider.VB6ReadPresentationConfiguration(session);
             Assert.Equal(new object[] { "Arial", "Courier", 1.5f, "TEST", Color.Red.ToArgb(), null }, new object[] { read.FontNormal, read.FontFixed, read.FontSizeDelta, read.RecognitionText, read.RecognitionColor.Value.ToArgb(), read.FullscreenDevice });
             Assert.False(read.HasModified());
+
+            // the configuration that stands in when the registry has none is written without its unset texts
+            ResourceProvider.VB6WritePresentationConfig(session, new ConfigPresentation { FontSizeDelta = 2f });
+            Assert.Equal(2f, ResourceProvider.VB6ReadPresentationConfiguration(session).FontSizeDelta);
         }
 
         [Fact]

@@ -309,10 +309,10 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
         {          
           using (var hkmod = hkcu.CreateSubKey(REG_CLIENT_WINMOD))
           {
-            hkmain.SetValue("FontNormal", presentationConfig.FontNormal);
-            hkmain.SetValue("FontFixed", presentationConfig.FontFixed);
+            hkmain.SetValue("FontNormal", presentationConfig.FontNormal ?? "");
+            hkmain.SetValue("FontFixed", presentationConfig.FontFixed ?? "");
             hkmain.SetValue("FontSizeDelta", presentationConfig.FontSizeDelta.ToString(NumberFormatInfo.InvariantInfo));
-            hkmain.SetValue("TitText", presentationConfig.RecognitionText, RegistryValueKind.String);
+            hkmain.SetValue("TitText", presentationConfig.RecognitionText ?? "", RegistryValueKind.String);
             // ColorShow records whether a colour is set; when it is not, the old Color value is
             // left in place but ignored on read.
             hkmain.SetValue("ColorShow", presentationConfig.RecognitionColor.HasValue ? "1" : "0", RegistryValueKind.String);
