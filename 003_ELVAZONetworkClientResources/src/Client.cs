@@ -50,18 +50,21 @@ namespace ELVAZO.NetworkClient.Resources
         }
 
         /// <summary>
-        /// Mono's pipe server now and then resets a new connection before it reads the request: such a call is sent once more.
+        /// Mono's pipe server now and then resets a new connection before it reads the request: such a call is sent again, up to three times.
         /// </summary>
         private static T Call<T>(Func<T> call)
         {
-            try
+            for (int attempt = 1; ; attempt++)
             {
-                return call();
-            }
-            catch (System.IO.IOException ex)
-            {
-                _logger.DebugException(ex, "Verbindung zu Manager unterbrochen, neuer Versuch.");
-                return call();
+                try
+                {
+                    return call();
+                }
+                catch (System.IO.IOException ex) when (attempt < 3)
+                {
+                    _logger.DebugException(ex, "Verbindung zu Manager unterbrochen, neuer Versuch.");
+                    System.Threading.Thread.Sleep(100);
+                }
             }
         }
 
