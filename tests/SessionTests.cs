@@ -52,20 +52,29 @@ namespace ELVAZO.NetworkClient.Tests
             }
         }
 
+        private static readonly string Web = Path.Combine(TestEnvironment.Repository, "stubs", "web");
+
+        /// <summary>
+        /// Plays the script through the controller and the adapter stand-in, as Program.Main joins them.
+        /// </summary>
+        private static void Run(string folder, TestView view, string commandLine, params string[] script)
+        {
+            TestEnvironment.StartManager();
+            var file = Path.Combine(folder, "session.txt");
+            File.WriteAllLines(file, script);
+            new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = file, WebFolder = Web }, View = view }.StartProgram(commandLine);
+        }
+
         [Fact]
         public void SessionLogsInShowsMenuAndScreenAndExecutesCommand()
         {
-            TestEnvironment.StartManager();
             var folder = TestEnvironment.NewFolder();
-            var script = Path.Combine(folder, "session.txt");
-            File.WriteAllLines(script, new[] {
+            var view = new TestView(true);
+
+            Run(folder, view, "PGZAGNMENU-300 /LOGIN",
                 "Login|demo|geheim", "Version|4.1", "Menu|PGZAGNMENU|MENU", "Show",
                 "Screen|KUNDEN0001|KUNDE", "Field|KUNDE|1|0|10|Kunde|1000", "Show",
-                "Command|touch " + folder + "/%usr%-%lib%" });
-            var view = new TestView(true);
-            var adapter = new ScriptAdapter { ScriptFile = script, WebFolder = Path.Combine(TestEnvironment.Repository, "stubs", "web") };
-
-            new NetworkClientController { Adapter = adapter, View = view }.StartProgram("PGZAGNMENU-300 /LOGIN");
+                "Command|touch " + folder + "/%usr%-%lib%");
 
             Assert.Single(view.Errors);
             var menu = view.Screens[0].Elements.OfType<ScreenMenuTree>().Single().Menufile;
@@ -79,15 +88,12 @@ namespace ELVAZO.NetworkClient.Tests
         [Fact]
         public void PolicyOfTheScreenHidesProtectsAndRenamesFields()
         {
-            TestEnvironment.StartManager();
-            var script = Path.Combine(TestEnvironment.NewFolder(), "session.txt");
-            File.WriteAllLines(script, new[] {
-                "Login|demo|geheim", "Version|4.1",
-                "Policy|W KUNDEN0002 KUNDE|W KUNDEN0001 KUNDE|P KUNDE      PR Kundennummer|P NAME       IV|W KUNDEN0003 KUNDE|P ORT        HI",
-                "Screen|KUNDEN0001|KUNDE", "Field|KUNDE|1|0|10|Kunde|1000", "Field|NAME|2|0|30|Name|Muster AG", "Field|ORT|3|0|20|Ort|Bern", "Show" });
             var view = new TestView(false);
 
-            new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = script }, View = view }.StartProgram("KUNDEN0001-300 /LOGIN");
+            Run(TestEnvironment.NewFolder(), view, "KUNDEN0001-300 /LOGIN",
+                "Login|demo|geheim", "Version|4.1",
+                "Policy|W KUNDEN0002 KUNDE|W KUNDEN0001 KUNDE|P KUNDE      PR Kundennummer|P NAME       IV|W KUNDEN0003 KUNDE|P ORT        HI",
+                "Screen|KUNDEN0001|KUNDE", "Field|KUNDE|1|0|10|Kunde|1000", "Field|NAME|2|0|30|Name|Muster AG", "Field|ORT|3|0|20|Ort|Bern", "Show");
 
             var fields = view.Screens.Single().Elements.OfType<ScreenField>().ToDictionary(x => x.Name);
             Assert.Equal(FieldDisplayMode.ProtectedField, fields["KUNDE"].DisplayMode);
@@ -99,16 +105,12 @@ namespace ELVAZO.NetworkClient.Tests
         [Fact]
         public void DelayedDownloadIsSavedWhereTheUserChooses()
         {
-            TestEnvironment.StartManager();
             var folder = TestEnvironment.NewFolder();
-            var script = Path.Combine(folder, "session.txt");
-            File.WriteAllLines(script, new[] { "Login|demo|geheim", "Version|4.1", "Screen|KUNDEN0001|KUNDE", "DelayedDownload|readme.txt|1" });
-            var web = Path.Combine(TestEnvironment.Repository, "stubs", "web");
             var view = new TestView(false) { SaveAs = Path.Combine(folder, "liesmich.txt") };
 
-            new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = script, WebFolder = web }, View = view }.StartProgram("KUNDEN0001-300 /LOGIN");
+            Run(folder, view, "KUNDEN0001-300 /LOGIN", "Login|demo|geheim", "Version|4.1", "Screen|KUNDEN0001|KUNDE", "DelayedDownload|readme.txt|1");
 
-            Assert.Equal(File.ReadAllText(Path.Combine(web, "readme.txt")), File.ReadAllText(view.SaveAs));
+            Assert.Equal(File.ReadAllText(Path.Combine(Web, "readme.txt")), File.ReadAllText(view.SaveAs));
         }
     }
 }
