@@ -55,8 +55,16 @@ namespace ELVAZO.NetworkClient.Stubs
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add("http://" + sessionData.ConfigClient.ServerAddress + "/");
-                listener.Start();
-                new Thread(() => Serve(listener)) { IsBackground = true }.Start();
+                try
+                {
+                    listener.Start();
+                    new Thread(() => Serve(listener)) { IsBackground = true }.Start();
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    // HttpListenerException or SocketException: another session on this machine serves the address
+                    logger.DebugFormatException(ex, "Der Webteil von {0} wird von einer anderen Session bedient.", sessionData.ConfigClient.ServerAddress);
+                }
                 LoggedOn?.Invoke(this, new NetworkClientEventArgs(sessionData));
                 foreach (var line in script)
                 {
