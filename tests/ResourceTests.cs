@@ -116,6 +116,12 @@ namespace ELVAZO.NetworkClient.Tests
         }
 
         [Fact]
+        public void StartHandsAFolderToTheDesktop()
+        {
+            ResourceProvider.ExecuteCommand(new SessionData(), "START " + TestEnvironment.NewFolder());
+        }
+
+        [Fact]
         public void OfficePathOfTheRegistryStartsAnOfficeCommand()
         {
             var folder = TestEnvironment.NewFolder() + "/";

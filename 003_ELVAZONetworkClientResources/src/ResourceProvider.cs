@@ -557,6 +557,11 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 processStartInfo.Verb = "open";
                 processStartInfo.FileName = command.Substring(6);
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    // Unix: the desktop's open command opens the file, folder or URL
+                    processStartInfo = new ProcessStartInfo("xdg-open", "\"" + command.Substring(6) + "\"") { UseShellExecute = false };
+                }
             }
             else if (command.ToUpper().StartsWith("PRINT "))
             {
@@ -573,7 +578,7 @@ namespace ELVAZO.NetworkClient.Resources
             else if (command.ToUpper().StartsWith("DIASPGM "))
             {
                 processStartInfo.Verb = "open";
-                processStartInfo.FileName = Assembly.GetEntryAssembly().CodeBase;
+                processStartInfo.FileName = Assembly.GetEntryAssembly().Location;
                 processStartInfo.Arguments = command.Substring(8) + " /AUTOLOGIN=" + Process.GetCurrentProcess().Id;
             }
             else if (command.ToUpper().StartsWith("CONSOLE "))
