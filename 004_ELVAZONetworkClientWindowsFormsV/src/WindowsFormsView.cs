@@ -82,7 +82,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
 
         public int BuildScreenAndCalcContainerSize(SessionData sessionData)
         {
-            BuildScreen(sessionData.Screens.Last());
+            BuildScreen(sessionData);
             return container != null ? container.GetContainerSizeInSingleLineRecords(0) : 0;
         }
 
@@ -93,7 +93,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                 return ShowMessage(sessionData.Message);
             }
             var screen = sessionData.Screens.Last();
-            BuildScreen(screen);
+            BuildScreen(sessionData);
             form.Text = screen.ProgramName + " " + screen.MaskName;
             action = null;
             form.ShowDialog();
@@ -131,8 +131,10 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             form.DialogResult = DialogResult.OK;
         }
 
-        private void BuildScreen(ScreenStructure screen)
+        private void BuildScreen(SessionData sessionData)
         {
+            var screen = sessionData.Screens.Last();
+            var config = sessionData.ConfigClient.PresentationConfig;
             screenPanel.Controls.Clear();
             fieldBoxes.Clear();
             container = null;
@@ -141,9 +143,31 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             {
                 if (element is ScreenMenuTree)
                 {
-                    var tree = new TreeView { Dock = DockStyle.Fill };
-                    AddMenuNodes(tree.Nodes, ((ScreenMenuTree)element).Menufile);
-                    tree.NodeMouseDoubleClick += (s, e) => { if (e.Node.Tag is MenufileItem) Finish(new EnterAction { MenuItem = (MenufileItem)e.Node.Tag }); };
+                    var menufile = ((ScreenMenuTree)element).Menufile;
+                    var tree = new TreeView { Dock = DockStyle.Fill, ImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit } };
+                    tree.ImageList.Images.Add(new Bitmap(16, 16)); // for the nodes without an icon
+                    AddMenuNodes(tree.Nodes, menufile.Entries, config.MenuRecents);
+                    tree.NodeMouseDoubleClick += (s, e) =>
+                    {
+                        var item = e.Node.Tag as MenufileItem;
+                        if (item == null) return;
+                        // the started program comes first in the recent programs, and only once
+                        config.MenuRecents = new[] { item }.Concat(config.MenuRecents.Where(x => x.Program + x.ProgramMode + x.Ubidx?.Trim() != item.Program + item.ProgramMode + item.Ubidx?.Trim())).ToArray();
+                        Finish(new EnterAction { MenuItem = item });
+                    };
+                    // The icons arrive in the background: show what the cache has, again when an icon changes or a group opens or closes
+                    Action showIcons = () =>
+                    {
+                        foreach (var node in AllNodes(tree.Nodes)) node.ImageKey = node.SelectedImageKey = AddIcon(tree.ImageList, MenuIcons((MenufileEntry)node.Tag)[node.IsExpanded ? 1 : 0]);
+                        if (menufile.Icon.Data != null) form.Icon = menufile.Icon.Data.GetIconBySize(32);
+                    };
+                    tree.HandleCreated += (s, e) => showIcons();
+                    tree.AfterExpand += (s, e) => showIcons();
+                    tree.AfterCollapse += (s, e) => showIcons();
+                    EventHandler iconChanged = (s, e) => { if (tree.IsHandleCreated) tree.BeginInvoke(showIcons); };
+                    var icons = AllNodes(tree.Nodes).SelectMany(x => MenuIcons((MenufileEntry)x.Tag)).Concat(new[] { menufile.Icon }).Where(x => x != null).Distinct().ToList();
+                    icons.ForEach(x => { x.StateChanged += iconChanged; x.Reload += iconChanged; });
+                    tree.Disposed += (s, e) => icons.ForEach(x => { x.StateChanged -= iconChanged; x.Reload -= iconChanged; });
                     screenPanel.Controls.Add(tree);
                 }
                 else if (element is ScreenField)
@@ -208,14 +232,40 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             screenPanel.Controls.Add(box);
         }
 
-        private static void AddMenuNodes(TreeNodeCollection nodes, MenufileEntry group)
+        private static void AddMenuNodes(TreeNodeCollection nodes, IEnumerable<MenufileEntry> entries, MenufileItem[] recents)
         {
-            foreach (var entry in group.Entries)
+            foreach (var entry in entries)
             {
                 var node = nodes.Add(entry.Beschreibung);
                 node.Tag = entry;
-                AddMenuNodes(node.Nodes, entry);
+                AddMenuNodes(node.Nodes, entry is MenufileGroupRecent ? recents : entry.Entries, recents);
             }
+        }
+
+        private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+        {
+            return nodes.Cast<TreeNode>().SelectMany(x => new[] { x }.Concat(AllNodes(x.Nodes)));
+        }
+
+        /// <summary>
+        /// A group's icons closed and open; an item's icon (a recent program read from the registry has none: the one of its program).
+        /// </summary>
+        private static ResourceIcon[] MenuIcons(MenufileEntry entry)
+        {
+            var group = entry as MenufileGroup;
+            var item = entry as MenufileItem;
+            return group != null ? new[] { group.IconClosed, group.IconOpen } : new[] { item.Icon ?? ResourceIcon.GetResoure(item.Program + ".ico") };
+        }
+
+        /// <summary>
+        /// Puts the icon's current image into the list under its name; "" when its data isn't there.
+        /// </summary>
+        private static string AddIcon(ImageList images, ResourceIcon icon)
+        {
+            if (icon == null || icon.Data == null) return "";
+            images.Images.RemoveByKey(icon.Name);
+            images.Images.Add(icon.Name, icon.Data.GetIconBySize(16));
+            return icon.Name;
         }
     }
 }
