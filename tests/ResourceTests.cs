@@ -122,6 +122,19 @@ namespace ELVAZO.NetworkClient.Tests
         }
 
         [Fact]
+        public void CommandWithoutArgumentsStartsItsProgram()
+        {
+            var folder = TestEnvironment.NewFolder() + "/";
+            File.WriteAllText(folder + "run.sh", "#!/bin/sh\ntouch \"$0.done\"\n");
+            Process.Start("chmod", "+x " + folder + "run.sh").WaitForExit();
+
+            ResourceProvider.ExecuteCommand(new SessionData(), folder + "run.sh");
+
+            for (int i = 0; i < 50 && !File.Exists(folder + "run.sh.done"); i++) Thread.Sleep(100);
+            Assert.True(File.Exists(folder + "run.sh.done"));
+        }
+
+        [Fact]
         public void OfficePathOfTheRegistryStartsAnOfficeCommand()
         {
             var folder = TestEnvironment.NewFolder() + "/";

@@ -587,7 +587,7 @@ namespace ELVAZO.NetworkClient.Resources
             }
             else
             {
-                String filename = "";
+                String filename = command;
                 String arguments = "";
                 bool isSpace = false;
                 for (int i = 0; i < command.Length; i++)
