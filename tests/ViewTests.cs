@@ -71,6 +71,23 @@ namespace ELVAZO.NetworkClient.Tests
         }
 
         [Fact]
+        public void FieldTakesNoCharacterTheServersMaskForbids()
+        {
+            string taken = null;
+            Action<Form> type = form =>
+            {
+                var box = Controls(form).OfType<TextBox>().Single();
+                box.Text = "A!?#1";
+                taken = box.Text;
+                form.Close();
+            };
+
+            Run("KUNDEN0001-300 /LOGIN", new[] { type }, "InvalidCharSet|ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", "Screen|KUNDEN0001|KUNDE", "Field|KUNDE|1|0|10|Kunde|", "Show");
+
+            Assert.Equal("A1", taken);
+        }
+
+        [Fact]
         public void MenuItemStartedFromTheTreeIsListedFirstUnderRecentPrograms()
         {
             const string menuTree = @"Software\VB and VBA Program Settings\ELVAZOClient\MenuTree";

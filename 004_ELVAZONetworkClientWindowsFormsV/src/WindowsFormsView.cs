@@ -7,6 +7,7 @@ using ELVAZO.NetworkClient.Controller;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Actions;
 using ELVAZO.NetworkClient.Model.Enums;
+using ELVAZO.NetworkClient.Resources;
 using ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer;
 
 namespace ELVAZO.NetworkClient.WindowsFormsView
@@ -25,11 +26,13 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
         private Label statusLabel;
         private Container container;
         private readonly Dictionary<ScreenField, TextBox> fieldBoxes = new Dictionary<ScreenField, TextBox>();
+        private readonly Dictionary<Keys, Action> shortcuts = new Dictionary<Keys, Action>();
         private ScreenAction action;
 
         public void Init(SessionData sessionData)
         {
-            form = new Form { Text = "ELVAZO", Size = new Size(800, 600), StartPosition = FormStartPosition.CenterScreen };
+            form = new Form { Text = "ELVAZO", Size = new Size(800, 600), StartPosition = FormStartPosition.CenterScreen, KeyPreview = true };
+            form.KeyDown += (s, e) => { Action run; if (shortcuts.TryGetValue(e.KeyData, out run)) { run(); e.Handled = true; } };
             screenPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
             statusLabel = new Label { Dock = DockStyle.Bottom, Height = 20 };
             form.Controls.Add(screenPanel);
@@ -137,6 +140,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             var config = sessionData.ConfigClient.PresentationConfig;
             screenPanel.Controls.Clear();
             fieldBoxes.Clear();
+            shortcuts.Clear();
             container = null;
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 32 };
             foreach (var element in screen.Elements)
@@ -161,18 +165,31 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                         foreach (var node in AllNodes(tree.Nodes)) node.ImageKey = node.SelectedImageKey = AddIcon(tree.ImageList, MenuIcons((MenufileEntry)node.Tag)[node.IsExpanded ? 1 : 0]);
                         if (menufile.Icon.Data != null) form.Icon = menufile.Icon.Data.GetIconBySize(32);
                     };
-                    tree.HandleCreated += (s, e) => showIcons();
                     tree.AfterExpand += (s, e) => showIcons();
                     tree.AfterCollapse += (s, e) => showIcons();
-                    EventHandler iconChanged = (s, e) => { if (tree.IsHandleCreated) tree.BeginInvoke(showIcons); };
-                    var icons = AllNodes(tree.Nodes).SelectMany(x => MenuIcons((MenufileEntry)x.Tag)).Concat(new[] { menufile.Icon }).Where(x => x != null).Distinct().ToList();
-                    icons.ForEach(x => { x.StateChanged += iconChanged; x.Reload += iconChanged; });
-                    tree.Disposed += (s, e) => icons.ForEach(x => { x.StateChanged -= iconChanged; x.Reload -= iconChanged; });
+                    WhenChanged(tree, AllNodes(tree.Nodes).SelectMany(x => MenuIcons((MenufileEntry)x.Tag)).Concat(new[] { menufile.Icon }), showIcons);
                     screenPanel.Controls.Add(tree);
                 }
                 else if (element is ScreenField)
                 {
-                    AddField((ScreenField)element);
+                    AddField((ScreenField)element, config.InvalidCharMask);
+                }
+                else if (element is ScreenFunctionExternalApp)
+                {
+                    var start = AddExternalApp(sessionData, (ScreenFunctionExternalApp)element);
+                    var button = new Button { Text = ((ScreenFunctionExternalApp)element).Text, AutoSize = true };
+                    button.Click += (s, e) => start();
+                    buttons.Controls.Add(button);
+                }
+                else if (element is ScreenAufgabengruppenItem && ((ScreenAufgabengruppenItem)element).Befehl != null)
+                {
+                    // a task group item starts its program as a menu item does
+                    var task = (ScreenAufgabengruppenItem)element;
+                    var befehl = task.Befehl.Split('-');
+                    var button = new Button { Text = task.Name, AutoSize = true, TextImageRelation = TextImageRelation.ImageBeforeText };
+                    button.Click += (s, e) => Finish(new EnterAction { MenuItem = new MenufileItem { Beschreibung = task.Name, Program = befehl[0].Trim(), ProgramMode = befehl[1].Trim(), Ubidx = task.Ubidx?.Trim() } });
+                    WhenChanged(button, new[] { task.Icon }, () => { if (task.Icon?.Data != null) button.Image = task.Icon.Data.GetIconBySize(16).ToBitmap(); });
+                    buttons.Controls.Add(button);
                 }
                 else if (element is ScreenFunction)
                 {
@@ -187,6 +204,12 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                     container = new Container { ScreenContainer = (ScreenContainer)element, Left = position.Column * CharWidth, Top = position.Row * RowHeight, Width = Math.Max(position.Width, 40) * CharWidth, Height = Math.Max(position.Height, 5) * RowHeight };
                     container.UpdateColumns();
                     container.UpdateRecords();
+                    foreach (var app in element.Elements.OfType<ScreenFunctionExternalApp>())
+                    {
+                        var start = AddExternalApp(sessionData, app);
+                        container.ContextMenuStrip = container.ContextMenuStrip ?? new ContextMenuStrip();
+                        container.ContextMenuStrip.Items.Add(app.Text, null, (s, e) => start());
+                    }
                     screenPanel.Controls.Add(container);
                 }
                 else if (element is ScreenImage && ((ScreenImage)element).Image != null && element.Position != null)
@@ -194,18 +217,14 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                     var image = (ScreenImage)element;
                     var size = new Size(Math.Max(element.Position.Width, 1) * CharWidth, Math.Max(element.Position.Height, 1) * RowHeight);
                     var box = new PictureBox { Left = element.Position.Column * CharWidth, Top = element.Position.Row * RowHeight, Size = size };
-                    // The image loads and scales in the background: paint what GetImage has, repaint when its state changes or a scaled copy is ready
+                    // The image loads and scales in the background: paint what GetImage has whenever its data is there (also from the cache), repaint when its state changes or a scaled copy is ready
                     box.Paint += (s, e) =>
                     {
-                        var status = image.Image.Status;
-                        if ((status != AsyncResourceStatus.Success && status != AsyncResourceStatus.NewData && status != AsyncResourceStatus.Cached) || image.Image.OriginalImage == null) return;
+                        if (image.Image.OriginalImage == null) return;
                         var shown = image.Image.GetImage(size.Width, size.Height);
                         if (shown != null) e.Graphics.DrawImage(shown, 0, 0);
                     };
-                    EventHandler repaint = (s, e) => { if (box.IsHandleCreated) box.Invalidate(); };
-                    image.Image.StateChanged += repaint;
-                    image.Image.Reload += repaint;
-                    box.Disposed += (s, e) => { image.Image.StateChanged -= repaint; image.Image.Reload -= repaint; };
+                    WhenChanged(box, new[] { image.Image }, box.Invalidate);
                     screenPanel.Controls.Add(box);
                 }
             }
@@ -216,7 +235,40 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             screenPanel.Controls.Add(buttons);
         }
 
-        private void AddField(ScreenField field)
+        /// <summary>
+        /// Runs show once the control has its handle and again, on its thread, whenever one of the resources changes its state or reloads.
+        /// </summary>
+        private static void WhenChanged(Control control, IEnumerable<Resource> resources, Action show)
+        {
+            var watched = resources.Where(x => x != null).Distinct().ToList();
+            EventHandler changed = (s, e) => { if (control.IsHandleCreated) control.BeginInvoke(show); };
+            watched.ForEach(x => { x.StateChanged += changed; x.Reload += changed; });
+            control.Disposed += (s, e) => watched.ForEach(x => { x.StateChanged -= changed; x.Reload -= changed; });
+            control.HandleCreated += (s, e) => show();
+        }
+
+        /// <summary>
+        /// The start of an external application of the policy, also by its shortcut key: its command line runs as the server's commands do, and the screen stays open.
+        /// </summary>
+        private Action AddExternalApp(SessionData sessionData, ScreenFunctionExternalApp app)
+        {
+            Action start = () =>
+            {
+                try
+                {
+                    ResourceProvider.ExecuteCommand(sessionData, app.CommandLine);
+                }
+                catch (Exception ex)
+                {
+                    DisplayError(sessionData, "Der Befehl kann nicht ausgeführt werden: " + Environment.NewLine + ex.Message);
+                }
+            };
+            Keys key;
+            if (Enum.TryParse(app.Shortcut, true, out key)) shortcuts[key | (app.Shift ? Keys.Shift : Keys.None)] = start;
+            return start;
+        }
+
+        private void AddField(ScreenField field, bool[] invalidCharMask)
         {
             var position = field.Position ?? new Position { Row = fieldBoxes.Count, Width = 20 };
             var top = position.Row * RowHeight;
@@ -227,6 +279,18 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             if (field.ColorText.HasValue) box.ForeColor = field.ColorText.Value;
             if (field.ColorTitle.HasValue) label.ForeColor = field.ColorTitle.Value;
             if (!string.IsNullOrEmpty(field.InfoBox)) new ToolTip().SetToolTip(box, field.InfoBox);
+            if (invalidCharMask != null)
+            {
+                // a character the server's mask doesn't allow (false at its code) is not taken, typed or pasted
+                box.TextChanged += (s, e) =>
+                {
+                    var allowed = new string(box.Text.Where(c => c >= invalidCharMask.Length || invalidCharMask[c]).ToArray());
+                    if (allowed == box.Text) return;
+                    var caret = Math.Max(box.SelectionStart - (box.Text.Length - allowed.Length), 0);
+                    box.Text = allowed;
+                    box.SelectionStart = caret;
+                };
+            }
             fieldBoxes[field] = box;
             screenPanel.Controls.Add(label);
             screenPanel.Controls.Add(box);
