@@ -30,8 +30,11 @@ namespace ELVAZO.NetworkClient.Model.Enums
         Text,
         Number,
         Date,
-        Memo,
-        FileLink
+        FileLink,
+        /// <summary>
+        /// The container draws the images of this column (its cells name files that the controller loads for FileLink): one column kind under two names.
+        /// </summary>
+        Memo = FileLink
     }
 
     public enum FieldDisplayMode
