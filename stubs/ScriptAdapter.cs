@@ -3,6 +3,12 @@
 // stubs/session.txt) and serves the files of a folder (ELVAZO_WEB, else stubs/web) over HTTP on the
 // address of the chosen configuration: /menufile, /Icons/<name> and /GetFile?file=<name>, with
 // Last-Modified and 304 Not Modified. Script lines are fields separated by '|'; see session.txt.
+// As the server opens a started program directly, the lines before the first "Menu" or "Screen" line
+// are played, then, when the script has a "Screen" line for the session's LoginProgram, playing goes on
+// there (the menu is skipped). A "Field" of the screen that the LoginNcm names takes its value from the
+// .ncm. "Column|<name>|<width>|<text>[|<data type>]" may give a DataType (FileLink: the cells name files
+// of the web folder); "Additional|<name>|<text>" adds an additional function. The view's answer (function
+// key or menu item "Program-ProgramMode") is logged with the field values.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -66,7 +72,9 @@ namespace ELVAZO.NetworkClient.Stubs
                     logger.DebugFormatException(ex, "Der Webteil von {0} wird von einer anderen Session bedient.", sessionData.ConfigClient.ServerAddress);
                 }
                 LoggedOn?.Invoke(this, new NetworkClientEventArgs(sessionData));
-                foreach (var line in script)
+                var first = script.FindIndex(x => x[0] == "Menu" || x[0] == "Screen");
+                var program = script.FindIndex(x => x[0] == "Screen" && x[1] == sessionData.LoginProgram);
+                foreach (var line in script.Take(first).Concat(script.Skip(program > -1 ? program : first)))
                 {
                     if (!Play(sessionData, line)) break;
                 }
@@ -97,15 +105,19 @@ namespace ELVAZO.NetworkClient.Stubs
                 case "Menu": sessionData.Screens.Add(new ScreenStructureMenu { ProgramName = line[1], MaskName = line[2] }); break;
                 case "Screen": sessionData.Screens.Add(new ScreenStructure { ProgramName = line[1], MaskName = line[2] }); break;
                 case "Field":
-                    screen.Elements.Add(new ScreenField { Name = line[1], Position = At(line, 2, false), Description = line[5], Data = line[6] });
+                    var ncm = sessionData.LoginNcm;
+                    string data;
+                    if (ncm == null || ncm.ProgramName != screen.ProgramName || ncm.MaskName != screen.MaskName || !ncm.FieldData.TryGetValue(line[1], out data)) data = line[6];
+                    screen.Elements.Add(new ScreenField { Name = line[1], Position = At(line, 2, false), Description = line[5], Data = data });
                     break;
                 case "Function": screen.Elements.Add(new ScreenFunction { Name = line[1], Text = line[2] }); break;
+                case "Additional": screen.Elements.Add(new ScreenFunctionAdditional { Name = line[1], Text = line[2] }); break;
                 case "Image":
                     screen.Elements.Add(new ScreenImage { Name = line[1], IfsImage = line[2] == "1", Size = long.Parse(line[3]), Position = At(line, 4, true) });
                     break;
                 case "Container": screen.Elements.Add(new ScreenContainer { Position = At(line, 1, true) }); break;
                 case "Column":
-                    Container(screen).Columns.Add(new ScreenColumn { Name = line[1], Width = int.Parse(line[2]), TextSmall = line[3], TextWide = line[3] });
+                    Container(screen).Columns.Add(new ScreenColumn { Name = line[1], Width = int.Parse(line[2]), TextSmall = line[3], TextWide = line[3], DataType = line.Length > 4 ? (DataType)Enum.Parse(typeof(DataType), line[4]) : DataType.Text });
                     break;
                 case "Record": Container(screen).Records.Add(Record(line)); break;
                 case "SubRecord": Container(screen).Records.Last().SubRecords.Add(Record(line)); break;
@@ -179,6 +191,7 @@ namespace ELVAZO.NetworkClient.Stubs
                     continue;
                 }
                 var enter = request.Action as EnterAction;
+                if (enter != null) logger.ClientFormat("Enter: {0}", enter.MenuItem != null ? enter.MenuItem.Program + "-" + enter.MenuItem.ProgramMode : enter.FunctionKey);
                 foreach (var field in sessionData.Screens.Last().Elements.OfType<ScreenField>())
                 {
                     logger.ClientFormat("Feld {0}: {1}", field.Name, field.Data);
