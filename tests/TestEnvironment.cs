@@ -20,6 +20,8 @@ namespace ELVAZO.NetworkClient.Tests
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
             // Mono keeps the machine's registry there; the user's stays in ~/.mono
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            // the manager runs in this process beside the sessions: enough pool threads that its answers don't wait for theirs
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
         }
 
         /// <summary>
