@@ -116,6 +116,16 @@ namespace ELVAZO.NetworkClient.Tests
         }
 
         [Fact]
+        public void CurrentOfficeApplicationIsFoundByTheVersionOfItsClass()
+        {
+            // OfficeVersion caches what it reads first: these keys stand before any call of it
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Office\16.0\Word\InstallRoot")) key.SetValue("Path", @"C:\Office16\");
+            using (var key = Registry.ClassesRoot.CreateSubKey(@"Word.Application\CurVer")) key.SetValue("", "Word.Application.16");
+
+            Assert.Equal(@"C:\Office16\", OfficeVersion.GetCurrentOfficeApplicationVersionInformation(OfficeApplicationType.Word).Path);
+        }
+
+        [Fact]
         public void StartHandsAFolderToTheDesktop()
         {
             ResourceProvider.ExecuteCommand(new SessionData(), "START " + TestEnvironment.NewFolder());

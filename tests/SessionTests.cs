@@ -7,6 +7,7 @@ using ELVAZO.NetworkClient.Controller;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Actions;
 using ELVAZO.NetworkClient.Model.Enums;
+using ELVAZO.NetworkClient.Resources;
 using ELVAZO.NetworkClient.Stubs;
 using Xunit;
 
@@ -28,7 +29,8 @@ namespace ELVAZO.NetworkClient.Tests
                 logins = wrongPasswordFirst ? 0 : 1;
             }
 
-            public void Init(SessionData sessionData) { }
+            public SessionData Session;
+            public void Init(SessionData sessionData) { Session = sessionData; }
             public void Uninit() { }
             public void DisplayError(SessionData sessionData, string message) { Errors.Add(message); }
             public void ShowStatus(SessionData sessionData) { }
@@ -59,10 +61,30 @@ namespace ELVAZO.NetworkClient.Tests
         /// </summary>
         private static void Run(string folder, TestView view, string commandLine, params string[] script)
         {
+            Controller(folder, view, script).StartProgram(commandLine);
+        }
+
+        private static NetworkClientController Controller(string folder, TestView view, params string[] script)
+        {
             TestEnvironment.StartManager();
             var file = Path.Combine(folder, "session.txt");
             File.WriteAllLines(file, script);
-            new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = file, WebFolder = Web }, View = view }.StartProgram(commandLine);
+            return new NetworkClientController { Adapter = new ScriptAdapter { ScriptFile = file, WebFolder = Web }, View = view };
+        }
+
+        [Fact]
+        public void ProgramStartedWithAFixedIndexGetsItAsFromTheCommandLine()
+        {
+            var view = new TestView(false);
+            // without /LOGIN the session may take over an active one's login, and then logs on with the last used configuration
+            var configuration = new ConfigClient { Name = "Test", ServerAddress = "localhost:8766", Port = 8766, Library = "ELVLIB" };
+            ResourceProvider.SaveLoginInformation(new LoginInformation { Configurations = { configuration }, LastUsedConfiguration = configuration });
+
+            Controller(TestEnvironment.NewFolder(), view, "Login|demo|geheim").StartProgramParm("KUNDEN0001", ProgramStartType.START_UPDATE, 0, "1000");
+
+            Assert.Equal("KUNDEN0001", view.Session.LoginProgram);
+            Assert.Equal(ResourceProvider.ParseCommandLine("KUNDEN0001-300-1000").LoginIdx, view.Session.LoginIdx);
+            Assert.Equal("1000", view.Session.ExtendedIndex.Trim());
         }
 
         [Fact]

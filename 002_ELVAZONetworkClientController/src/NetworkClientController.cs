@@ -168,7 +168,7 @@ namespace ELVAZO.NetworkClient.Controller
 
 			if (!string.IsNullOrEmpty(fixIndex))
 			{
-				commandLine = commandLine + fixIndex.PadExactRight (28);
+				commandLine = commandLine + "-" + fixIndex.PadExactRight (28);
 			}
 
 			StartProgram(commandLine);

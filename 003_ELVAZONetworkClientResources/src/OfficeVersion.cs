@@ -215,7 +215,7 @@ namespace ELVAZO.NetworkClient.Resources {
             string classVersion = GetOfficeClassVersion(applicationType);
             if (!String.IsNullOrEmpty(classVersion) && classVersion.IndexOf('.') > 0) {
                 decimal version;
-                string versionStr = classVersion.Substring(classVersion.LastIndexOf('.'));
+                string versionStr = classVersion.Substring(classVersion.LastIndexOf('.') + 1);
                 if (decimal.TryParse(versionStr, out version)) {
                     var officeVersions = GetOfficeVersionInformation();
                     var curInfo = officeVersions.FirstOrDefault(x => x.Version == version);
