@@ -70,6 +70,7 @@ namespace ELVAZO.NetworkClient.Stubs
                 {
                     // HttpListenerException or SocketException: another session on this machine serves the address
                     logger.DebugFormatException(ex, "Der Webteil von {0} wird von einer anderen Session bedient.", sessionData.ConfigClient.ServerAddress);
+                    listener.Prefixes.Clear(); // else Mono's Close binds the address once more and throws
                 }
                 LoggedOn?.Invoke(this, new NetworkClientEventArgs(sessionData));
                 var first = script.FindIndex(x => x[0] == "Menu" || x[0] == "Screen");
