@@ -138,7 +138,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
         {
             var screen = sessionData.Screens.Last();
             var config = sessionData.ConfigClient.PresentationConfig;
-            screenPanel.Controls.Clear();
+            // disposed, not only removed, so that the last screen's controls leave the events of their resources
+            foreach (var control in screenPanel.Controls.Cast<Control>().ToList()) control.Dispose();
             fieldBoxes.Clear();
             shortcuts.Clear();
             container = null;
