@@ -9,6 +9,7 @@ using ELVAZO.NetworkClient.Model.Actions;
 using ELVAZO.NetworkClient.Model.Enums;
 using ELVAZO.NetworkClient.Resources;
 using ELVAZO.NetworkClient.Stubs;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ELVAZO.NetworkClient.Tests
@@ -85,6 +86,35 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.Equal("KUNDEN0001", view.Session.LoginProgram);
             Assert.Equal(ResourceProvider.ParseCommandLine("KUNDEN0001-300-1000").LoginIdx, view.Session.LoginIdx);
             Assert.Equal("1000", view.Session.ExtendedIndex.Trim());
+        }
+
+        [Fact]
+        public void StartWithLoginParameterOnAProfileWithoutLastUsedConfigurationReachesItsScreen()
+        {
+            var view = new TestView(false);
+            const string configurations = @"Software\VB and VBA Program Settings\ELVAZOClient\";
+            using (var key = Registry.CurrentUser.CreateSubKey(configurations + "Zweit"))
+            {
+                key.SetValue("IP", "localhost:8768");
+                key.SetValue("Port", "8768");
+                key.SetValue("Library", "ZWEITLIB");
+                key.SetValue("UseSSL", "0");
+            }
+            Registry.CurrentUser.CreateSubKey(configurations + "*TEMP").Dispose();
+            ResourceProvider.SaveLoginInformation(new LoginInformation { Configurations = { new ConfigClient { Name = "Lokal", ServerAddress = "localhost:8765", Port = 8765, Library = "ELVLIB" } } });
+            using (var key = Registry.CurrentUser.CreateSubKey(configurations + "*MAIN")) key.SetValue("Zweit", "");
+            try
+            {
+                Run(TestEnvironment.NewFolder(), view, "KUNDEN0001-300 /P=demo-geheim-Zweit", "Login|demo|geheim", "Version|4.1", "Screen|KUNDEN0001|KUNDE", "Show");
+            }
+            finally
+            {
+                // the user's registry outlasts the test run
+                using (var key = Registry.CurrentUser.CreateSubKey(configurations + "*MAIN")) key.DeleteValue("Zweit");
+            }
+
+            Assert.Equal("KUNDEN0001", view.Screens.Single().ProgramName);
+            Assert.Equal("demo", ResourceProvider.AssembleLoginInformation().Configurations.Single(x => x.ServerAddress == "localhost:8768").LastUserId);
         }
 
         [Fact]

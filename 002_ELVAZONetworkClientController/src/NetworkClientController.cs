@@ -432,17 +432,18 @@ namespace ELVAZO.NetworkClient.Controller
 		{
 			logger.Debug("LoggedOn vom Adapter empfangen...");
 			logger.Client ("Das Login war erfolgreich!");
-			//Add new login profile
-			var curRow = loginInformation.Configurations.FirstOrDefault(x => x.ServerAddress == loginInformation.LastUsedConfiguration.ServerAddress && x.Port == loginInformation.LastUsedConfiguration.Port && x.Library == loginInformation.LastUsedConfiguration.Library);
+			//Add new login profile (without the login dialog no configuration was set as the last used one: then the session's)
+			var lastUsed = loginInformation.LastUsedConfiguration ?? e.SessionData.ConfigClient;
+			var curRow = loginInformation.Configurations.FirstOrDefault(x => x.ServerAddress == lastUsed.ServerAddress && x.Port == lastUsed.Port && x.Library == lastUsed.Library);
 			if (curRow == null) {
 				curRow = new ConfigClient ();
-				curRow.ServerAddress = loginInformation.LastUsedConfiguration.ServerAddress;
-				curRow.Port = loginInformation.LastUsedConfiguration.Port;
-				curRow.Library = loginInformation.LastUsedConfiguration.Library;
+				curRow.ServerAddress = lastUsed.ServerAddress;
+				curRow.Port = lastUsed.Port;
+				curRow.Library = lastUsed.Library;
 				loginInformation.Configurations.Add (curRow);
 			}
 			curRow.LastUserId = e.SessionData.LoginUserId;
-			curRow.Name = loginInformation.LastUsedConfiguration.Name;
+			curRow.Name = lastUsed.Name;
 			curRow.LastUsedDate = DateTime.Now;
 
 			//Config Parameter speichern
