@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ELVAZO.NetworkClient.Controller;
+using ELVAZO.NetworkClient.Events;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Actions;
 using ELVAZO.NetworkClient.Model.Enums;
@@ -31,6 +32,7 @@ namespace ELVAZO.NetworkClient.Tests
             }
 
             public SessionData Session;
+            public event EventHandler<ReplaceVarsEventArgs> ReplaceVars { add { } remove { } }
             public void Init(SessionData sessionData) { Session = sessionData; }
             public void Uninit() { }
             public void DisplayError(SessionData sessionData, string message) { Errors.Add(message); }

@@ -88,6 +88,27 @@ namespace ELVAZO.NetworkClient.Tests
         }
 
         [Fact]
+        public void ExternalApplicationsRunWithTheirVariablesReplaced()
+        {
+            var folder = TestEnvironment.NewFolder();
+            Action<Form> start = form =>
+            {
+                Controls(form).OfType<Button>().Single(x => x.Text == "Rechner").PerformClick();
+                var container = Controls(form).OfType<WindowsFormsView.WindowsFormsContainer.Container>().Single();
+                container.PerformSelection(container.OrderedRecords.Last(), Keys.None);
+                container.ContextMenuStrip.Items[0].PerformClick();
+                form.Close();
+            };
+
+            Run("KUNDEN0001-300 /LOGIN", new[] { start },
+                "Policy|W KUNDEN0001 KUNDE|E Rechner                        touch " + folder + "/extern-%usr% %top%|E Im Container                   touch " + folder + "/popup-%key%",
+                "Screen|KUNDEN0001|KUNDE", "Container|4|0|70|8", "Column|NR|10|Nummer", "Record|1000|1000", "Record|1001|1001", "Show");
+
+            for (int i = 0; i < 50 && Directory.GetFiles(folder).Length < 2; i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { "extern-demo", "popup-1001" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
+        }
+
+        [Fact]
         public void MenuItemStartedFromTheTreeIsListedFirstUnderRecentPrograms()
         {
             const string menuTree = @"Software\VB and VBA Program Settings\ELVAZOClient\MenuTree";

@@ -59,6 +59,11 @@ namespace ELVAZO.NetworkClient.Controller
     /// </summary>
     public interface INetworkClientView
     {
+        /// <summary>
+        /// Ersetzt die Variablen der Befehlszeile einer externen Anwendung, bevor die Anzeige sie startet.
+        /// </summary>
+        event EventHandler<ReplaceVarsEventArgs> ReplaceVars;
+
         void Init(SessionData sessionData);
         void Uninit();
         void DisplayError(SessionData sessionData, string message);

@@ -111,6 +111,7 @@ namespace ELVAZO.NetworkClient.Controller
 			Adapter.BinaryFileLoaded += Adapter_BinaryFileLoaded;
 			Adapter.BinaryFileRequested += Adapter_BinaryFileRequested;
 			Adapter.SaveConfig += Adapter_SaveConfig;
+			View.ReplaceVars += Adapter_ReplaceVars;
 
 			View.Init(sessionData);
 

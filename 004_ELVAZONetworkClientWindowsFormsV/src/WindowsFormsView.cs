@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using ELVAZO.NetworkClient.Controller;
+using ELVAZO.NetworkClient.Events;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Actions;
 using ELVAZO.NetworkClient.Model.Enums;
@@ -28,6 +29,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
         private readonly Dictionary<ScreenField, TextBox> fieldBoxes = new Dictionary<ScreenField, TextBox>();
         private readonly Dictionary<Keys, Action> shortcuts = new Dictionary<Keys, Action>();
         private ScreenAction action;
+
+        public event EventHandler<ReplaceVarsEventArgs> ReplaceVars;
 
         public void Init(SessionData sessionData)
         {
@@ -100,10 +103,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             form.Text = screen.ProgramName + " " + screen.MaskName;
             action = null;
             form.ShowDialog();
-            foreach (var pair in fieldBoxes)
-            {
-                pair.Key.Data = pair.Value.Text;
-            }
+            TakeFields();
             return action ?? new EnterAction { FunctionKey = "F3" };
         }
 
@@ -126,6 +126,14 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                 : message.MessageType == MessageType.Question ? MessageBoxIcon.Question : MessageBoxIcon.Information;
             var result = MessageBox.Show(message.Text, "ELVAZO", buttons, icon);
             return new MessageAction { Answer = (MessageAnswer)Enum.Parse(typeof(MessageAnswer), result.ToString()) };
+        }
+
+        private void TakeFields()
+        {
+            foreach (var pair in fieldBoxes)
+            {
+                pair.Key.Data = pair.Value.Text;
+            }
         }
 
         private void Finish(ScreenAction result)
@@ -177,7 +185,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                 }
                 else if (element is ScreenFunctionExternalApp)
                 {
-                    var start = AddExternalApp(sessionData, (ScreenFunctionExternalApp)element);
+                    var start = AddExternalApp(sessionData, (ScreenFunctionExternalApp)element, () => null);
                     var button = new Button { Text = ((ScreenFunctionExternalApp)element).Text, AutoSize = true };
                     button.Click += (s, e) => start();
                     buttons.Controls.Add(button);
@@ -205,9 +213,11 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                     container = new Container { ScreenContainer = (ScreenContainer)element, Left = position.Column * CharWidth, Top = position.Row * RowHeight, Width = Math.Max(position.Width, 40) * CharWidth, Height = Math.Max(position.Height, 5) * RowHeight };
                     container.UpdateColumns();
                     container.UpdateRecords();
+                    // the container's applications act on its current record, the one a right click selects before the menu opens
+                    var records = container;
                     foreach (var app in element.Elements.OfType<ScreenFunctionExternalApp>())
                     {
-                        var start = AddExternalApp(sessionData, app);
+                        var start = AddExternalApp(sessionData, app, () => records.CurrentRecord);
                         container.ContextMenuStrip = container.ContextMenuStrip ?? new ContextMenuStrip();
                         container.ContextMenuStrip.Items.Add(app.Text, null, (s, e) => start());
                     }
@@ -249,15 +259,18 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
         }
 
         /// <summary>
-        /// The start of an external application of the policy, also by its shortcut key: its command line runs as the server's commands do, and the screen stays open.
+        /// The start of an external application of the policy, also by its shortcut key: its command line, its variables replaced from the screen's fields as they stand and from the record, runs as the server's commands do, and the screen stays open.
         /// </summary>
-        private Action AddExternalApp(SessionData sessionData, ScreenFunctionExternalApp app)
+        private Action AddExternalApp(SessionData sessionData, ScreenFunctionExternalApp app, Func<ScreenRecord> record)
         {
             Action start = () =>
             {
                 try
                 {
-                    ResourceProvider.ExecuteCommand(sessionData, app.CommandLine);
+                    TakeFields();
+                    var vars = new ReplaceVarsEventArgs(sessionData) { SourceString = app.CommandLine, CurrentScreen = sessionData.Screens.Last(), CurrentRecord = record() };
+                    ReplaceVars(this, vars);
+                    ResourceProvider.ExecuteCommand(sessionData, vars.TargetString);
                 }
                 catch (Exception ex)
                 {
