@@ -79,9 +79,6 @@ namespace ELVAZO.NetworkClient.Tests
         public void ProgramStartedWithAFixedIndexGetsItAsFromTheCommandLine()
         {
             var view = new TestView(false);
-            // without /LOGIN the session may take over an active one's login, and then logs on with the last used configuration
-            var configuration = new ConfigClient { Name = "Test", ServerAddress = "localhost:8766", Port = 8766, Library = "ELVLIB" };
-            ResourceProvider.SaveLoginInformation(new LoginInformation { Configurations = { configuration }, LastUsedConfiguration = configuration });
 
             Controller(TestEnvironment.NewFolder(), view, "Login|demo|geheim").StartProgramParm("KUNDEN0001", ProgramStartType.START_UPDATE, 0, "1000");
 
