@@ -14,6 +14,9 @@ namespace ELVAZO.NetworkClient.Resources
     {
         private static readonly IElvazoClientLog _logger = ElvazoClientLogger.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
+        /// <summary>
+        /// The caller closes the returned channel, and its factory ends with it.
+        /// </summary>
         private static IManager TryConnect()
         {
             IManager manager = null;
@@ -29,6 +32,7 @@ namespace ELVAZO.NetworkClient.Resources
 
                 channel = new ChannelFactory<IManager>(binding, endPoint);
                 manager = channel.CreateChannel();
+                ((ICommunicationObject)manager).Closed += (s, e) => channel.Abort();
 
                 _logger.DebugFormat("Versuche auf Manager zu verbinden: '{0}'", endPoint.ToString());
 
@@ -39,12 +43,14 @@ namespace ELVAZO.NetworkClient.Resources
                     throw new EndpointNotFoundException(endPoint.ToString(), ping.Exception);
 
                 _logger.Debug("Verbindung zu Manager erfolgreich.");
-                ResourceMultiSizeImage.Converter = manager;
+                // The images keep a channel of their own, which stays open.
+                ResourceMultiSizeImage.Converter = ResourceMultiSizeImage.Converter ?? new ChannelFactory<IManager>(binding, endPoint).CreateChannel();
                 return manager;
             }        
             catch (EndpointNotFoundException ex)
             {
                 _logger.DebugException(ex, "Verbindung zu Manager nicht erfolgreich.");
+                channel.Abort();
                 return null;
             }
         }
@@ -87,7 +93,7 @@ namespace ELVAZO.NetworkClient.Resources
             if (manager != null)
             {
                 _logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
-                return Call(() => manager.GetAllInstances());
+                using ((IDisposable)manager) return Call(() => manager.GetAllInstances());
             }
             else
             {
@@ -102,7 +108,7 @@ namespace ELVAZO.NetworkClient.Resources
             if (manager != null)
             {
                 _logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
-                return Call(() => manager.GetInstanceByPid(pid));
+                using ((IDisposable)manager) return Call(() => manager.GetInstanceByPid(pid));
             }
             else
             {
@@ -120,8 +126,8 @@ namespace ELVAZO.NetworkClient.Resources
                 if (manager == null)
                 {
                     _logger.DebugFormat("Kein Manager aktiv, der Manager wird gestartet, Versuch {0}...", 4 - maxtry);
-                    Process proc = Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location, "/manager");
-                    proc.WaitForInputIdle();
+                    using (Process proc = Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location, "/manager"))
+                        proc.WaitForInputIdle();
                     _logger.Debug("Der Manager wurde gestartet.");
                     manager = RetryConnect();
                 }
@@ -133,7 +139,7 @@ namespace ELVAZO.NetworkClient.Resources
                 throw new Exception("Die aktive Session konnte nicht registiert werden.");
             }
 
-            return Call(() => manager.RegisterInstance(sessionInfo));
+            using ((IDisposable)manager) return Call(() => manager.RegisterInstance(sessionInfo));
         }
     }
 }

@@ -74,7 +74,8 @@ namespace ELVAZO.NetworkClient.Resources {
         }
 
         private void Process_Exited(object sender, EventArgs e) {
-            SessionInfo exitedProcess = instances.FirstOrDefault(x => x.Process == (System.Diagnostics.Process)sender);
+            SessionInfo exitedProcess;
+            lock (instances) exitedProcess = instances.FirstOrDefault(x => x.Process == (System.Diagnostics.Process)sender);
             if (exitedProcess != null) {
                 logger.ClientFormat("Die Session mit PID {0} hat sich nicht ordentlich abgemeldet...", exitedProcess.ProcessId);
                 RemoveInstance(exitedProcess);
@@ -84,7 +85,12 @@ namespace ELVAZO.NetworkClient.Resources {
 
         public void RemoveInstance(SessionInfo sessionInfo) {
             lock (instances) {
-                instances.Remove(sessionInfo);
+                // Über die Pipe kommt eine Kopie an, nicht der registrierte Eintrag
+                SessionInfo found = instances.Contains(sessionInfo) ? sessionInfo : instances.FirstOrDefault(x => x.ProcessId == sessionInfo.ProcessId && x.Hidden == sessionInfo.Hidden);
+                if (instances.Remove(found)) {
+                    found.Process.Exited -= Process_Exited;
+                    found.Process.Dispose();
+                }
                 logger.ClientFormat("Die Session mit PID {0} ist beendet...", sessionInfo.ProcessId);
                 if (instances.Count == 0) {
                     logger.ClientFormat("Es sind keine Sessions mehr vorhanden, der Manager wird beendet...");
@@ -113,9 +119,8 @@ namespace ELVAZO.NetworkClient.Resources {
             try {
                 logger.DebugFormat("Converting Image ({0}x{1}) '{2}'", width, height, originalPath);
 
-                var img = System.Drawing.Image.FromFile(originalPath);
-                var convertedImage = ResourceMultiSizeImage.ConvertImage(img, width, height, originalWidth, originalHeight, true);
-
+                using (var img = System.Drawing.Image.FromFile(originalPath))
+                using (var convertedImage = ResourceMultiSizeImage.ConvertImage(img, width, height, originalWidth, originalHeight, true))
                 using (System.IO.Stream outStream = new System.IO.FileStream(newPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None)) {
                     convertedImage.Save(outStream, System.Drawing.Imaging.ImageFormat.Png);
                 }
