@@ -21,6 +21,11 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.NotNull(TestEnvironment.Root);
         }
 
+        private static object CallLegacy(string type, string method, params object[] arguments)
+        {
+            return typeof(ResourceProvider).Assembly.GetType("ELVAZO.NetworkClient.Resources.LegacyResources." + type).GetMethod(method).Invoke(null, arguments);
+        }
+
         [Fact]
         public void CommandLineNamesProgramFunctionAndIndex()
         {
@@ -56,12 +61,14 @@ namespace ELVAZO.NetworkClient.Tests
             var folder = TestEnvironment.NewFolder();
             var mask = new MaskFile { ProgramName = "PGKUNDE001", MaskName = "KUNDE" };
             mask.FieldData.Add("KUNDE", "1000");
+            mask.FieldData.Add("FILTER", "ORT=Bern");
             MaskFileProvider.WriteNcm(mask, Path.Combine(folder, "kunde.ncm"));
 
             var session = ResourceProvider.ParseCommandLine(Path.Combine(folder, "kunde.ncm"));
             Assert.Equal("PGKUNDE001", session.LoginProgram);
             Assert.Equal("KUNDE", session.LoginNcm.MaskName);
             Assert.Equal("1000", session.LoginNcm.FieldData["KUNDE"]);
+            Assert.Equal("ORT=Bern", session.LoginNcm.FieldData["FILTER"]);
 
             File.WriteAllLines(Path.Combine(folder, "fremd.ncm"), new[] { "[KUNDE]" });
             Assert.Throws<ParseCommandLineException>(() => ResourceProvider.ParseCommandLine(Path.Combine(folder, "fremd.ncm")));
@@ -74,9 +81,60 @@ namespace ELVAZO.NetworkClient.Tests
             info.Configurations.Add(new ConfigClient { Name = "A", ServerAddress = "host:1", Library = "LIB" });
             info.Configurations.Add(new ConfigClient { Name = "B", ServerAddress = "host:1", Library = "LIB" });
             info.Configurations.Add(new ConfigClient { Name = "C", ServerAddress = "host:1", Library = "LIB2" });
+            info.Configurations.Add(new ConfigClient { Name = "D", ServerAddress = "host:1", Library = "LIB" });
             ResourceProvider.SaveLoginInformation(info);
 
             Assert.Equal(new[] { "A", "C" }, ResourceProvider.AssembleLoginInformation().Configurations.Select(x => x.Name));
+        }
+
+        [Fact]
+        public void LegacyConfigurationsAreListedWithoutTheMainOrTheTempKey()
+        {
+            Func<LoginInformation> read = () => (LoginInformation)CallLegacy("VB6Environement", "AssembleLoginInformation");
+            using (var root = Registry.CurrentUser.CreateSubKey(@"Software\VB and VBA Program Settings\ELVAZOClient"))
+            {
+                root.DeleteSubKeyTree("*MAIN", false);
+                root.DeleteSubKeyTree("*TEMP", false);
+                Assert.Empty(read().Configurations);
+
+                using (var key = root.CreateSubKey("Alt")) key.SetValue("IP", "alt:1");
+                using (var key = root.CreateSubKey("*MAIN")) key.SetValue("Alt", "");
+                var configurations = read().Configurations;
+                root.DeleteSubKeyTree("*MAIN");
+                Assert.Equal("alt:1", Assert.Single(configurations).ServerAddress);
+            }
+        }
+
+        [Fact]
+        public void RememberedLoginIsClearedThoughTheTrayIgnoresTheCloseRequest()
+        {
+            var exe = Path.Combine(TestEnvironment.NewFolder(), "ELVAZOTray");
+            File.Copy("/bin/sleep", exe);
+            using (var tray = Process.Start("sh", "-c \"trap '' TERM; " + exe + " 30 & wait\""))
+            {
+                Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName("ELVAZOTray").Any(), 5000));
+                var watch = Stopwatch.StartNew();
+
+                CallLegacy("ELVAZOTray", "ClearRememberedLogin", new SessionData());
+
+                tray.WaitForExit();
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0, 20);
+            }
+        }
+
+        [Fact]
+        public void MenuComesFromTheCacheWhenTheServerIsUnreachable()
+        {
+            // as in a new process: the file is cached, but its resource was never loaded
+            var cached = Resource.GetResoure("menufile.dat");
+            cached.TempPath = TestEnvironment.NewFolder();
+            cached.FullPath = null;
+            cached.Timestamp = null;
+            File.WriteAllLines(Path.Combine(cached.TempPath, "menufile.dat"), new[] { "V4.1", "ITM;Aus dem Cache;3;KUNDEN0001;300" });
+
+            var menu = ResourceProvider.GetMenuFile(new SessionData { ConfigClient = new ConfigClient { ServerAddress = "localhost:1", PresentationConfig = new ConfigPresentation() } });
+
+            Assert.Equal("Aus dem Cache", menu.Entries.Last().Beschreibung);
         }
 
         [Fact]
@@ -120,6 +178,8 @@ namespace ELVAZO.NetworkClient.Tests
         {
             // OfficeVersion caches what it reads first: these keys stand before any call of it
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Office\16.0\Word\InstallRoot")) key.SetValue("Path", @"C:\Office16\");
+            // the same version ends the first branch that is read and begins the second
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Office\16.0").Dispose();
             using (var key = Registry.ClassesRoot.CreateSubKey(@"Word.Application\CurVer")) key.SetValue("", "Word.Application.16");
 
             Assert.Equal(@"C:\Office16\", OfficeVersion.GetCurrentOfficeApplicationVersionInformation(OfficeApplicationType.Word).Path);

@@ -18,7 +18,7 @@ namespace ELVAZO.NetworkClient.Tests
             Directory.CreateDirectory(Path.Combine(Root, "appdata"));
             Environment.SetEnvironmentVariable("TEMP", Path.Combine(Root, "temp"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "appdata"));
-            // Mono keeps the machine's registry there; the user's stays in ~/.mono
+            // Mono keeps the machine's registry there; the user's stays in ~/.mono, so the README's command sets HOME
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             // the manager runs in this process beside the sessions: enough pool threads that its answers don't wait for theirs
             System.Threading.ThreadPool.SetMinThreads(32, 32);

@@ -28,7 +28,7 @@ namespace ELVAZO.NetworkClient.Resources {
                         result.MaskName = line.Substring(12, line.Length - 13);
                         while (!reader.EndOfStream) {
                             currentLine++;
-                            string[] splittedLine = reader.ReadLine().Split('=');
+                            string[] splittedLine = reader.ReadLine().Split(new[] { '=' }, 2);
                             if (splittedLine.Length == 2) {
                                 result.FieldData.Add(splittedLine[0], splittedLine[1]);
                             }

@@ -48,7 +48,8 @@ namespace ELVAZO.NetworkClient.Resources {
         public string DisplayVersion { get; set; }
         public decimal Version {
             get {
-                return decimal.Parse(this.DisplayVersion.Substring(0, this.DisplayVersion.IndexOf('.')));
+                decimal version;
+                return decimal.TryParse(this.DisplayVersion?.Split('.')[0], out version) ? version : 0;
             }
         }
     }
@@ -90,6 +91,7 @@ namespace ELVAZO.NetworkClient.Resources {
                             using (RegistryKey installationKey = baseKey.OpenSubKey(path)) { 
                                 if (installationKey != null) {
                                     OfficeVersionInformation curDOI = null;
+                                    newGuid = "";
                                     foreach (var versionKey in installationKey.GetSubKeyNames()) {
                                         if (versionKey != newGuid) {
                                             if (curDOI != null && curDOI.InstalledApplications.Count > 0) {
@@ -192,7 +194,7 @@ namespace ELVAZO.NetworkClient.Resources {
                                                 an.DisplayVersion = RegChildKey.GetValue("DisplayVersion") as string;
                                                 cachedOfficeSuiteInfo.Add(an);
                                             }
-
+                                            RegChildKey.Dispose();
                                         }
                                     }
                                 }

@@ -268,15 +268,15 @@ namespace ELVAZO.NetworkClient.Resources
 
                         if (x.ServerAddress == y.ServerAddress && x.Library == y.Library)
                         {
-                            if (doubled.Count(z => z.Key == j && z.Value == i) == 0)
-                                doubled.Add(i, j);
+                            if (i < j)
+                                doubled[j] = i;
 
                             Console.WriteLine(y.Library);
                         }
                     }
                 }
 
-                foreach (var r in doubled.Values.Distinct().OrderByDescending(v => v))
+                foreach (var r in doubled.Keys.OrderByDescending(v => v))
                 {
                     loginInformation.Configurations.RemoveAt(r);
                 }
@@ -310,7 +310,7 @@ namespace ELVAZO.NetworkClient.Resources
                 resource.Origin += String.Format("?lib={0}&usr={1}", sessionData.SessionLibrary, sessionData.LoginUserId);
 
             logger.Client("Die Menudatei wird geladen...");
-            byte[] data = LoadResource(resource) ?? File.ReadAllBytes(resource.FullPath);
+            byte[] data = LoadResource(resource) ?? File.ReadAllBytes(GetTempFilePath(resource.TempPath, resource.Name));
 
             menufileStream = new MemoryStream(data);
 
@@ -355,7 +355,7 @@ namespace ELVAZO.NetworkClient.Resources
                                 lastDIV = DIV;
                                 break;
                             case "ITM":
-                                if (parts.Length > 2)
+                                if (parts.Length > 4)
                                 {
                                     MenufileItem item = new MenufileItem();
                                     item.Beschreibung = parts[1];
@@ -965,7 +965,9 @@ namespace ELVAZO.NetworkClient.Resources
         {
             if (!String.IsNullOrEmpty(resource.Name))
             {
-                if (!lLoadingResources.Contains(resource))
+                bool isQueued;
+                lock (lLoadingResources) isQueued = lLoadingResources.Contains(resource);
+                if (!isQueued)
                 {
                     resource.TempPath = GetSessionTempDir(sessionData);
                     if (String.IsNullOrEmpty(resource.Origin))
@@ -1046,6 +1048,7 @@ namespace ELVAZO.NetworkClient.Resources
                     resource.Status = AsyncResourceStatus.Failure;
                     logger.DebugFormatException(ex, "Fehler beim laden der Web Ressource {0}", resource.Origin);
                 }
+                (ex as WebException)?.Response?.Close();
             }
             return null;
         }
@@ -1064,7 +1067,7 @@ namespace ELVAZO.NetworkClient.Resources
 
         private static String GetSafeFilename(String filename)
         {
-            return new String(filename.Except(Path.GetInvalidFileNameChars()).ToArray());
+            return new String(filename.Where(x => !Path.GetInvalidFileNameChars().Contains(x)).ToArray());
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
+using Microsoft.Win32.SafeHandles;
 
 
 namespace ELVAZO.NetworkClient.Resources
@@ -35,6 +36,7 @@ namespace ELVAZO.NetworkClient.Resources
                 Int32 lastError = Marshal.GetLastWin32Error();
                 throw new Win32Exception(lastError);
             }
+            new SafeProcessHandle(info.hProcess, true).Dispose();
         }
 
         internal static void StartProcess(string file)
@@ -52,6 +54,7 @@ namespace ELVAZO.NetworkClient.Resources
                 // Unlike ShowFilePropertyDlg, this throws a plain Exception, not a Win32Exception.
                 throw new Exception(String.Format("ShellExecuteEx failed with error code: {0}", lastError));
             }
+            new SafeProcessHandle(info.hProcess, true).Dispose();
         }
 
         /// <summary>

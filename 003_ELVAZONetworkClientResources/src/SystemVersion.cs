@@ -45,8 +45,9 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 // OpenSubKey opens the key read-only and returns null when it is missing.
                 // FillInformationByKey then returns null and the next view is tried.
-                localKey = localKey.OpenSubKey(REG_WINDOWS_SYSTEM);
-                wInfo = FillInformationByKey(localKey);
+                using (localKey)
+                using (RegistryKey systemKey = localKey.OpenSubKey(REG_WINDOWS_SYSTEM))
+                    wInfo = FillInformationByKey(systemKey);
             }
 
             //.NET Framework für 64-Bit Betriebssysteme und 32-Bit Anwendungen
@@ -57,8 +58,9 @@ namespace ELVAZO.NetworkClient.Resources
                 localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 if (localKey != null)
                 {
-                    localKey = localKey.OpenSubKey(REG_WINDOWS_SYSTEM);
-                    wInfo = FillInformationByKey(localKey);
+                    using (localKey)
+                    using (RegistryKey systemKey = localKey.OpenSubKey(REG_WINDOWS_SYSTEM))
+                        wInfo = FillInformationByKey(systemKey);
                 }
             }
 

@@ -46,12 +46,15 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
         public static void ClearRememberedLogin(SessionData sessionData)
         {
-            Process proc = Process.GetProcessesByName("ELVAZOTray").FirstOrDefault();
+            Process[] trays = Process.GetProcessesByName("ELVAZOTray");
+            Process proc = trays.FirstOrDefault();
             if (proc != null)
             {
-                proc.CloseMainWindow();
-                proc.WaitForExit();
+                // The login stays remembered while the tray runs, so one that doesn't close is ended.
+                if (!proc.CloseMainWindow() || !proc.WaitForExit(5000)) proc.Kill();
+                proc.WaitForExit(5000);
             }
+            foreach (Process tray in trays) tray.Dispose();
         }
     }
 }

@@ -121,9 +121,8 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
       var ddeInfo = DDEHelper.GetLoginFromDDE();
       if (ddeInfo != null)
       {
-        // The result of this call is discarded, so the start-up or DDE configuration does not
-        // change the returned login information.
-        ReadConfiguration(ddeInfo.config);
+        // The requested configuration, if it can be read, takes the place of the last used one.
+        result.LastUsedConfiguration = ReadConfiguration(ddeInfo.config) ?? result.LastUsedConfiguration;
       }
 
       return result;
@@ -156,10 +155,10 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           {
             // A per-configuration last user wins; the shared "LastUserID" is the fallback for
             // entries written before per-configuration values existed.
-            config.LastUserId = Convert.ToString(hktemp.GetValue("LastUserID_" + name, null));
+            config.LastUserId = Convert.ToString(hktemp?.GetValue("LastUserID_" + name, null));
             if (string.IsNullOrEmpty(config.LastUserId))
             {
-              config.LastUserId = Convert.ToString(hktemp.GetValue("LastUserID", null));
+              config.LastUserId = Convert.ToString(hktemp?.GetValue("LastUserID", null));
             }
           }
 
@@ -182,8 +181,8 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           using (var hkmain = hkcu.OpenSubKey(REG_CLIENT_MAIN, false))
           {
             // The configuration names are the value names under "*MAIN"; their values are not
-            // read. A missing "*MAIN" key throws here.
-            string[] args = hkmain.GetValueNames();
+            // read. A missing "*MAIN" key gives an empty list.
+            string[] args = hkmain?.GetValueNames() ?? new string[0];
             foreach(string configName in args)
             {
               var configClient = ReadConfiguration(configName);
