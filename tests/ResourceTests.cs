@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using ELVAZO.NetworkClient.Exceptions;
 using ELVAZO.NetworkClient.Model;
@@ -171,6 +172,38 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.Null(image.GetImage(60, 60));
             Assert.True(scaled.WaitOne(10000));
             Assert.Equal(new Size(60, 20), image.GetImage(60, 60).Size);
+        }
+
+        [Fact]
+        public void ImageThatIsAlreadyInTheCacheIsServedAtTheFirstRequest()
+        {
+            var image = ResourceMultiSizeImage.GetResoure("im-cache.png", TestEnvironment.NewFolder());
+            using (var bitmap = new Bitmap(120, 40)) bitmap.Save(Path.Combine(image.TempPath, image.Name), ImageFormat.Png);
+            image.LoadInfo();
+
+            Assert.Equal(new Size(120, 40), image.GetImage(200, 200).Size);
+        }
+
+        [Fact]
+        public void TreeOfEveryKindOfScreenElementSurvivesBinarySerialization()
+        {
+            var icon = ResourceIcon.GetResoure("baum.ico");
+            var screen = new ScreenStructureMenu { MaskPresentationConfig = new ConfigPresentationMask() };
+            screen.Elements.AddRange(new ScreenElement[]
+            {
+                new ScreenAufgabengruppenItem { Name = "Aufgabe", Icon = icon }, new ScreenFunctionAdditional { Text = "Geo" }, new ScreenFunctionExternalApp { Text = "Rechner" },
+                new ScreenField { Name = "KUNDE" }, new ScreenImage { Name = "baum.png", Image = ResourceMultiSizeImage.GetResoure("baum.png") },
+                new ScreenContainer { Columns = { new ScreenColumn() }, Records = { new ScreenRecord { Cells = { new ScreenCell(new[] { "1000" }) } } } },
+                new ScreenMenuTree { Menufile = new Menufile { Icon = icon, Version = MenufileVersion.Parse("V4.1"), Entries = { new MenufileGroupRecent { IconOpen = icon }, new MenufileGroupFavoriten(), new MenufileItem { Icon = icon } } } }
+            });
+            var stream = new MemoryStream();
+
+            new BinaryFormatter().Serialize(stream, screen);
+
+            var copy = (ScreenElement)new BinaryFormatter().Deserialize(new MemoryStream(stream.ToArray()));
+            Assert.Equal(screen.Elements.Select(x => x.ToString()), copy.Elements.Select(x => x.ToString()));
+            Assert.Equal("1000", copy.Elements.OfType<ScreenContainer>().Single().Records[0].Cells[0].Text);
+            Assert.Equal(3, copy.Elements.OfType<ScreenMenuTree>().Single().Menufile.Entries.Count);
         }
 
         [Fact]

@@ -116,9 +116,11 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         protected override void OnReload()
         {
+            var oldImage = this.originalImage;
             this.originalImage = null;
             LoadImage();
             base.OnReload();
+            if (oldImage != null) oldImage.Dispose();
         }
 
         /// <summary>
@@ -136,7 +138,7 @@ namespace ELVAZO.NetworkClient.Model
                 var image = this.convertedImages.Where(x => x.Key.Width == width && x.Key.Height == height).Select(x => x.Value).FirstOrDefault();
                 if (image != null) return image;
 
-                if (this.Exists)
+                if (this.Exists && this.OriginalImage != null)
                 {
                     // zu klein?
                     if (originalWidth <= width && originalHeight <= height)
@@ -189,8 +191,10 @@ namespace ELVAZO.NetworkClient.Model
             if (imageRessource.Exists && this.Timestamp == imageRessource.Timestamp)
             {
                 using (var stream = imageRessource.GetStream())
+                using (var image = Image.FromStream(stream))
                 {
-                    convertedImages.Add(new Size(width, height), Image.FromStream(stream));
+                    // An image read from a stream needs that stream open, so a copy is kept.
+                    convertedImages.Add(new Size(width, height), new Bitmap(image));
                 }
                 logger.DebugFormat("Image from cache '{0}'", this.Name);
             }
@@ -204,8 +208,9 @@ namespace ELVAZO.NetworkClient.Model
                     Converter.ConvertIcon(this.FullPath, imageRessource.FullPath, this.Timestamp, width, height, this.originalWidth, this.originalHeight);
                     imageRessource.LoadInfo();
                     using (var stream = imageRessource.GetStream())
+                    using (var image = Image.FromStream(stream))
                     {
-                        convertedImages.Add(new Size(width, height), Image.FromStream(stream));
+                        convertedImages.Add(new Size(width, height), new Bitmap(image));
                     }
                 }
                 else
@@ -252,10 +257,10 @@ namespace ELVAZO.NetworkClient.Model
             var yZoom = Math.Min((float)height / (float)originalHeight, 1f);
 
             var zoom = Math.Min(xZoom, yZoom);
-            // The int cast truncates. For example, 300x1 into 100x100 gives h = (int)0.33 = 0, so
-            // the method returns null.
-            var w = (int)(originalWidth * zoom);
-            var h = (int)(originalHeight * zoom);
+            // The int cast truncates, so each side keeps at least one pixel. For example, 300x1
+            // into 100x100 gives 100x1.
+            var w = Math.Max((int)(originalWidth * zoom), 1);
+            var h = Math.Max((int)(originalHeight * zoom), 1);
 
             if (w > 0 && h > 0)
             {

@@ -14,7 +14,8 @@ namespace ELVAZO.NetworkClient.Model
 {
     #region Base Objects
     /// <summary>
-    /// The attribute allows binary serialization of the element and its child list.
+    /// The attribute allows binary serialization of the element and its child list. It is not
+    /// inherited, so each subclass carries it too. Cached images and local settings are left out.
     /// </summary>
     [Serializable]
     public abstract class ScreenElement
@@ -57,6 +58,7 @@ namespace ELVAZO.NetworkClient.Model
     /// Funktions-Item in der Aufgabengruppen-Bildschirm
     /// Stellt ein Button mit ein Mehrzeilige Text, sowie eine Funktion dar
     /// </summary>
+    [Serializable]
     public class ScreenAufgabengruppenItem : ScreenElement
     {
         /// <summary>
@@ -66,6 +68,7 @@ namespace ELVAZO.NetworkClient.Model
         public override string Name { get; set; }
         public string Befehl { get; set; }
         public string Ubidx { get; set; }
+        [field: NonSerialized]
         public ResourceIcon Icon { get; set; }
 
         public override string ToString()
@@ -81,6 +84,7 @@ namespace ELVAZO.NetworkClient.Model
     /// <summary>
     /// Informationen über ein Funktion-Button im Kopf des Bildschirmes
     /// </summary>
+    [Serializable]
     public class ScreenFunction : ScreenElement
     {
         public override string Name { get; set; }
@@ -138,6 +142,7 @@ namespace ELVAZO.NetworkClient.Model
     /// - Personensuche
     /// - K2K
     /// </summary>
+    [Serializable]
     public class ScreenFunctionAdditional : ScreenFunction
     {
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -6,6 +7,7 @@ namespace ELVAZO.NetworkClient.Model
     /// <summary>
     /// Eintrag der Menudatei (MNU/SUB/DIV-Gruppe oder ITM-Programm).
     /// </summary>
+    [Serializable]
     public abstract class MenufileEntry
     {
         public string Beschreibung { get; set; }
@@ -18,39 +20,49 @@ namespace ELVAZO.NetworkClient.Model
         }
     }
 
+    [Serializable]
     public class MenufileGroup : MenufileEntry
     {
+        [field: NonSerialized]
         public ResourceIcon IconOpen { get; set; }
+        [field: NonSerialized]
         public ResourceIcon IconClosed { get; set; }
     }
 
+    [Serializable]
     public class MenufileGroupRecent : MenufileGroup
     {
         public MenufileGroupRecent() { this.Beschreibung = "Zuletzt verwendet"; }
     }
 
+    [Serializable]
     public class MenufileGroupFavoriten : MenufileGroup
     {
         public MenufileGroupFavoriten() { this.Beschreibung = "Favoriten"; }
     }
 
+    [Serializable]
     public class MenufileItem : MenufileEntry
     {
         public string Program { get; set; }
         public string ProgramMode { get; set; }
         public string Ubidx { get; set; }
+        [field: NonSerialized]
         public ResourceIcon Icon { get; set; }
     }
 
     /// <summary>
     /// Die Menudatei als Ganzes: ihre erste Zeile ist die Version, dann die Gruppen.
     /// </summary>
+    [Serializable]
     public class Menufile : MenufileGroup
     {
+        [field: NonSerialized]
         public ResourceIcon Icon { get; set; }
         public MenufileVersion Version { get; set; }
     }
 
+    [Serializable]
     public class MenufileVersion
     {
         public string Text { get; private set; }

@@ -216,7 +216,7 @@ namespace ELVAZO.NetworkClient.Model
             try
             {
                 // If no TempPath was set, FullPath remains unset, the directory creation throws,
-                // and the failure is only logged.
+                // and Status becomes Error.
                 var ziel = FullPath;
                 var ordner = Path.GetDirectoryName(ziel);
 
@@ -248,8 +248,8 @@ namespace ELVAZO.NetworkClient.Model
             }
             catch (Exception ex)
             {
-                // On failure, Status is left unchanged and no event is raised.
                 logger.DebugFormatException(ex, "Eine Datei konnte nicht in den Cache geschrieben werden. '{0}'", Name);
+                Status = AsyncResourceStatus.Error;
             }
         }
         #endregion

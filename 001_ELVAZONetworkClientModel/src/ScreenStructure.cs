@@ -21,11 +21,14 @@ namespace ELVAZO.NetworkClient.Model
     /// <summary>
     /// Ein Bildschirm der Session, wie ihn der Server sendet.
     /// </summary>
+    [Serializable]
     public class ScreenStructure : ScreenElement
     {
         public string ProgramName { get; set; }
         public string MaskName { get; set; }
+        [field: NonSerialized]
         public IconSet Icon { get; set; }
+        [field: NonSerialized]
         public ConfigPresentationMask MaskPresentationConfig { get; set; }
         public int RequestedContainerSize { get; set; }
         public List<string> Policy { get; set; } = new List<string>();
@@ -34,16 +37,19 @@ namespace ELVAZO.NetworkClient.Model
         public ScreenField PolicyFocus { get; set; }
     }
 
+    [Serializable]
     public class ScreenStructureMenu : ScreenStructure
     {
         public bool IsRegistered { get; set; }
     }
 
+    [Serializable]
     public class ScreenMenuTree : ScreenElement
     {
         public Menufile Menufile { get; set; }
     }
 
+    [Serializable]
     public class ScreenField : ScreenElement
     {
         public string Data { get; set; }
@@ -70,8 +76,10 @@ namespace ELVAZO.NetworkClient.Model
         }
     }
 
+    [Serializable]
     public class ScreenImage : ScreenElement
     {
+        [field: NonSerialized]
         public ResourceMultiSizeImage Image { get; set; }
         /// <summary>
         /// Das Bild liegt im IFS des Servers und wird übertragen; sonst ist Name ein lokaler Pfad.
@@ -80,11 +88,13 @@ namespace ELVAZO.NetworkClient.Model
         public long? Size { get; set; }
     }
 
+    [Serializable]
     public class ScreenFunctionExternalApp : ScreenFunction
     {
         public string CommandLine { get; set; }
     }
 
+    [Serializable]
     public class ScreenContainer : ScreenElement
     {
         public List<ScreenColumn> Columns { get; } = new List<ScreenColumn>();
@@ -96,6 +106,7 @@ namespace ELVAZO.NetworkClient.Model
         }
     }
 
+    [Serializable]
     public class ScreenColumn : ScreenElement
     {
         public string TextSmall { get; set; }
@@ -109,6 +120,7 @@ namespace ELVAZO.NetworkClient.Model
         public Color? AlternativeColor { get; set; }
     }
 
+    [Serializable]
     public class ScreenRecord : ScreenElement
     {
         public string Key { get; set; }
@@ -117,6 +129,7 @@ namespace ELVAZO.NetworkClient.Model
         public List<ScreenRecord> SubRecords { get; } = new List<ScreenRecord>();
     }
 
+    [Serializable]
     public class ScreenCell : ScreenElement
     {
         public ScreenCell(string[] lines)
@@ -128,6 +141,7 @@ namespace ELVAZO.NetworkClient.Model
         public string FirstLine { get { return this.Lines.Length > 0 ? this.Lines[0] : ""; } }
         public string Text { get { return string.Join(Environment.NewLine, this.Lines); } }
         public ScreenCellEffect Effect { get; set; }
+        [field: NonSerialized]
         public ResourceMultiSizeImage Image { get; set; }
     }
 
