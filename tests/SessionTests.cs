@@ -154,10 +154,25 @@ namespace ELVAZO.NetworkClient.Tests
         }
 
         [Fact]
-        public void DelayedDownloadIsSavedWhereTheUserChooses()
+        public void PolicyColoursTheLastColumnAndNoneBeyondIt()
+        {
+            var view = new TestView(false);
+
+            Run(TestEnvironment.NewFolder(), view, "KUNDEN0001-300 /LOGIN", "Login|demo|geheim", "Version|4.1", "Policy|W KUNDEN0001 KUNDE|B 000002 FF8000|B 000003 R",
+                "Screen|KUNDEN0001|KUNDE", "Container|4|0|70|8", "Column|NR|6|Nr.", "Column|NAME|30|Name", "Show");
+
+            var columns = view.Screens.Single().Elements.OfType<ScreenContainer>().Single().Columns;
+            Assert.Equal(new int?[] { null, 0xFF8000 }, columns.Select(x => x.AlternativeColor?.ToArgb() & 0xFFFFFF));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DelayedDownloadIsSavedWhereTheUserChooses(bool targetExists)
         {
             var folder = TestEnvironment.NewFolder();
             var view = new TestView(false) { SaveAs = Path.Combine(folder, "liesmich.txt") };
+            if (targetExists) File.WriteAllText(view.SaveAs, "alter Inhalt");
 
             Run(folder, view, "KUNDEN0001-300 /LOGIN", "Login|demo|geheim", "Version|4.1", "Screen|KUNDEN0001|KUNDE", "DelayedDownload|readme.txt|1");
 

@@ -43,7 +43,7 @@ namespace ELVAZO.NetworkClient
 
             private static string SafeFormat(string format, object[] args)
             {
-                // some calls name a placeholder they don't pass: the text is logged as it is
+                // a text whose placeholders don't fit its arguments is logged as it is
                 try { return string.Format(format, args); }
                 catch (FormatException) { return format + " " + string.Join(" ", args); }
             }

@@ -570,7 +570,7 @@ namespace ELVAZO.NetworkClient.Controller
 						var startPosition = Convert.ToInt32 (moveArray [1], System.Globalization.NumberFormatInfo.InvariantInfo);
 						var endPosition = Convert.ToInt32 (moveArray [2], System.Globalization.NumberFormatInfo.InvariantInfo);
 
-						if (e.CurrentRecord.Cells.Count > sourceColumn) {
+						if (e.CurrentRecord.Cells.Count >= sourceColumn) {
 							string tmptarget = e.CurrentRecord.Cells [sourceColumn - 1].FirstLine.PadRight (endPosition);
 
 							if (!string.IsNullOrWhiteSpace (tmptarget)) {
@@ -789,7 +789,8 @@ namespace ELVAZO.NetworkClient.Controller
 
 						if (result is DialogAction) {
 							var d1 = result as DialogAction;
-							File.Move (delayedDownloadResource.FullPath, d1.File);
+							File.Copy (delayedDownloadResource.FullPath, d1.File, true);
+							File.Delete (delayedDownloadResource.FullPath);
 						}
 					} else {
 						// If not, transfer the file
@@ -1097,7 +1098,7 @@ namespace ELVAZO.NetworkClient.Controller
 							field.RangeHigh = Convert.ToDecimal(rec.Substring (89, 20));
 
 					} else {
-						logger.DebugFormat("Das in Policy definierte Feld wurde nicht gefunden: {1}", rec);
+						logger.DebugFormat("Das in Policy definierte Feld wurde nicht gefunden: {0}", rec);
 					}
 
 					break;
@@ -1108,13 +1109,13 @@ namespace ELVAZO.NetworkClient.Controller
 					if (field != null) {
 						field.InfoBox = Regex.Replace (rec.Substring (13).Trim (), "<BR>", Environment.NewLine, RegexOptions.IgnoreCase);
 					} else {
-						logger.DebugFormat("Das in Policy definierte Feld wurde nicht gefunden. {1}", rec);
+						logger.DebugFormat("Das in Policy definierte Feld wurde nicht gefunden. {0}", rec);
 					}
 
 					break;
 
 				case 'K':
-					logger.DebugFormat("Die Policy für Kalenderdefinitionen wird nicht unterstützt. {1}", rec);
+					logger.DebugFormat("Die Policy für Kalenderdefinitionen wird nicht unterstützt. {0}", rec);
 					break;
 
 				case 'C':
@@ -1130,7 +1131,7 @@ namespace ELVAZO.NetworkClient.Controller
 						if (rec.Substring (27, 6).Trim () != "")
 							field.ColorTitle = ColorTranslator.FromHtml ("#" + rec.Substring (27, 6));
 					} else {
-						logger.DebugFormat("Das in Policy definierte Feld wurde nicht gefunden. {1}", rec);
+						logger.DebugFormat("Das in Policy definierte Feld wurde nicht gefunden. {0}", rec);
 					}
 
 					break;
@@ -1140,7 +1141,7 @@ namespace ELVAZO.NetworkClient.Controller
 					container = screenStructure.Elements.FindScreenElement (x => x is ScreenContainer) as ScreenContainer;
 
 					if (container != null) {
-						if (container.Columns.Count > tmpInt) {
+						if (container.Columns.Count >= tmpInt) {
 							tmpString = rec.Substring (9, 6).Trim ();
 
 							if (tmpString.Length == 1) {
@@ -1165,10 +1166,10 @@ namespace ELVAZO.NetworkClient.Controller
 								container.Columns [tmpInt - 1].AlternativeColor = ColorTranslator.FromHtml ("#" + tmpString);
 							}
 						} else {
-							logger.DebugFormat("Die in Policy definierte Spalte {0} wurde nicht gefunden. {1}", rec);
+							logger.DebugFormat("Die in Policy definierte Spalte {0} wurde nicht gefunden. {1}", tmpInt, rec);
 						}
 					} else {
-						logger.DebugFormat("Diese Bildschirm enthält keinen Container. {1}", rec);
+						logger.DebugFormat("Diese Bildschirm enthält keinen Container. {0}", rec);
 					}
 
 					break;
@@ -1226,8 +1227,8 @@ namespace ELVAZO.NetworkClient.Controller
 						}
 						aufgabengruppenicon.Icon = ResourceIcon.GetResoure (splitted [2] + ".ico");
 						ResourceProvider.UpdateResource (sessionData, aufgabengruppenicon.Icon);
+						screenStructure.Elements.Add (aufgabengruppenicon);
 					}
-					screenStructure.Elements.Add (aufgabengruppenicon);
 					break;
 
 				case 'D':

@@ -190,7 +190,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
                     button.Click += (s, e) => start();
                     buttons.Controls.Add(button);
                 }
-                else if (element is ScreenAufgabengruppenItem && ((ScreenAufgabengruppenItem)element).Befehl != null)
+                else if (element is ScreenAufgabengruppenItem)
                 {
                     // a task group item starts its program as a menu item does
                     var task = (ScreenAufgabengruppenItem)element;
