@@ -52,5 +52,16 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.Same(second, next);
             Assert.Null(container.HitTest(new Point(left + 2, 290)).Record);
         }
+
+        [Fact]
+        public void StoredPositionOfARemovedColumnIsIgnored()
+        {
+            var container = new Container { ScreenContainer = new ScreenContainer { Columns = { new ScreenColumn { Name = "NR" }, new ScreenColumn { Name = "NAME" } } } };
+            container.UpdateColumns();
+
+            container.SetColumnPositions(new[] { 2, 1, 0 });
+
+            Assert.Equal(new[] { "NAME", "NR" }, container.OrderedColumns.Select(x => x.Name));
+        }
     }
 }

@@ -460,7 +460,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             {
                 ScreenColumn[] ordered = new ScreenColumn[this.ScreenContainer.Columns.Count];
                 int j;
-                for (j = 0; j < positions.Length; j++)
+                for (j = 0; j < Math.Min(positions.Length, ordered.Length); j++)
                 {
                     if (ordered.Length > positions[j])
                     {
@@ -1098,6 +1098,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             if (this.tooltipCell != null || this.tooltipColumn != null)
                             {
                                 this.toolTip.RemoveAll();
+                                this.tooltipCell = null;
+                                this.tooltipColumn = null;
                             }
                             break;
                     }
@@ -1291,6 +1293,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             if (this.tooltipCell != null || this.tooltipColumn != null)
             {
                 this.toolTip.RemoveAll();
+                this.tooltipCell = null;
+                this.tooltipColumn = null;
             }
         }
 
@@ -1320,12 +1324,14 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             this.OnDoubleClick(e);
 
             // Column Header Size Grip
-            HitTestInfo info = this.HitTest(this.PointToClient(Cursor.Position));
+            HitTestInfo info = this.HitTest(this.panel.PointToClient(Cursor.Position));
             switch (info.Element)
             {
                 case Element.ColumnHeaderSizeGrip:
                     this.CalcColumnWidth(info.Column, true);
                     this.CalcRowHeights();
+                    this.UpdateSizeAndScrollBars();
+                    this.panel.Invalidate();
                     break;
             }
         }
@@ -1772,6 +1778,9 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
         /// </summary>
         private void CalcDefaultSizes()
         {
+            this.fontItalic?.Dispose();
+            this.fontStrikethrough?.Dispose();
+            this.fontBold?.Dispose();
             this.fontItalic = new Font(this.Font, FontStyle.Italic);
             this.fontStrikethrough = new Font(this.Font, FontStyle.Strikeout);
             this.fontBold = new Font(this.Font, FontStyle.Bold);
