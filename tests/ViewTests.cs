@@ -23,7 +23,8 @@ namespace ELVAZO.NetworkClient.Tests
         {
             TestEnvironment.StartManager();
             var configuration = new ConfigClient { Name = "Ansicht", ServerAddress = "localhost:8767", Port = 8767, Library = "ELVLIB", LastUserId = "demo" };
-            ResourceProvider.SaveLoginInformation(new LoginInformation { Configurations = { configuration }, LastUsedConfiguration = configuration });
+            var other = new ConfigClient { Name = "Andere", ServerAddress = "localhost:8767", Port = 8767, Library = "ANDERE", LastUserId = "demo" };
+            ResourceProvider.SaveLoginInformation(new LoginInformation { Configurations = { other, configuration }, LastUsedConfiguration = configuration });
             var file = Path.Combine(TestEnvironment.NewFolder(), "session.txt");
             File.WriteAllLines(file, new[] { "Login|demo|geheim", "Features|11", "Version|4.1" }.Concat(script));
             var next = screens.GetEnumerator();
@@ -101,11 +102,11 @@ namespace ELVAZO.NetworkClient.Tests
             };
 
             Run("KUNDEN0001-300 /LOGIN", new[] { start },
-                "Policy|W KUNDEN0001 KUNDE|E Rechner                        touch " + folder + "/extern-%usr% %top%|E Im Container                   touch " + folder + "/popup-%key%-%spl1:3:4%",
+                "Policy|W KUNDEN0001 KUNDE|E Rechner                        touch " + folder + "/extern-%usr%-%lib% %top%|E Im Container                   touch " + folder + "/popup-%key%-%spl1:3:4%",
                 "Screen|KUNDEN0001|KUNDE", "Container|4|0|70|8", "Column|NR|10|Nummer", "Record|1000|1000", "Record|1001|1001", "Show");
 
             for (int i = 0; i < 50 && Directory.GetFiles(folder).Length < 2; i++) System.Threading.Thread.Sleep(100);
-            Assert.Equal(new[] { "extern-demo", "popup-1001-01" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
+            Assert.Equal(new[] { "extern-demo-ELVLIB", "popup-1001-01" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
         }
 
         [Fact]

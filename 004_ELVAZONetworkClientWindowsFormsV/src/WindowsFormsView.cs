@@ -58,7 +58,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
             {
                 var configs = new ComboBox { Left = 110, Top = 10, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
                 configs.Items.AddRange(loginInformation.Configurations.ToArray());
-                configs.SelectedItem = loginInformation.Configurations.FirstOrDefault(x => x == loginInformation.LastUsedConfiguration) ?? loginInformation.Configurations.FirstOrDefault();
+                var last = loginInformation.LastUsedConfiguration;
+                configs.SelectedItem = loginInformation.Configurations.FirstOrDefault(x => last != null && x.ServerAddress == last.ServerAddress && x.Port == last.Port && x.Library == last.Library) ?? loginInformation.Configurations.FirstOrDefault();
                 var user = new TextBox { Left = 110, Top = 40, Width = 220, Text = sessionData.LoginUserId ?? (configs.SelectedItem as ConfigClient)?.LastUserId };
                 var password = new TextBox { Left = 110, Top = 70, Width = 220, UseSystemPasswordChar = true };
                 var ok = new Button { Text = "OK", Left = 170, Top = 110, DialogResult = DialogResult.OK };
