@@ -99,7 +99,6 @@ namespace ELVAZO.NetworkClient.Tests
                 key.SetValue("Library", "ZWEITLIB");
                 key.SetValue("UseSSL", "0");
             }
-            Registry.CurrentUser.CreateSubKey(configurations + "*TEMP").Dispose();
             ResourceProvider.SaveLoginInformation(new LoginInformation { Configurations = { new ConfigClient { Name = "Lokal", ServerAddress = "localhost:8765", Port = 8765, Library = "ELVLIB" } } });
             using (var key = Registry.CurrentUser.CreateSubKey(configurations + "*MAIN")) key.SetValue("Zweit", "");
             try
