@@ -127,7 +127,7 @@ namespace ELVAZO.NetworkClient.Tests
         public void MenuComesFromTheCacheWhenTheServerIsUnreachable()
         {
             // as in a new process: the file is cached, but its resource was never loaded
-            var cached = Resource.GetResoure("menufile.dat");
+            var cached = Resource.GetResource("menufile.dat");
             cached.TempPath = TestEnvironment.NewFolder();
             cached.FullPath = null;
             cached.Timestamp = null;
@@ -157,7 +157,7 @@ namespace ELVAZO.NetworkClient.Tests
         [Fact]
         public void ImageResourceIsScaledDownOnceItsDataArrives()
         {
-            var image = ResourceMultiSizeImage.GetResoure("bild-" + Guid.NewGuid().ToString("N") + ".png", TestEnvironment.NewFolder());
+            var image = ResourceMultiSizeImage.GetResource("bild-" + Guid.NewGuid().ToString("N") + ".png", TestEnvironment.NewFolder());
             using (var bitmap = new Bitmap(120, 40))
             using (var data = new MemoryStream())
             {
@@ -177,7 +177,7 @@ namespace ELVAZO.NetworkClient.Tests
         [Fact]
         public void ImageThatIsAlreadyInTheCacheIsServedAtTheFirstRequest()
         {
-            var image = ResourceMultiSizeImage.GetResoure("im-cache.png", TestEnvironment.NewFolder());
+            var image = ResourceMultiSizeImage.GetResource("im-cache.png", TestEnvironment.NewFolder());
             using (var bitmap = new Bitmap(120, 40)) bitmap.Save(Path.Combine(image.TempPath, image.Name), ImageFormat.Png);
             image.LoadInfo();
 
@@ -187,12 +187,12 @@ namespace ELVAZO.NetworkClient.Tests
         [Fact]
         public void TreeOfEveryKindOfScreenElementSurvivesBinarySerialization()
         {
-            var icon = ResourceIcon.GetResoure("baum.ico");
+            var icon = ResourceIcon.GetResource("baum.ico");
             var screen = new ScreenStructureMenu { MaskPresentationConfig = new ConfigPresentationMask() };
             screen.Elements.AddRange(new ScreenElement[]
             {
                 new ScreenAufgabengruppenItem { Name = "Aufgabe", Icon = icon }, new ScreenFunctionAdditional { Text = "Geo" }, new ScreenFunctionExternalApp { Text = "Rechner" },
-                new ScreenField { Name = "KUNDE" }, new ScreenImage { Name = "baum.png", Image = ResourceMultiSizeImage.GetResoure("baum.png") },
+                new ScreenField { Name = "KUNDE" }, new ScreenImage { Name = "baum.png", Image = ResourceMultiSizeImage.GetResource("baum.png") },
                 new ScreenContainer { Columns = { new ScreenColumn() }, Records = { new ScreenRecord { Cells = { new ScreenCell(new[] { "1000" }) } } } },
                 new ScreenMenuTree { Menufile = new Menufile { Icon = icon, Version = MenufileVersion.Parse("V4.1"), Entries = { new MenufileGroupRecent { IconOpen = icon }, new MenufileGroupFavoriten(), new MenufileItem { Icon = icon } } } }
             });

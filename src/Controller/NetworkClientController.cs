@@ -353,7 +353,7 @@ namespace ELVAZO.NetworkClient.Controller
 							IEnumerable<ScreenElement> screenElements = lastScreen.Elements.WhereScreenElement (x => x is ScreenImage && (x as ScreenImage).Image == null);
 
 							foreach (ScreenImage image in screenElements) {
-								image.Image = ResourceMultiSizeImage.GetResoure (image.Name, ResourceProvider.GetSessionTempDir(e.SessionData));
+								image.Image = ResourceMultiSizeImage.GetResource (image.Name, ResourceProvider.GetSessionTempDir(e.SessionData));
 
 								if (image.IfsImage) {
 									if (image.Image.Status == AsyncResourceStatus.Undefined) {
@@ -400,7 +400,7 @@ namespace ELVAZO.NetworkClient.Controller
 									if (rec.Cells.Count > colIndex) {
 										var container1Cell = rec.Cells [colIndex];
 										if (container1Cell.Image == null) {
-											container1Cell.Image = ResourceMultiSizeImage.GetResoure (container1Cell.FirstLine);
+											container1Cell.Image = ResourceMultiSizeImage.GetResource (container1Cell.FirstLine);
 											ResourceProvider.UpdateResource (e.SessionData, container1Cell.Image);
 										}
 									}
@@ -774,7 +774,7 @@ namespace ELVAZO.NetworkClient.Controller
 			// Is there a delayed download waiting?
 			if (!string.IsNullOrEmpty(e.SessionData.DelayedDownload)) {
 				// If so, check if it is in cache
-				Resource delayedDownloadResource = Resource.GetResoure (ResourceProvider.CleanUpFileName ("IFS" + Path.DirectorySeparatorChar + e.FileName), ResourceProvider.GetSessionTempDir(e.SessionData));
+				Resource delayedDownloadResource = Resource.GetResource (ResourceProvider.CleanUpFileName ("IFS" + Path.DirectorySeparatorChar + e.FileName), ResourceProvider.GetSessionTempDir(e.SessionData));
 				delayedDownloadResource.LoadInfo ();
 
 				if (delayedDownloadResource.Length > 0) {
@@ -821,7 +821,7 @@ namespace ELVAZO.NetworkClient.Controller
 					ScreenImage image = lastScreen.Elements.FindScreenElement (x => x is ScreenImage && (x as ScreenImage).Image.Status == AsyncResourceStatus.Undefined && x.Name == e.FileName) as ScreenImage;
 
 					if (image != null) {
-						Resource mediaResource = Resource.GetResoure (e.FileName, ResourceProvider.GetSessionTempDir(e.SessionData));
+						Resource mediaResource = Resource.GetResource (e.FileName, ResourceProvider.GetSessionTempDir(e.SessionData));
 						mediaResource.LoadInfo ();
 
 						if (mediaResource.Length == 0) {
@@ -844,7 +844,7 @@ namespace ELVAZO.NetworkClient.Controller
 			if (File.Exists (fileName)) {
 				if (e.Convert) {
 					try {
-						var resource = Resource.GetResoure ("DIASPLUS.TXT", ResourceProvider.GetSessionTempDir(e.SessionData));
+						var resource = Resource.GetResource ("DIASPLUS.TXT", ResourceProvider.GetSessionTempDir(e.SessionData));
 						resource.LoadInfo ();
 						if (!resource.Exists) {
 							throw new NotSupportedException ("Die ELVAZO Plus Layout Datei ist nicht vorhanden (DIASPLUS.TXT).");
@@ -910,7 +910,7 @@ namespace ELVAZO.NetworkClient.Controller
 				screenStructure = sessionData.Screens.Last ();
 
 				try {
-					Resource resource = Resource.GetResoure (screenStructure.ProgramName + ".ico", ResourceProvider.GetSessionTempDir(sessionData));
+					Resource resource = Resource.GetResource (screenStructure.ProgramName + ".ico", ResourceProvider.GetSessionTempDir(sessionData));
                 System.IO.Stream s = resource.GetStream();
                 if (s != null)
                     screenStructure.Icon = new IconSet(s);
@@ -1225,7 +1225,7 @@ namespace ELVAZO.NetworkClient.Controller
 						if (splitted.Length >= 5) {
 							aufgabengruppenicon.Ubidx = splitted [4];
 						}
-						aufgabengruppenicon.Icon = ResourceIcon.GetResoure (splitted [2] + ".ico");
+						aufgabengruppenicon.Icon = ResourceIcon.GetResource (splitted [2] + ".ico");
 						ResourceProvider.UpdateResource (sessionData, aufgabengruppenicon.Icon);
 						screenStructure.Elements.Add (aufgabengruppenicon);
 					}

@@ -84,9 +84,9 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         /// <param name="name">Name der Funktion</param>
         /// <returns></returns>
-        public new static ResourceMultiSizeImage GetResoure(string name)
+        public new static ResourceMultiSizeImage GetResource(string name)
         {
-            return GetResoure(name, null);
+            return GetResource(name, null);
         }
         /// <summary>
         /// Ermittelt die Konfiguration einer bereits bekannten Funktion. 
@@ -94,7 +94,7 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         /// <param name="name">Name der Funktion</param>
         /// <returns></returns>
-        public new static ResourceMultiSizeImage GetResoure(string name, string tempPath)
+        public new static ResourceMultiSizeImage GetResource(string name, string tempPath)
         {
             // The cast gives null for an entry of another Resource type with this name, and in
             // that case a new image entry is created and registered.
@@ -156,14 +156,14 @@ namespace ELVAZO.NetworkClient.Model
             return null;
         }
 
-        private void GetImageAsync(object o)
+        private void GetImageAsync(object state)
         {
             try
             {
                 // The state object is the requested Size that GetImage boxed when it queued the
                 // job.
-                Size cacheknoten = (Size)o;
-                PrepareImage(cacheknoten.Width, cacheknoten.Height);
+                Size size = (Size)state;
+                PrepareImage(size.Width, size.Height);
             }
             catch (Exception ex)
             {
@@ -183,14 +183,14 @@ namespace ELVAZO.NetworkClient.Model
 
         private void PrepareImage(int width, int height)
         {
-            var imageRessource = this.LoadImageResource(width, height);
+            var imageResource = this.LoadImageResource(width, height);
 
             // A cached scaled file counts as current only when its creation time equals the
             // original's. SaveImageResource stamps scaled files with the original's Timestamp, so
             // an updated original makes older scaled files stale.
-            if (imageRessource.Exists && this.Timestamp == imageRessource.Timestamp)
+            if (imageResource.Exists && this.Timestamp == imageResource.Timestamp)
             {
-                using (var stream = imageRessource.GetStream())
+                using (var stream = imageResource.GetStream())
                 using (var image = Image.FromStream(stream))
                 {
                     // An image read from a stream needs that stream open, so a copy is kept.
@@ -205,9 +205,9 @@ namespace ELVAZO.NetworkClient.Model
                 {
                     // The converter gets the source and target paths plus both sizes, and the
                     // target file is then read back through LoadInfo and GetStream.
-                    Converter.ConvertIcon(this.FullPath, imageRessource.FullPath, this.Timestamp, width, height, this.originalWidth, this.originalHeight);
-                    imageRessource.LoadInfo();
-                    using (var stream = imageRessource.GetStream())
+                    Converter.ConvertIcon(this.FullPath, imageResource.FullPath, this.Timestamp, width, height, this.originalWidth, this.originalHeight);
+                    imageResource.LoadInfo();
+                    using (var stream = imageResource.GetStream())
                     using (var image = Image.FromStream(stream))
                     {
                         convertedImages.Add(new Size(width, height), new Bitmap(image));
@@ -221,7 +221,7 @@ namespace ELVAZO.NetworkClient.Model
                     convertedImages.Add(new Size(width, height), converted);
                     // Writing to the cache sets NewData on the separate scaled-file Resource, so
                     // Reload fires there and not on this image.
-                    SaveImageResource(imageRessource, converted);
+                    SaveImageResource(imageResource, converted);
                 }
                 logger.DebugFormat("Resize Image '{0}' finished", this.Name);
             }
@@ -231,10 +231,10 @@ namespace ELVAZO.NetworkClient.Model
             // Only the file name is used as the registry key, so the scaled file resolves directly
             // under TempPath and not in any subfolder of the original.
             var resizeImagePath = ResourceMultiSizeImage.ImageFilePath(this.FullPath, width, height);
-            var imageRessource = Resource.GetResoure(Path.GetFileName(resizeImagePath), this.TempPath);
-            imageRessource.LoadInfo();
+            var imageResource = Resource.GetResource(Path.GetFileName(resizeImagePath), this.TempPath);
+            imageResource.LoadInfo();
 
-            return imageRessource;
+            return imageResource;
         }
         private void SaveImageResource(Resource resource, Image image)
         {
@@ -362,9 +362,9 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         /// <param name="name">Name der Funktion</param>
         /// <returns></returns>
-        public new static ResourceIcon GetResoure(string name)
+        public new static ResourceIcon GetResource(string name)
         {
-            return GetResoure(name, null);
+            return GetResource(name, null);
         }
         /// <summary>
         /// Ermittelt die Konfiguration einer bereits bekannten Funktion. 
@@ -372,7 +372,7 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         /// <param name="name">Name der Funktion</param>
         /// <returns></returns>
-        public new static ResourceIcon GetResoure(string name, string tempPath)
+        public new static ResourceIcon GetResource(string name, string tempPath)
         {
             ResourceIcon item = allResources.FirstOrDefault(x => x.Name == name) as ResourceIcon;
             if (item == null)

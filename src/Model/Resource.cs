@@ -87,7 +87,7 @@ namespace ELVAZO.NetworkClient.Model
         protected static List<Resource> allResources = new List<Resource>();
 
         /// <summary>
-        /// Instances are created only through GetResoure or a subclass, which keeps one registered
+        /// Instances are created only through GetResource or a subclass, which keeps one registered
         /// object per name.
         /// </summary>
         protected Resource() { }
@@ -98,11 +98,11 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         /// <param name="name">Name der Funktion</param>
         /// <returns></returns>
-        public static Resource GetResoure(string name)
+        public static Resource GetResource(string name)
         {
             // Without a TempPath, LoadInfo resolves nothing, so FullPath stays unset and Exists
             // stays false until TempPath is assigned.
-            return GetResoure(name, null);
+            return GetResource(name, null);
         }
         /// <summary>
         /// Ermittelt die Konfiguration einer bereits bekannten Funktion. 
@@ -110,7 +110,7 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         /// <param name="name">Name der Funktion</param>
         /// <returns></returns>
-        public static Resource GetResoure(string name, string tempPath)
+        public static Resource GetResource(string name, string tempPath)
         {
             // The lookup matches on Name alone across the shared list, which also holds subclass
             // instances. A name first registered as an icon or image resource therefore comes back

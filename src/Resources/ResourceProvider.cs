@@ -304,7 +304,7 @@ namespace ELVAZO.NetworkClient.Resources
 
             Stream menufileStream = null;
 
-            Resource resource = Resource.GetResoure("menufile.dat", GetSessionTempDir(sessionData));
+            Resource resource = Resource.GetResource("menufile.dat", GetSessionTempDir(sessionData));
             resource.Origin = "http://" + sessionData.ConfigClient.ServerAddress + "/menufile";
             if (sessionData.SessionVersionElvazo >= 4.1M)
                 resource.Origin += String.Format("?lib={0}&usr={1}", sessionData.SessionLibrary, sessionData.LoginUserId);
@@ -320,7 +320,7 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 Menufile menufile = new Menufile();
 
-                menufile.Icon = ResourceIcon.GetResoure("ELVAZO-iS.ico");
+                menufile.Icon = ResourceIcon.GetResource("ELVAZO-iS.ico");
                 UpdateResource(sessionData, menufile.Icon);
 
                 MenufileGroup lastMNU = menufile;
@@ -362,7 +362,7 @@ namespace ELVAZO.NetworkClient.Resources
                                     item.IconNummer = Convert.ToInt32(parts[2], NumberFormatInfo.InvariantInfo);
                                     item.Program = parts[3];
                                     item.ProgramMode = parts[4];
-                                    item.Icon = ResourceIcon.GetResoure(item.Program + ".ico");
+                                    item.Icon = ResourceIcon.GetResource(item.Program + ".ico");
                                     UpdateResource(sessionData, item.Icon);
                                     if (parts.Length > 5)
                                         item.Ubidx = parts[5];
@@ -383,8 +383,8 @@ namespace ELVAZO.NetworkClient.Resources
                 }
 
                 MenufileGroupRecent recent = new MenufileGroupRecent();
-                recent.IconOpen = ResourceIcon.GetResoure("Mnu-bookmark-open.ico");
-                recent.IconClosed = ResourceIcon.GetResoure("Mnu-bookmark-closed.ico");
+                recent.IconOpen = ResourceIcon.GetResource("Mnu-bookmark-open.ico");
+                recent.IconClosed = ResourceIcon.GetResource("Mnu-bookmark-closed.ico");
                 UpdateResource(sessionData, recent.IconOpen);
                 UpdateResource(sessionData, recent.IconClosed);
                 menufile.Entries.Insert(0, recent);
@@ -392,8 +392,8 @@ namespace ELVAZO.NetworkClient.Resources
                 if (sessionData.SessionVersionElvazo >= 4.1M)
                 {
                     MenufileGroupFavoriten favoriten = new MenufileGroupFavoriten();
-                    favoriten.IconOpen = ResourceIcon.GetResoure("Mnu-favorite-open.ico");
-                    favoriten.IconClosed = ResourceIcon.GetResoure("Mnu-favorite-closed.ico");
+                    favoriten.IconOpen = ResourceIcon.GetResource("Mnu-favorite-open.ico");
+                    favoriten.IconClosed = ResourceIcon.GetResource("Mnu-favorite-closed.ico");
                     UpdateResource(sessionData, favoriten.IconOpen);
                     UpdateResource(sessionData, favoriten.IconClosed);
                     menufile.Entries.Insert(0, favoriten);
@@ -412,8 +412,8 @@ namespace ELVAZO.NetworkClient.Resources
                 retval.IconNummer = Convert.ToInt32(parts[2], NumberFormatInfo.InvariantInfo);
                 if (parts.Length > 3)
                 {
-                    retval.IconOpen = ResourceIcon.GetResoure(parts[3] + "-open.ico");
-                    retval.IconClosed = ResourceIcon.GetResoure(parts[3] + "-closed.ico");
+                    retval.IconOpen = ResourceIcon.GetResource(parts[3] + "-open.ico");
+                    retval.IconClosed = ResourceIcon.GetResource(parts[3] + "-closed.ico");
                     UpdateResource(sessionData, retval.IconOpen);
                     UpdateResource(sessionData, retval.IconClosed);
                 }

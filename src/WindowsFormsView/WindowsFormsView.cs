@@ -333,7 +333,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView
         {
             var group = entry as MenufileGroup;
             var item = entry as MenufileItem;
-            return group != null ? new[] { group.IconClosed, group.IconOpen } : new[] { item.Icon ?? ResourceIcon.GetResoure(item.Program + ".ico") };
+            return group != null ? new[] { group.IconClosed, group.IconOpen } : new[] { item.Icon ?? ResourceIcon.GetResource(item.Program + ".ico") };
         }
 
         /// <summary>
