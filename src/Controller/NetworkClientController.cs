@@ -390,18 +390,18 @@ namespace ELVAZO.NetworkClient.Controller
 							}
 						}
 
-						ScreenContainer container1 = lastScreen.Elements.FindScreenElement (x => x is ScreenContainer) as ScreenContainer;
+						ScreenContainer container = lastScreen.Elements.FindScreenElement (x => x is ScreenContainer) as ScreenContainer;
 
-						if (container1 != null) {
-							foreach (ScreenColumn col in container1.Columns.Where(x => x.DataType == DataType.FileLink)) {
+						if (container != null) {
+							foreach (ScreenColumn col in container.Columns.Where(x => x.DataType == DataType.FileLink)) {
 								//get me all the child records
-								foreach (ScreenRecord rec in container1.Records.Union (container1.Records.SelectMany (x => x.SubRecords))) {
-									var colIndex = container1.Columns.IndexOf (col);
+								foreach (ScreenRecord rec in container.Records.Union (container.Records.SelectMany (x => x.SubRecords))) {
+									var colIndex = container.Columns.IndexOf (col);
 									if (rec.Cells.Count > colIndex) {
-										var container1Cell = rec.Cells [colIndex];
-										if (container1Cell.Image == null) {
-											container1Cell.Image = ResourceMultiSizeImage.GetResource (container1Cell.FirstLine);
-											ResourceProvider.UpdateResource (e.SessionData, container1Cell.Image);
+										var cell = rec.Cells [colIndex];
+										if (cell.Image == null) {
+											cell.Image = ResourceMultiSizeImage.GetResource (cell.FirstLine);
+											ResourceProvider.UpdateResource (e.SessionData, cell.Image);
 										}
 									}
 								}
@@ -435,17 +435,17 @@ namespace ELVAZO.NetworkClient.Controller
 			logger.Client ("Das Login war erfolgreich!");
 			//Add new login profile (without the login dialog no configuration was set as the last used one: then the session's)
 			var lastUsed = loginInformation.LastUsedConfiguration ?? e.SessionData.ConfigClient;
-			var curRow = loginInformation.Configurations.FirstOrDefault(x => x.ServerAddress == lastUsed.ServerAddress && x.Port == lastUsed.Port && x.Library == lastUsed.Library);
-			if (curRow == null) {
-				curRow = new ConfigClient ();
-				curRow.ServerAddress = lastUsed.ServerAddress;
-				curRow.Port = lastUsed.Port;
-				curRow.Library = lastUsed.Library;
-				loginInformation.Configurations.Add (curRow);
+			var profile = loginInformation.Configurations.FirstOrDefault(x => x.ServerAddress == lastUsed.ServerAddress && x.Port == lastUsed.Port && x.Library == lastUsed.Library);
+			if (profile == null) {
+				profile = new ConfigClient ();
+				profile.ServerAddress = lastUsed.ServerAddress;
+				profile.Port = lastUsed.Port;
+				profile.Library = lastUsed.Library;
+				loginInformation.Configurations.Add (profile);
 			}
-			curRow.LastUserId = e.SessionData.LoginUserId;
-			curRow.Name = lastUsed.Name;
-			curRow.LastUsedDate = DateTime.Now;
+			profile.LastUserId = e.SessionData.LoginUserId;
+			profile.Name = lastUsed.Name;
+			profile.LastUsedDate = DateTime.Now;
 
 			//Config Parameter speichern
 			ResourceProvider.SaveLoginInformation(loginInformation);
@@ -459,13 +459,13 @@ namespace ELVAZO.NetworkClient.Controller
 			ReadLegacyPresentationConfigIfNeeded (e.SessionData);
 			ReadAdditionalScreenStructureInfo (e.SessionData);
 
-			ReplaceVarsEventArgs e1 = new ReplaceVarsEventArgs (e.SessionData);
-			e1.SourceString = e.SessionData.Command;
+			ReplaceVarsEventArgs replaceVarsArgs = new ReplaceVarsEventArgs (e.SessionData);
+			replaceVarsArgs.SourceString = e.SessionData.Command;
 
-			Adapter_ReplaceVars (this, e1);
+			Adapter_ReplaceVars (this, replaceVarsArgs);
 
 			try {
-				ResourceProvider.ExecuteCommand (e.SessionData, e1.TargetString);
+				ResourceProvider.ExecuteCommand (e.SessionData, replaceVarsArgs.TargetString);
 			} catch (Exception ex) {
 				//  If it can't, alert the user.
 				logger.DebugException (ex, "Der Befehl kann nicht ausgeführt werden.");
@@ -554,27 +554,27 @@ namespace ELVAZO.NetworkClient.Controller
 					endIndex = outdata.IndexOf ("%", startIndex + 1);
 					sourceValue = outdata.Substring (startIndex, endIndex - startIndex);
 
-					string movechar = sourceValue.Substring (4);
+					string columnRange = sourceValue.Substring (4);
 					targetValue = "";
 
-					if (movechar.Contains ("=")) {
-						var index = movechar.IndexOf ("=");
-						targetValue = movechar.Substring (index + 1);
-						movechar = movechar.Substring (0, index);
+					if (columnRange.Contains ("=")) {
+						var index = columnRange.IndexOf ("=");
+						targetValue = columnRange.Substring (index + 1);
+						columnRange = columnRange.Substring (0, index);
 					}
 
 					if (e.CurrentRecord != null) {
-						var moveArray = movechar.Split (':');
+						var rangeParts = columnRange.Split (':');
 
-						var sourceColumn = Convert.ToInt32 (moveArray [0], System.Globalization.NumberFormatInfo.InvariantInfo);
-						var startPosition = Convert.ToInt32 (moveArray [1], System.Globalization.NumberFormatInfo.InvariantInfo);
-						var endPosition = Convert.ToInt32 (moveArray [2], System.Globalization.NumberFormatInfo.InvariantInfo);
+						var sourceColumn = Convert.ToInt32 (rangeParts [0], System.Globalization.NumberFormatInfo.InvariantInfo);
+						var startPosition = Convert.ToInt32 (rangeParts [1], System.Globalization.NumberFormatInfo.InvariantInfo);
+						var endPosition = Convert.ToInt32 (rangeParts [2], System.Globalization.NumberFormatInfo.InvariantInfo);
 
 						if (e.CurrentRecord.Cells.Count >= sourceColumn) {
-							string tmptarget = e.CurrentRecord.Cells [sourceColumn - 1].FirstLine.PadRight (endPosition);
+							string cellText = e.CurrentRecord.Cells [sourceColumn - 1].FirstLine.PadRight (endPosition);
 
-							if (!string.IsNullOrWhiteSpace (tmptarget)) {
-								targetValue = tmptarget.Substring (startPosition - 1, (endPosition - startPosition) + 1).Trim ();
+							if (!string.IsNullOrWhiteSpace (cellText)) {
+								targetValue = cellText.Substring (startPosition - 1, (endPosition - startPosition) + 1).Trim ();
 							}
 						} else {
 							logger.DebugFormat ("Die Spalte Nummer {0} existiert nicht.", sourceColumn);
@@ -621,7 +621,7 @@ namespace ELVAZO.NetworkClient.Controller
 			var currentPath = Path.GetDirectoryName (System.Reflection.Assembly.GetEntryAssembly ().CodeBase);
 
 			bool downloadIsForAccess = false;
-			bool downloadIsForFileMaker = false;
+			bool hasFixedTargetFile = false;
 			string targetFileType;
 			string targetFile;
 			DialogAction targetFileDialog;
@@ -649,14 +649,14 @@ namespace ELVAZO.NetworkClient.Controller
 					targetFile = e.FileDownloadParameter.Zieldatei.Substring (1);
 				} else {
 					targetFile = e.FileDownloadParameter.Zieldatei;
-					downloadIsForFileMaker = true;
+					hasFixedTargetFile = true;
 				}
 
-				var e1 = new ReplaceVarsEventArgs (e.SessionData);
-				e1.CurrentScreen = lastScreen;
-				e1.SourceString = targetFile;
-				Adapter_ReplaceVars (this, e1);
-				targetFile = e1.TargetString;
+				var replaceVarsArgs = new ReplaceVarsEventArgs (e.SessionData);
+				replaceVarsArgs.CurrentScreen = lastScreen;
+				replaceVarsArgs.SourceString = targetFile;
+				Adapter_ReplaceVars (this, replaceVarsArgs);
+				targetFile = replaceVarsArgs.TargetString;
 
 				targetFileType = Path.GetExtension (targetFile);
 
@@ -666,31 +666,31 @@ namespace ELVAZO.NetworkClient.Controller
 			}
 
 			// Ask for the target file is there is no target file defined
-			if (!downloadIsForFileMaker) {
-				var action = new ScreenDialogSave ();
-				action.Title = "Datei speichern unter...";
+			if (!hasFixedTargetFile) {
+				var saveDialog = new ScreenDialogSave ();
+				saveDialog.Title = "Datei speichern unter...";
 				if (string.IsNullOrEmpty(targetFile)) {
 					if (presentationConfig != null) {
-						action.Filename = presentationConfig.LastUsedFileMakerFile;
+						saveDialog.Filename = presentationConfig.LastUsedFileMakerFile;
 					}
 				} else {
-					action.Filename = targetFile;
+					saveDialog.Filename = targetFile;
 				}
 				if (downloadIsForAccess) {
-					action.Filter = C_FILTER_ALL;
-					action.InitialDir = e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerPathDat;
+					saveDialog.Filter = C_FILTER_ALL;
+					saveDialog.InitialDir = e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerPathDat;
 				} else {
 					//F12-Download (Excel, etc.)
-					action.Filter = C_FILTER_FORMATS;
-					action.InitialDir = e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerPath;
+					saveDialog.Filter = C_FILTER_FORMATS;
+					saveDialog.InitialDir = e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerPath;
 					if (!string.IsNullOrEmpty(targetFileType)) {
-						action.FilterIndex = ((C_FILTER_FORMATS.Split ('|')).TakeWhile (x => (x.EndsWith (targetFileType) == false)).Count ()+1) / 2 ;
+						saveDialog.FilterIndex = ((C_FILTER_FORMATS.Split ('|')).TakeWhile (x => (x.EndsWith (targetFileType) == false)).Count ()+1) / 2 ;
 					} else {
-						action.FilterIndex = e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerFilterIndex;
+						saveDialog.FilterIndex = e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerFilterIndex;
 					}
 				}
 
-				var result = View.ShowDialog (e.SessionData, action);
+				var result = View.ShowDialog (e.SessionData, saveDialog);
 				if (result is DialogAction) {
 					targetFileDialog = result as DialogAction;
 					targetFile = targetFileDialog.File;
@@ -718,7 +718,7 @@ namespace ELVAZO.NetworkClient.Controller
 						FileConverter.ConvertFile (fileDownloadName, targetFileObject);
 					}
 
-					if (!downloadIsForFileMaker) {
+					if (!hasFixedTargetFile) {
 						if (downloadIsForAccess) {
 							e.SessionData.ConfigClient.PresentationConfig.LastUsedFileMakerPathDat = Path.GetDirectoryName (targetFileDialog.File);
 						} else {
@@ -735,8 +735,8 @@ namespace ELVAZO.NetworkClient.Controller
 						e.SessionData.Message.MessageType = MessageType.Question;
 						e.SessionData.Message.Buttons = MessageButtons.YesNo;
 
-						var result2 = View.RequestScreen (e.SessionData) as MessageAction;
-						if (result2 != null && result2.Answer == MessageAnswer.Yes) {
+						var messageAction = View.RequestScreen (e.SessionData) as MessageAction;
+						if (messageAction != null && messageAction.Answer == MessageAnswer.Yes) {
 							//ueber cmd.exe starten
 							ResourceProvider.ExecuteCommand (e.SessionData, "START " + targetFile);
 						}
@@ -780,25 +780,25 @@ namespace ELVAZO.NetworkClient.Controller
 				if (delayedDownloadResource.Length > 0) {
 					// If prompt is enabled, prompt the user for save location
 					if (e.SessionData.DelayedDownloadPrompt) {
-						var action = new ScreenDialogSave ();
-						action.Title = "Datei speichern unter...";
-						action.Filter = C_FILTER_ALL;
-						action.Filename = Path.GetFileName (e.FileName);
-						action.InitialDir = Path.GetDirectoryName(e.SessionData.ConfigClient.PresentationConfig.LastUsedSavePath);
-						var result = View.ShowDialog (e.SessionData, action);
+						var saveDialog = new ScreenDialogSave ();
+						saveDialog.Title = "Datei speichern unter...";
+						saveDialog.Filter = C_FILTER_ALL;
+						saveDialog.Filename = Path.GetFileName (e.FileName);
+						saveDialog.InitialDir = Path.GetDirectoryName(e.SessionData.ConfigClient.PresentationConfig.LastUsedSavePath);
+						var result = View.ShowDialog (e.SessionData, saveDialog);
 
 						if (result is DialogAction) {
-							var d1 = result as DialogAction;
-							File.Copy (delayedDownloadResource.FullPath, d1.File, true);
+							var targetFileDialog = result as DialogAction;
+							File.Copy (delayedDownloadResource.FullPath, targetFileDialog.File, true);
 							File.Delete (delayedDownloadResource.FullPath);
 						}
 					} else {
 						// If not, transfer the file
 						var targetFile = "START " + delayedDownloadResource.FullPath;
-						var e1 = new ReplaceVarsEventArgs (e.SessionData);
-						e1.SourceString = targetFile;
-						Adapter_ReplaceVars (this, e1);
-						targetFile = e1.TargetString;
+						var replaceVarsArgs = new ReplaceVarsEventArgs (e.SessionData);
+						replaceVarsArgs.SourceString = targetFile;
+						Adapter_ReplaceVars (this, replaceVarsArgs);
+						targetFile = replaceVarsArgs.TargetString;
 						ResourceProvider.ExecuteCommand (e.SessionData, targetFile);
 					}
 				} else {
@@ -836,10 +836,10 @@ namespace ELVAZO.NetworkClient.Controller
 
 		private void Adapter_BinaryFileRequested (object sender, BinaryFileRequestedEventArgs e)
 		{
-			var e1 = new ReplaceVarsEventArgs (e.SessionData);
-			e1.SourceString = e.FileName;
-			Adapter_ReplaceVars (this, e1);
-			var fileName = e1.TargetString;
+			var replaceVarsArgs = new ReplaceVarsEventArgs (e.SessionData);
+			replaceVarsArgs.SourceString = e.FileName;
+			Adapter_ReplaceVars (this, replaceVarsArgs);
+			var fileName = replaceVarsArgs.TargetString;
 
 			if (File.Exists (fileName)) {
 				if (e.Convert) {
@@ -1028,13 +1028,13 @@ namespace ELVAZO.NetworkClient.Controller
 		private void ApplyPolicyLine(SessionData sessionData, ScreenStructure screenStructure, string rec) {
 			ScreenField field;
 			ScreenContainer container;
-			int tmpInt;
-			string tmpString;
+			int columnNumber;
+			string colorCode;
 			ScreenFunctionExternalApp externalApplication;
 			int start;
 			int end;
 			string[] splitted;
-			ScreenAufgabengruppenItem aufgabengruppenicon;
+			ScreenAufgabengruppenItem aufgabengruppenItem;
 
 			field = null;
 			container = null;
@@ -1137,36 +1137,36 @@ namespace ELVAZO.NetworkClient.Controller
 					break;
 
 				case 'B':
-					tmpInt = Convert.ToInt32 (rec.Substring (2, 6), System.Globalization.NumberFormatInfo.InvariantInfo);
+					columnNumber = Convert.ToInt32 (rec.Substring (2, 6), System.Globalization.NumberFormatInfo.InvariantInfo);
 					container = screenStructure.Elements.FindScreenElement (x => x is ScreenContainer) as ScreenContainer;
 
 					if (container != null) {
-						if (container.Columns.Count >= tmpInt) {
-							tmpString = rec.Substring (9, 6).Trim ();
+						if (container.Columns.Count >= columnNumber) {
+							colorCode = rec.Substring (9, 6).Trim ();
 
-							if (tmpString.Length == 1) {
-								switch (tmpString) {
+							if (colorCode.Length == 1) {
+								switch (colorCode) {
 									case "R":
-										container.Columns [tmpInt - 1].AlternativeColor = Color.FromArgb(255, 224, 224);
+										container.Columns [columnNumber - 1].AlternativeColor = Color.FromArgb(255, 224, 224);
 										break;
 									case "G":
-										container.Columns [tmpInt - 1].AlternativeColor = Color.FromArgb(224, 255, 224);
+										container.Columns [columnNumber - 1].AlternativeColor = Color.FromArgb(224, 255, 224);
 										break;
 									case "B":
-										container.Columns [tmpInt - 1].AlternativeColor = Color.FromArgb(224, 224, 255);
+										container.Columns [columnNumber - 1].AlternativeColor = Color.FromArgb(224, 224, 255);
 										break;
 									case "Y":
-										container.Columns [tmpInt - 1].AlternativeColor = Color.FromArgb(255, 255, 208);
+										container.Columns [columnNumber - 1].AlternativeColor = Color.FromArgb(255, 255, 208);
 										break;
 									case "A":
-										container.Columns [tmpInt - 1].AlternativeColor = Color.FromArgb(240, 240, 240);
+										container.Columns [columnNumber - 1].AlternativeColor = Color.FromArgb(240, 240, 240);
 										break;
 								}
 							} else {
-								container.Columns [tmpInt - 1].AlternativeColor = ColorTranslator.FromHtml ("#" + tmpString);
+								container.Columns [columnNumber - 1].AlternativeColor = ColorTranslator.FromHtml ("#" + colorCode);
 							}
 						} else {
-							logger.DebugFormat("Die in Policy definierte Spalte {0} wurde nicht gefunden. {1}", tmpInt, rec);
+							logger.DebugFormat("Die in Policy definierte Spalte {0} wurde nicht gefunden. {1}", columnNumber, rec);
 						}
 					} else {
 						logger.DebugFormat("Diese Bildschirm enthält keinen Container. {0}", rec);
@@ -1218,16 +1218,16 @@ namespace ELVAZO.NetworkClient.Controller
 
 				case 'A':
 					splitted = rec.Split (';');
-					aufgabengruppenicon = new ScreenAufgabengruppenItem ();
+					aufgabengruppenItem = new ScreenAufgabengruppenItem ();
 					if (splitted.Length >= 4) {
-						aufgabengruppenicon.Name = splitted [0].Substring (2);
-						aufgabengruppenicon.Befehl = splitted [2] + "-" + splitted [3];
+						aufgabengruppenItem.Name = splitted [0].Substring (2);
+						aufgabengruppenItem.Befehl = splitted [2] + "-" + splitted [3];
 						if (splitted.Length >= 5) {
-							aufgabengruppenicon.Ubidx = splitted [4];
+							aufgabengruppenItem.Ubidx = splitted [4];
 						}
-						aufgabengruppenicon.Icon = ResourceIcon.GetResource (splitted [2] + ".ico");
-						ResourceProvider.UpdateResource (sessionData, aufgabengruppenicon.Icon);
-						screenStructure.Elements.Add (aufgabengruppenicon);
+						aufgabengruppenItem.Icon = ResourceIcon.GetResource (splitted [2] + ".ico");
+						ResourceProvider.UpdateResource (sessionData, aufgabengruppenItem.Icon);
+						screenStructure.Elements.Add (aufgabengruppenItem);
 					}
 					break;
 
