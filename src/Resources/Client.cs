@@ -20,7 +20,7 @@ namespace ELVAZO.NetworkClient.Resources
         private static IManager TryConnect()
         {
             IManager manager = null;
-            ChannelFactory<IManager> channel = null;
+            ChannelFactory<IManager> channelFactory = null;
             EndpointAddress endPoint = null;
             System.ServiceModel.Channels.Binding binding = null;
 
@@ -30,9 +30,9 @@ namespace ELVAZO.NetworkClient.Resources
                 binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { TransferMode = TransferMode.Streamed };
                 binding.OpenTimeout = TimeSpan.FromSeconds(2);
 
-                channel = new ChannelFactory<IManager>(binding, endPoint);
-                manager = channel.CreateChannel();
-                ((ICommunicationObject)manager).Closed += (s, e) => channel.Abort();
+                channelFactory = new ChannelFactory<IManager>(binding, endPoint);
+                manager = channelFactory.CreateChannel();
+                ((ICommunicationObject)manager).Closed += (s, e) => channelFactory.Abort();
 
                 _logger.DebugFormat("Versuche auf Manager zu verbinden: '{0}'", endPoint.ToString());
 
@@ -50,7 +50,7 @@ namespace ELVAZO.NetworkClient.Resources
             catch (EndpointNotFoundException ex)
             {
                 _logger.DebugException(ex, "Verbindung zu Manager nicht erfolgreich.");
-                channel.Abort();
+                channelFactory.Abort();
                 return null;
             }
         }

@@ -23,11 +23,11 @@ namespace ELVAZO.NetworkClient.Resources {
         }
 
         public static void RegisterServer() {
-            Uri namePipeUri = new Uri("net.pipe://localhost/ElvazoClientNET_Manager_" + LookupAccountName.GetLogonId());
+            Uri namedPipeUri = new Uri("net.pipe://localhost/ElvazoClientNET_Manager_" + LookupAccountName.GetLogonId());
 
-            logger.DebugFormat("Named Pipe wird registriert: '{0}'", namePipeUri.ToString());
+            logger.DebugFormat("Named Pipe wird registriert: '{0}'", namedPipeUri.ToString());
             host = new ServiceHost(typeof(Manager));
-            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { TransferMode = TransferMode.Streamed }, namePipeUri);
+            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { TransferMode = TransferMode.Streamed }, namedPipeUri);
             host.Open();
         }
 
@@ -74,11 +74,11 @@ namespace ELVAZO.NetworkClient.Resources {
         }
 
         private void Process_Exited(object sender, EventArgs e) {
-            SessionInfo exitedProcess;
-            lock (instances) exitedProcess = instances.FirstOrDefault(x => x.Process == (System.Diagnostics.Process)sender);
-            if (exitedProcess != null) {
-                logger.ClientFormat("Die Session mit PID {0} hat sich nicht ordentlich abgemeldet...", exitedProcess.ProcessId);
-                RemoveInstance(exitedProcess);
+            SessionInfo exitedSession;
+            lock (instances) exitedSession = instances.FirstOrDefault(x => x.Process == (System.Diagnostics.Process)sender);
+            if (exitedSession != null) {
+                logger.ClientFormat("Die Session mit PID {0} hat sich nicht ordentlich abgemeldet...", exitedSession.ProcessId);
+                RemoveInstance(exitedSession);
             }
         }
 

@@ -75,7 +75,7 @@ namespace ELVAZO.NetworkClient.Resources {
                 cachedOfficeAppInfo = new List<OfficeVersionInformation>();
 
                 OfficeBitVersion bitValue = OfficeBitVersion.BitVersion32;
-                string newGuid = "";
+                string lastVersionKey = "";
 
                 for (int searchBits = 0; searchBits < 2; searchBits++) {
                     string path = "";
@@ -90,24 +90,24 @@ namespace ELVAZO.NetworkClient.Resources {
                         if (baseKey != null) {
                             using (RegistryKey installationKey = baseKey.OpenSubKey(path)) { 
                                 if (installationKey != null) {
-                                    OfficeVersionInformation curDOI = null;
-                                    newGuid = "";
+                                    OfficeVersionInformation versionInfo = null;
+                                    lastVersionKey = "";
                                     foreach (var versionKey in installationKey.GetSubKeyNames()) {
-                                        if (versionKey != newGuid) {
-                                            if (curDOI != null && curDOI.InstalledApplications.Count > 0) {
-                                                cachedOfficeAppInfo.Add(curDOI);
+                                        if (versionKey != lastVersionKey) {
+                                            if (versionInfo != null && versionInfo.InstalledApplications.Count > 0) {
+                                                cachedOfficeAppInfo.Add(versionInfo);
                                             }
-                                            curDOI = new OfficeVersionInformation();
-                                            curDOI.VersionString = versionKey;
-                                            curDOI.BitVersion = OfficeBitVersion.BitVersion32;
-                                            curDOI.InstalledApplications = new List<OfficeApplicationVersionInformation>();
+                                            versionInfo = new OfficeVersionInformation();
+                                            versionInfo.VersionString = versionKey;
+                                            versionInfo.BitVersion = OfficeBitVersion.BitVersion32;
+                                            versionInfo.InstalledApplications = new List<OfficeApplicationVersionInformation>();
 
-                                            newGuid = versionKey;
+                                            lastVersionKey = versionKey;
                                             using (RegistryKey innerKey = baseKey.OpenSubKey(path + "\\" + versionKey + "\\Outlook")) {
                                                 if (innerKey != null) {
-                                                    string av = innerKey.GetValue("Bitness", "x86").ToString();
-                                                    if (av == "x64") {
-                                                        curDOI.BitVersion = OfficeBitVersion.BitVersion64;
+                                                    string bitness = innerKey.GetValue("Bitness", "x86").ToString();
+                                                    if (bitness == "x64") {
+                                                        versionInfo.BitVersion = OfficeBitVersion.BitVersion64;
                                                     }
                                                 }
                                             }
@@ -115,13 +115,13 @@ namespace ELVAZO.NetworkClient.Resources {
                                         using (RegistryKey innerKey = baseKey.OpenSubKey(path + "\\" + versionKey)) {
                                             if (innerKey != null) {
                                                 foreach (string subKey in innerKey.GetSubKeyNames()) {
-                                                    using (RegistryKey outKey = baseKey.OpenSubKey(path + "\\" + versionKey + "\\" + subKey + "\\InstallRoot")) {
-                                                        if (outKey != null) {
-                                                            if (outKey.GetValue("Path") != null) {
-                                                                var oav = new OfficeApplicationVersionInformation();
-                                                                oav.Path = outKey.GetValue("Path").ToString();
-                                                                oav.ProgramName = subKey;
-                                                                curDOI.InstalledApplications.Add(oav);
+                                                    using (RegistryKey installRootKey = baseKey.OpenSubKey(path + "\\" + versionKey + "\\" + subKey + "\\InstallRoot")) {
+                                                        if (installRootKey != null) {
+                                                            if (installRootKey.GetValue("Path") != null) {
+                                                                var application = new OfficeApplicationVersionInformation();
+                                                                application.Path = installRootKey.GetValue("Path").ToString();
+                                                                application.ProgramName = subKey;
+                                                                versionInfo.InstalledApplications.Add(application);
                                                             }
                                                         }
                                                     }
@@ -129,8 +129,8 @@ namespace ELVAZO.NetworkClient.Resources {
                                             }
                                         }
                                     }
-                                    if (curDOI != null && curDOI.InstalledApplications.Count > 0) {
-                                        cachedOfficeAppInfo.Add(curDOI);
+                                    if (versionInfo != null && versionInfo.InstalledApplications.Count > 0) {
+                                        cachedOfficeAppInfo.Add(versionInfo);
                                     }
                                 }
                             }
@@ -170,31 +170,31 @@ namespace ELVAZO.NetworkClient.Resources {
         public static OfficeSuiteVersionInformation GetOfficeSuiteVersionInformation() {
             if (cachedOfficeSuiteInfo == null) {
                 cachedOfficeSuiteInfo = new List<OfficeSuiteVersionInformation>();
-                string temporaeryString = null;
-                RegistryKey RegChildKey;
-                for (int bits_cycle = 0; bits_cycle < 2; bits_cycle++) {
+                string displayName = null;
+                RegistryKey programKey;
+                for (int searchBits = 0; searchBits < 2; searchBits++) {
                     string path = "";
-                    if (bits_cycle == 0) {
+                    if (searchBits == 0) {
                         path = REG_OFFICE_VERSION_6432;
                     }
-                    else if (bits_cycle == 1) {
+                    else if (searchBits == 1) {
                         path = REG_OFFICE_VERSION_32;
                     }
                     using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default)) {
-                        using (RegistryKey regvaluekey = baseKey.OpenSubKey(path)) {
-                            if (regvaluekey != null) {
-                                foreach (string regString in regvaluekey.GetSubKeyNames()) {
-                                    if (!regString.Contains("{")) {
-                                        RegChildKey = regvaluekey.OpenSubKey(regString);
-                                        if (RegChildKey != null) {
-                                            temporaeryString = RegChildKey.GetValue("DisplayName") as string;
-                                            if (temporaeryString != null && temporaeryString.Contains("Microsoft Office")) {
-                                                var an = new OfficeSuiteVersionInformation();
-                                                an.DisplayName = temporaeryString;
-                                                an.DisplayVersion = RegChildKey.GetValue("DisplayVersion") as string;
-                                                cachedOfficeSuiteInfo.Add(an);
+                        using (RegistryKey uninstallKey = baseKey.OpenSubKey(path)) {
+                            if (uninstallKey != null) {
+                                foreach (string programKeyName in uninstallKey.GetSubKeyNames()) {
+                                    if (!programKeyName.Contains("{")) {
+                                        programKey = uninstallKey.OpenSubKey(programKeyName);
+                                        if (programKey != null) {
+                                            displayName = programKey.GetValue("DisplayName") as string;
+                                            if (displayName != null && displayName.Contains("Microsoft Office")) {
+                                                var suiteInfo = new OfficeSuiteVersionInformation();
+                                                suiteInfo.DisplayName = displayName;
+                                                suiteInfo.DisplayVersion = programKey.GetValue("DisplayVersion") as string;
+                                                cachedOfficeSuiteInfo.Add(suiteInfo);
                                             }
-                                            RegChildKey.Dispose();
+                                            programKey.Dispose();
                                         }
                                     }
                                 }

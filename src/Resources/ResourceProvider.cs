@@ -82,22 +82,22 @@ namespace ELVAZO.NetworkClient.Resources
                 }
 
                 int posParam;
-                int posParam1;
-                int posParam2;
-                int posParam3;
+                int posFirstDash;
+                int posSecondDash;
+                int posEnd;
 
                 if (commandLine.IndexOf("/P=") > 0)
                 {
                     posParam = commandLine.IndexOf("/P=");
-                    posParam1 = commandLine.IndexOf("-", posParam + 1);
-                    posParam2 = commandLine.IndexOf("-", posParam1 + 1);
-                    posParam3 = commandLine.Length + 1;
-                    if (posParam3 == -1) posParam3 = commandLine.Length + 1;
-                    if (posParam > 0 && posParam1 > posParam && posParam2 > posParam1)
+                    posFirstDash = commandLine.IndexOf("-", posParam + 1);
+                    posSecondDash = commandLine.IndexOf("-", posFirstDash + 1);
+                    posEnd = commandLine.Length + 1;
+                    if (posEnd == -1) posEnd = commandLine.Length + 1;
+                    if (posParam > 0 && posFirstDash > posParam && posSecondDash > posFirstDash)
                     {
-                        sessionData.LoginUserId = commandLine.Substring(posParam + 3, posParam1 - posParam - 3);
-                        sessionData.LoginPassword = commandLine.Substring(posParam1 + 1, posParam2 - posParam1 - 1);
-                        String serverconfig = commandLine.Substring(posParam2 + 1, posParam3 - posParam2 - 2);
+                        sessionData.LoginUserId = commandLine.Substring(posParam + 3, posFirstDash - posParam - 3);
+                        sessionData.LoginPassword = commandLine.Substring(posFirstDash + 1, posSecondDash - posFirstDash - 1);
+                        String serverconfig = commandLine.Substring(posSecondDash + 1, posEnd - posSecondDash - 2);
                         sessionData.ConfigClient = VB6Environement.ReadConfiguration(serverconfig);
                     }
                 }
@@ -438,7 +438,7 @@ namespace ELVAZO.NetworkClient.Resources
         #region VB6 Konfigurationen
         public static ConfigPresentation VB6ReadPresentationConfiguration(SessionData sessionData)
         {
-            ConfigPresentation footerConfig = null;
+            ConfigPresentation presentationConfig = null;
 
             // Feature Prüfen... Kommando kann der Server ohne Konfiguration... Dann muss es hier nicht geladen werden
             // Wenn keine Konfiguration benötigt wird, bleibt der Wert auf NULL bzw wird der Legacy Server unterstützt
@@ -446,16 +446,16 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 try
                 {
-                    footerConfig = VB6Environement.ReadPresentationConfiguration(sessionData.ConfigClient.Name);
+                    presentationConfig = VB6Environement.ReadPresentationConfiguration(sessionData.ConfigClient.Name);
                 }
                 catch (Exception ex)
                 {
                     logger.DebugException(ex, "Keine oder ungültige Maskendarstellungskonfiguration für aktuelle Session");
-                    footerConfig = new ConfigPresentation();
+                    presentationConfig = new ConfigPresentation();
                 }
             }
 
-            return footerConfig;
+            return presentationConfig;
         }
 
         public static void VB6WritePresentationConfig(SessionData sessionData, ConfigPresentation presentationConfig)
@@ -545,7 +545,7 @@ namespace ELVAZO.NetworkClient.Resources
         }
 
         #endregion
-        #region Zeitausfühungsdienste
+        #region Befehlsausführung
 
         public static void ExecuteCommand(SessionData sessionData, String command)
         {
@@ -589,14 +589,14 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 String filename = command;
                 String arguments = "";
-                bool isSpace = false;
+                bool inQuotes = false;
                 for (int i = 0; i < command.Length; i++)
                 {
                     if (command[i] == '"')
                     {
-                        isSpace = isSpace ? false : true;
+                        inQuotes = inQuotes ? false : true;
                     }
-                    else if (command[i] == ' ' && !isSpace)
+                    else if (command[i] == ' ' && !inQuotes)
                     {
                         filename = command.Substring(0, i);
                         if (command.Length > (i + 1))
@@ -676,9 +676,9 @@ namespace ELVAZO.NetworkClient.Resources
         /// <summary>
         /// Liefert das Sessiontempverzeichnis, wenn es noch nicht vorhanden ist wird es erstellt
         /// </summary>
-        private static String GetSessionTempDir(String serverAdress, String library, String userid)
+        private static String GetSessionTempDir(String serverAddress, String library, String userid)
         {
-            String sessionTempDir = Path.Combine(PATH_DIASTEMPDIR, serverAdress + "_" + library + "_" + userid);
+            String sessionTempDir = Path.Combine(PATH_DIASTEMPDIR, serverAddress + "_" + library + "_" + userid);
             if (!Directory.Exists(sessionTempDir))
             {
                 Directory.CreateDirectory(sessionTempDir);
@@ -911,16 +911,16 @@ namespace ELVAZO.NetworkClient.Resources
         public static String CreateShellLinkFromMenufileItemInTemp(SessionData session, MenufileItem item)
         {
             String tempDir = GetSessionTempDir(session);
-            String elvazoPgmFile = item.Program + "-" + item.ProgramMode + "-" + item.Ubidx;
-            String elvazoPgmPath = Path.Combine(tempDir, elvazoPgmFile);
+            String commandLine = item.Program + "-" + item.ProgramMode + "-" + item.Ubidx;
+            String elvazoPgmPath = Path.Combine(tempDir, commandLine);
 
             String desc = item.Beschreibung;
-            for (Int32 added = 0; added < desc.Length; added++)
+            for (Int32 i = 0; i < desc.Length; i++)
             {
-                if (Path.GetInvalidFileNameChars().Contains(desc[added]))
+                if (Path.GetInvalidFileNameChars().Contains(desc[i]))
                 {
-                    desc = desc.Remove(added, 1);
-                    added--;
+                    desc = desc.Remove(i, 1);
+                    i--;
                 }
             }
 
@@ -930,7 +930,7 @@ namespace ELVAZO.NetworkClient.Resources
             shortcut.ShortCutFile = linkPath; //Required
             shortcut.Description = item.Beschreibung;
             shortcut.Target = Assembly.GetEntryAssembly().Location;
-            shortcut.Arguments = elvazoPgmFile;
+            shortcut.Arguments = commandLine;
             shortcut.DisplayMode = ShellLink.LinkDisplayMode.edmNormal;
             if (item.Icon != null)
             {
