@@ -140,15 +140,15 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
         {
           var config = new ConfigClient();
 
-          using (var hkmain = hkcu.OpenSubKey(name, false))
+          using (var hkconfig = hkcu.OpenSubKey(name, false))
           {
             config.Name = name;
-            config.ServerAddress = Convert.ToString(hkmain.GetValue("IP"));
+            config.ServerAddress = Convert.ToString(hkconfig.GetValue("IP"));
             // A missing Port value converts to 0.
-            config.Port = Convert.ToInt32(hkmain.GetValue("Port"), NumberFormatInfo.InvariantInfo);
-            config.Library = Convert.ToString(hkmain.GetValue("Library"));
+            config.Port = Convert.ToInt32(hkconfig.GetValue("Port"), NumberFormatInfo.InvariantInfo);
+            config.Library = Convert.ToString(hkconfig.GetValue("Library"));
             // Only the string "1" counts as SSL on.
-            config.UseSsl = Convert.ToString(hkmain.GetValue("UseSSL")) == "1";
+            config.UseSsl = Convert.ToString(hkconfig.GetValue("UseSSL")) == "1";
           }
 
           using (var hktemp = hkcu.OpenSubKey(REG_CLIENT_TEMP, false))
@@ -182,8 +182,8 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           {
             // The configuration names are the value names under "*MAIN"; their values are not
             // read. A missing "*MAIN" key gives an empty list.
-            string[] args = hkmain?.GetValueNames() ?? new string[0];
-            foreach(string configName in args)
+            string[] configNames = hkmain?.GetValueNames() ?? new string[0];
+            foreach(string configName in configNames)
             {
               var configClient = ReadConfiguration(configName);
               if (configClient != null)
@@ -264,20 +264,20 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
         if (hkcu != null)
         {
-          using (var hkmain = hkcu.OpenSubKey(name, false))
+          using (var hkconfig = hkcu.OpenSubKey(name, false))
           {
             using (var hkmod = hkcu.OpenSubKey(REG_CLIENT_WINMOD, false))
             {
-              presentationConfig.FontNormal = (string)hkmain.GetValue("FontNormal", "Segoe UI");
-              presentationConfig.FontFixed = (string)hkmain.GetValue("FontFixed", "Lucida Console");
+              presentationConfig.FontNormal = (string)hkconfig.GetValue("FontNormal", "Segoe UI");
+              presentationConfig.FontFixed = (string)hkconfig.GetValue("FontFixed", "Lucida Console");
               // Written as an invariant string, so reading it back uses invariant parsing to keep
               // the decimal point independent of locale.
-              presentationConfig.FontSizeDelta = Convert.ToSingle(hkmain.GetValue("FontSizeDelta", 0f), NumberFormatInfo.InvariantInfo);
-              presentationConfig.RecognitionText = (string)hkmain.GetValue("TitText");
-              if (Convert.ToInt16(hkmain.GetValue("ColorShow"), NumberFormatInfo.InvariantInfo) > 0)
+              presentationConfig.FontSizeDelta = Convert.ToSingle(hkconfig.GetValue("FontSizeDelta", 0f), NumberFormatInfo.InvariantInfo);
+              presentationConfig.RecognitionText = (string)hkconfig.GetValue("TitText");
+              if (Convert.ToInt16(hkconfig.GetValue("ColorShow"), NumberFormatInfo.InvariantInfo) > 0)
               {
                 // Color is an OLE colour integer, the form ColorTranslator reads and writes.
-                presentationConfig.RecognitionColor = ColorTranslator.FromOle(Convert.ToInt32(hkmain.GetValue("Color"), NumberFormatInfo.InvariantInfo));
+                presentationConfig.RecognitionColor = ColorTranslator.FromOle(Convert.ToInt32(hkconfig.GetValue("Color"), NumberFormatInfo.InvariantInfo));
               }
 
               if (hkmod != null)
@@ -304,20 +304,20 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
     {
       using (var hkcu = Registry.CurrentUser.CreateSubKey(REG_BASEKEY))
       {
-        using (var hkmain = hkcu.CreateSubKey(name))
+        using (var hkconfig = hkcu.CreateSubKey(name))
         {          
           using (var hkmod = hkcu.CreateSubKey(REG_CLIENT_WINMOD))
           {
-            hkmain.SetValue("FontNormal", presentationConfig.FontNormal ?? "");
-            hkmain.SetValue("FontFixed", presentationConfig.FontFixed ?? "");
-            hkmain.SetValue("FontSizeDelta", presentationConfig.FontSizeDelta.ToString(NumberFormatInfo.InvariantInfo));
-            hkmain.SetValue("TitText", presentationConfig.RecognitionText ?? "", RegistryValueKind.String);
+            hkconfig.SetValue("FontNormal", presentationConfig.FontNormal ?? "");
+            hkconfig.SetValue("FontFixed", presentationConfig.FontFixed ?? "");
+            hkconfig.SetValue("FontSizeDelta", presentationConfig.FontSizeDelta.ToString(NumberFormatInfo.InvariantInfo));
+            hkconfig.SetValue("TitText", presentationConfig.RecognitionText ?? "", RegistryValueKind.String);
             // ColorShow records whether a colour is set; when it is not, the old Color value is
             // left in place but ignored on read.
-            hkmain.SetValue("ColorShow", presentationConfig.RecognitionColor.HasValue ? "1" : "0", RegistryValueKind.String);
+            hkconfig.SetValue("ColorShow", presentationConfig.RecognitionColor.HasValue ? "1" : "0", RegistryValueKind.String);
             if (presentationConfig.RecognitionColor.HasValue)
             {
-              hkmain.SetValue("Color", ColorTranslator.ToOle(presentationConfig.RecognitionColor.Value).ToString(NumberFormatInfo.InvariantInfo), RegistryValueKind.String);
+              hkconfig.SetValue("Color", ColorTranslator.ToOle(presentationConfig.RecognitionColor.Value).ToString(NumberFormatInfo.InvariantInfo), RegistryValueKind.String);
             }
             if (string.IsNullOrEmpty(presentationConfig.FullscreenDevice))
             {
@@ -353,7 +353,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
       // Settings are stored per mask under the value name "program/mask" of the last open screen.
       // This throws if no screen is open.
-      string subkeyRecord = sessionData.Screens.Last().ProgramName + "/" + sessionData.Screens.Last().MaskName;
+      string valueName = sessionData.Screens.Last().ProgramName + "/" + sessionData.Screens.Last().MaskName;
       // The registry subkey is keyed by the first three characters of the invariant version
       // string, so column and container layouts are kept apart per version. Example: version 4.12
       // gives "*COLUMNS-4.1". A version string shorter than three characters throws.
@@ -375,12 +375,12 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           {
             if (hkcts != null)
             {
-              presentationConfig.ContainerSize = Convert.ToInt32(hkcts.GetValue(subkeyRecord, -1), NumberFormatInfo.InvariantInfo);
+              presentationConfig.ContainerSize = Convert.ToInt32(hkcts.GetValue(valueName, -1), NumberFormatInfo.InvariantInfo);
             }
 
             if (hkcol != null)
             {
-              var value = hkcol.GetValue(subkeyRecord);
+              var value = hkcol.GetValue(valueName);
               if (value != null)
               {
                 // Stored column numbers are 1-based and become 0-based here. "3,1,2" reads as
@@ -391,7 +391,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
             if (hkcon != null)
             {
-              var value = hkcon.GetValue(subkeyRecord);
+              var value = hkcon.GetValue(valueName);
               if (value != null)
               {
                 // The stored list ends with a tab, so the split leaves a trailing empty entry;
@@ -400,7 +400,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
                 // Erst die Positionen der Spaltengrößen bzgl. der ColumnOrders anpassen
                 var columnOrders = presentationConfig.ColumnOrders.ToList();
                 
-                var ColumnSizes = new List<int>();
+                var columnSizes = new List<int>();
 
                 // Sizes are stored in display order; this loop rebuilds them in logical column
                 // order. For logical column i, its display slot is the index of i in ColumnOrders.
@@ -411,27 +411,27 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
                   var index = columnOrders.IndexOf(i);
                   if (index > -1 && index < sizes.Count)
                   {
-                    ColumnSizes.Add(sizes[index]);
+                    columnSizes.Add(sizes[index]);
                   }
                 }
 
-                presentationConfig.ColumnSizes = ColumnSizes.ToArray();
+                presentationConfig.ColumnSizes = columnSizes.ToArray();
               }
             }
 
             if (hkgro != null)
             {
-              presentationConfig.ExpandRecords = (string)hkgro.GetValue(subkeyRecord, "0") == "1";
+              presentationConfig.ExpandRecords = (string)hkgro.GetValue(valueName, "0") == "1";
             }
 
             if (hkint != null)
             {
-              presentationConfig.RefreshTimer = Convert.ToInt32(hkint.GetValue(subkeyRecord, 0), NumberFormatInfo.InvariantInfo);
+              presentationConfig.RefreshTimer = Convert.ToInt32(hkint.GetValue(valueName, 0), NumberFormatInfo.InvariantInfo);
             }
 
             if (hkwin != null)
             {
-              var value = hkwin.GetValue(subkeyRecord);
+              var value = hkwin.GetValue(valueName);
               if (value != null)
               {
                 // The tab-separated fields are, in order: columns, rows, width, height, content
@@ -502,9 +502,9 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
       {
         using (var hkcu = Registry.CurrentUser.CreateSubKey(REG_OSP_BASEKEY))
         {
-          using (var hkmain = hkcu.CreateSubKey(REG_OSP_DEFAULT))
+          using (var hkdefault = hkcu.CreateSubKey(REG_OSP_DEFAULT))
           {
-            hkmain.SetValue("Config", configClient.Name);
+            hkdefault.SetValue("Config", configClient.Name);
           }
         }
       }
@@ -512,7 +512,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
     public static void WriteMaskPresentationConfig(SessionData sessionData, ConfigPresentationMask maskPresentationConfig)
     {
-      string subkeyRecord = sessionData.Screens.Last().ProgramName + "/" + sessionData.Screens.Last().MaskName;
+      string valueName = sessionData.Screens.Last().ProgramName + "/" + sessionData.Screens.Last().MaskName;
       string subkeyColumns = REG_CLIENT_COLUMNS + "-" + sessionData.SessionVersionElvazo.ToString(NumberFormatInfo.InvariantInfo).Substring(0, 3);
       string subkeyContainers = REG_CLIENT_CONTAINERS + "-" + sessionData.SessionVersionElvazo.ToString(NumberFormatInfo.InvariantInfo).Substring(0, 3);
 
@@ -527,45 +527,44 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
           hkwin = hkcu.CreateSubKey(REG_CLIENT_WINDOWS),
           hkfld = hkcu.CreateSubKey(REG_CLIENT_FIELDTIPS))
             {
-          hkcts.SetValue(subkeyRecord, Convert.ToString(maskPresentationConfig.ContainerSize), RegistryValueKind.String);
+          hkcts.SetValue(valueName, Convert.ToString(maskPresentationConfig.ContainerSize), RegistryValueKind.String);
 
           if (maskPresentationConfig.ColumnOrders != null && maskPresentationConfig.ColumnOrders.Length > 0)
           {
             var value = new System.Text.StringBuilder();
-            int maxi = maskPresentationConfig.ColumnOrders.Length;
-            for (int i = 0; i < maxi; i++)
+            int columnCount = maskPresentationConfig.ColumnOrders.Length;
+            for (int i = 0; i < columnCount; i++)
             {
-              value.Append((maskPresentationConfig.ColumnOrders[i] + 1).ToString(NumberFormatInfo.InvariantInfo) + (i < maxi - 1 ? "," : ""));
+              value.Append((maskPresentationConfig.ColumnOrders[i] + 1).ToString(NumberFormatInfo.InvariantInfo) + (i < columnCount - 1 ? "," : ""));
             }
 
-            hkcol.SetValue(subkeyRecord, value.ToString());
+            hkcol.SetValue(valueName, value.ToString());
 
             if (maskPresentationConfig.ColumnSizes != null && maskPresentationConfig.ColumnSizes.Length > 0)
             {
-              var ColumnSizes = new List<int>();
+              var columnSizes = new List<int>();
               // This is the reverse of the read: slot i receives the size of the logical column
               // shown there, so the read-back yields the same logical sizes. A ColumnOrders entry
               // at or beyond ColumnSizes.Length throws.
               for (int i = 0; i < Math.Min(maskPresentationConfig.ColumnOrders.Length, maskPresentationConfig.ColumnSizes.Length); i++)
               {
-                ColumnSizes.Add(maskPresentationConfig.ColumnSizes[maskPresentationConfig.ColumnOrders[i]]);
+                columnSizes.Add(maskPresentationConfig.ColumnSizes[maskPresentationConfig.ColumnOrders[i]]);
               }
 
-              // These values are twips, despite the variable name.
-              var sizesAsPixels = ColumnSizes.ConvertAll(x => (int)Support.PixelsToTwipsX(x));
+              var sizesAsTwips = columnSizes.ConvertAll(x => (int)Support.PixelsToTwipsX(x));
               // The trailing tab matches the layout the reader expects, a terminating empty field.
-              hkcon.SetValue(subkeyRecord, string.Join("\t", sizesAsPixels) + "\t");
+              hkcon.SetValue(valueName, string.Join("\t", sizesAsTwips) + "\t");
             }
           }
 
-          hkgro.SetValue(subkeyRecord, maskPresentationConfig.ExpandRecords ? "1" : "0", RegistryValueKind.String);
-          hkint.SetValue(subkeyRecord, Convert.ToString(maskPresentationConfig.RefreshTimer), RegistryValueKind.String);
+          hkgro.SetValue(valueName, maskPresentationConfig.ExpandRecords ? "1" : "0", RegistryValueKind.String);
+          hkint.SetValue(valueName, Convert.ToString(maskPresentationConfig.RefreshTimer), RegistryValueKind.String);
 
           // This writes the same nine fields in the same order the reader parses them; change both
           // together.
-          var sizes = new[] { maskPresentationConfig.NumberOfColumns.ToString(), maskPresentationConfig.NumberOfRows.ToString(), Convert.ToInt32(Support.PixelsToTwipsX(maskPresentationConfig.WindowSize.Width - deltaOldWindowSize.Width), NumberFormatInfo.InvariantInfo).ToString(), Convert.ToInt32(Support.PixelsToTwipsY(maskPresentationConfig.WindowSize.Height - deltaOldWindowSize.Height), NumberFormatInfo.InvariantInfo).ToString(), maskPresentationConfig.ContentWidth.ToString(), maskPresentationConfig.ContentHeight.ToString(), Convert.ToInt32(Support.PixelsToTwipsX(maskPresentationConfig.WindowPosition.X), NumberFormatInfo.InvariantInfo).ToString(), Convert.ToInt32(Support.PixelsToTwipsY(maskPresentationConfig.WindowPosition.Y), NumberFormatInfo.InvariantInfo).ToString(), maskPresentationConfig.Fenstermodus.ToString() };
+          var windowFields = new[] { maskPresentationConfig.NumberOfColumns.ToString(), maskPresentationConfig.NumberOfRows.ToString(), Convert.ToInt32(Support.PixelsToTwipsX(maskPresentationConfig.WindowSize.Width - deltaOldWindowSize.Width), NumberFormatInfo.InvariantInfo).ToString(), Convert.ToInt32(Support.PixelsToTwipsY(maskPresentationConfig.WindowSize.Height - deltaOldWindowSize.Height), NumberFormatInfo.InvariantInfo).ToString(), maskPresentationConfig.ContentWidth.ToString(), maskPresentationConfig.ContentHeight.ToString(), Convert.ToInt32(Support.PixelsToTwipsX(maskPresentationConfig.WindowPosition.X), NumberFormatInfo.InvariantInfo).ToString(), Convert.ToInt32(Support.PixelsToTwipsY(maskPresentationConfig.WindowPosition.Y), NumberFormatInfo.InvariantInfo).ToString(), maskPresentationConfig.Fenstermodus.ToString() };
 
-          hkwin.SetValue(subkeyRecord, string.Join("\t", sizes), RegistryValueKind.String);
+          hkwin.SetValue(valueName, string.Join("\t", windowFields), RegistryValueKind.String);
         }
       }
     }
@@ -673,14 +672,14 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
       return recentItems.ToArray();
     }
 
-    public static void WriteMenuRecentItems(MenufileItem[] menufileItem)
+    public static void WriteMenuRecentItems(MenufileItem[] recentItems)
     {
       using (var hkcu = Registry.CurrentUser.CreateSubKey(REG_BASEKEY))
       {
         using (var hkmen = hkcu.CreateSubKey(REG_CLIENT_MENUTREE))
         {
           var items = new System.Text.StringBuilder();
-          foreach (var recentItem in menufileItem)
+          foreach (var recentItem in recentItems)
           {
             items.Append(recentItem.Beschreibung);
             items.Append("@");
@@ -704,11 +703,11 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
     {
       // The install path is read from the 32-bit view of the local machine hive, so a 64-bit
       // process finds the same key as a 32-bit installer.
-      using (var hkcu = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(REG_INSTALLKEY))
+      using (var hkinstall = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(REG_INSTALLKEY))
       {
-        if (hkcu != null)
+        if (hkinstall != null)
         {
-          return Convert.ToString(hkcu.GetValue("Path"));
+          return Convert.ToString(hkinstall.GetValue("Path"));
         }
 
         // A missing install key gives an empty path, so the client path combines to the bare file
