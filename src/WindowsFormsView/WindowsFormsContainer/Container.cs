@@ -115,7 +115,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
         private Font fontStrikethrough = null;
         private Font fontBold = null;
         private bool descending = false;
-        private SizeF blackCharSize = SizeF.Empty;
+        private SizeF blankCharSize = SizeF.Empty;
         private int borderSize = 1;
         private int headerHeight = 0;
         private int arrowWidth = 0;
@@ -139,7 +139,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
         {
             this.columnOrdered = null;
 
-            // Runs first because the fonts, blackCharSize and headerHeight it sets are used by
+            // Runs first because the fonts, blankCharSize and headerHeight it sets are used by
             // every later measurement.
             this.CalcDefaultSizes();
             this.columnInfos.Clear();
@@ -318,7 +318,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
         /// the first record is selected or the list is empty, and the last top-level record when
         /// nothing is selected.
         /// </summary>
-        public ScreenRecord GetLastSelectedFollowUpRecord()
+        public ScreenRecord GetRecordBeforeSelection()
         {
             return this.orderedRecords.TakeWhile(x => this.recordInfos[x].IsVisible && !this.recordInfos[x].Selected).LastOrDefault();
         }
@@ -498,12 +498,12 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             // Same rule as in UpdateSizeAndScrollBars, where the horizontal bar is hidden while
             // Maximum is below LargeChange.
             bool horizontalScrollBarVisible = this.hScrollBar.Maximum >= this.hScrollBar.LargeChange;
-            int usedHeight = rawHeight - this.headerHeight - (horizontalScrollBarVisible ? this.hScrollBar.Height : 0);
-            usedHeight += offsetToAdd;  // add configured offset for finetuning
+            int usableHeight = rawHeight - this.headerHeight - (horizontalScrollBarVisible ? this.hScrollBar.Height : 0);
+            usableHeight += offsetToAdd;  // add configured offset for finetuning
             
             // now check the container "type" - 1-lined records
-            // therefore calculate maximum text block width
-            int maxWidthTextFileRecord = Math.Max(
+            // therefore calculate maximum image width
+            int maxImageWidth = Math.Max(
                 this.columnInfos.Max(x => x.Key.DataType == DataType.Memo
                     ? x.Value.CurrentWidth
                     : 0) 
@@ -514,8 +514,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             // image rows as tall as the widest Memo column. Example: padding 2 and 2, a line
             // height of 13 and no Memo column give 17 pixels per row, so 200 usable pixels hold 11
             // rows.
-            int oneLineRecordHeight = (int)Math.Ceiling(this.CellPadding.Top + Math.Max(this.blackCharSize.Height, maxWidthTextFileRecord) + this.CellPadding.Bottom);
-            int numberOfLines = usedHeight / oneLineRecordHeight;
+            int oneLineRecordHeight = (int)Math.Ceiling(this.CellPadding.Top + Math.Max(this.blankCharSize.Height, maxImageWidth) + this.CellPadding.Bottom);
+            int numberOfLines = usableHeight / oneLineRecordHeight;
             return numberOfLines;
         }
 
@@ -593,17 +593,17 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 {
                     // The rectangle is relative to the rows area, as vScrollBar.Value is, so these
                     // are the record's edges within the view.
-                    int minOfCurrentRecordCell = rectOfCurrentRecord.Value.Top - this.vScrollBar.Value;
-                    int maxOfCurrentRecordCell = rectOfCurrentRecord.Value.Bottom - this.vScrollBar.Value;
-                    if (minOfCurrentRecordCell < 0)
+                    int recordTop = rectOfCurrentRecord.Value.Top - this.vScrollBar.Value;
+                    int recordBottom = rectOfCurrentRecord.Value.Bottom - this.vScrollBar.Value;
+                    if (recordTop < 0)
                     {
-                        this.vScrollBar.Value += minOfCurrentRecordCell;
+                        this.vScrollBar.Value += recordTop;
                     }
                     // The bottom edge is compared with the rows area height, which is the panel
                     // minus the header.
-                    if (maxOfCurrentRecordCell > this.panel.Height - this.headerHeight)
+                    if (recordBottom > this.panel.Height - this.headerHeight)
                     {
-                        this.vScrollBar.Value += maxOfCurrentRecordCell - (this.panel.Height - this.headerHeight);
+                        this.vScrollBar.Value += recordBottom - (this.panel.Height - this.headerHeight);
                     }
                 }
             }
@@ -666,7 +666,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 Trimming = StringTrimming.EllipsisCharacter,
                 Alignment = StringAlignment.Far
             };
-            StringFormat autoCenterCenterFormat = new StringFormat()
+            StringFormat glyphFormat = new StringFormat()
             { 
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center 
@@ -753,8 +753,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     // lineX is the middle of the expanding area and lineY the vertical middle of
                     // the row, where the tree lines meet.
                     int lineX = tmpX + this.expandingAreaWidth / 2 - 1;
-                    int lineDiv = ri.CurrentHeight / 2;
-                    int lineY = tmpY + lineDiv - 1;
+                    int halfRowHeight = ri.CurrentHeight / 2;
+                    int lineY = tmpY + halfRowHeight - 1;
 
                     // Ausklappzeichen:
                     if (!ri.IsSubRecord && sr.SubRecords.Count > 0)
@@ -767,9 +767,9 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             // 20 high, give 10 + 40 − 10 = 40, so the line ends in the middle of
                             // the second sub-record. Sub-records are visible exactly while their
                             // parent is expanded.
-                            int lateRecordCenter = lineDiv + sr.SubRecords.Sum(s => this.recordInfos[s].CurrentHeight);
-                            lateRecordCenter = lateRecordCenter - this.recordInfos[sr.SubRecords.Last()].CurrentHeight / 2;
-                            e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, (float)lineX, (float)lineY, (float)lineX, lineY + lateRecordCenter);
+                            int lastSubRecordOffset = halfRowHeight + sr.SubRecords.Sum(s => this.recordInfos[s].CurrentHeight);
+                            lastSubRecordOffset = lastSubRecordOffset - this.recordInfos[sr.SubRecords.Last()].CurrentHeight / 2;
+                            e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, (float)lineX, (float)lineY, (float)lineX, lineY + lastSubRecordOffset);
 
                             if (opened != null)
                             {
@@ -778,7 +778,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             else
                             {
                                 // Without visual styles, a text sign stands in for the glyph.
-                                e.Graphics.DrawString("-", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX, tmpY, this.expandingAreaWidth, ri.CurrentHeight), autoCenterCenterFormat);
+                                e.Graphics.DrawString("-", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX, tmpY, this.expandingAreaWidth, ri.CurrentHeight), glyphFormat);
                             }       
             }
             else
@@ -789,7 +789,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             }
                             else
                             {
-                                e.Graphics.DrawString("+", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX, tmpY, this.expandingAreaWidth, ri.CurrentHeight), autoCenterCenterFormat);
+                                e.Graphics.DrawString("+", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX, tmpY, this.expandingAreaWidth, ri.CurrentHeight), glyphFormat);
 						}
                     }
                     }
@@ -807,8 +807,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     ScreenColumn sc = this.orderedColumns[i];
                     ColumnInfo ci = this.columnInfos[sc];
                     // Model column index, used for the cell lookup.
-                    int visualDataElementIndex = this.ScreenContainer.Columns.IndexOf(sc);
-                    if (sr.Cells.Count <= visualDataElementIndex)
+                    int columnIndex = this.ScreenContainer.Columns.IndexOf(sc);
+                    if (sr.Cells.Count <= columnIndex)
                     {
                         // empty NCs occur when EditController.RegisterForEvents is not activated
                         // and the model is not updated - empty container could be emerged.
@@ -816,7 +816,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                         continue;
                     }
 
-                    ScreenCell sz = sr.Cells[visualDataElementIndex];
+                    ScreenCell cell = sr.Cells[columnIndex];
                     int cellWidth = ci.CurrentWidth - this.CellPadding.Left - this.CellPadding.Right;
 
                     if (sc.DataType == DataType.Memo)
@@ -827,13 +827,13 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             tmpX += ci.CurrentWidth;
                             continue;
                         }
-                        if (sz.Image != null && sz.Image.OriginalImage != null)
+                        if (cell.Image != null && cell.Image.OriginalImage != null)
                         {
-                            if (sz.Image.IsIcon)
+                            if (cell.Image.IsIcon)
                             {
                                 // Picks the icon for the smaller side of the cell and draws it at
                                 // its own size, unstretched.
-                                Icon icon = sz.Image.OriginalImage.Icon.GetIconBySize(Math.Min(cellWidth, cellHeight));
+                                Icon icon = cell.Image.OriginalImage.Icon.GetIconBySize(Math.Min(cellWidth, cellHeight));
                                 if (icon != null)
                                 {
                                     e.Graphics.DrawIconUnstretched(icon, new Rectangle(tmpX + this.CellPadding.Left, tmpY + this.CellPadding.Top, icon.Width, icon.Height));
@@ -844,7 +844,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                                 // Images are only scaled down, keeping their aspect ratio.
                                 // Example: a 200×100 image in a 50×40 cell gives ratios 0.25 and
                                 // 0.4, so it is drawn at 50×25.
-                                Image image = sz.Image.GetImage(256, 256);
+                                Image image = cell.Image.GetImage(256, 256);
                                 if (image != null)
                                 {
                                     float widthRatio = Math.Min((float)cellWidth / (float)image.Width, 1);
@@ -880,7 +880,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                                 tmpFormat = centerFormat;
                                 break;
                         }
-                        switch (sz.Effect)
+                        switch (cell.Effect)
                         {
                             case ScreenCellEffect.None:
                                 tmpFont = this.Font;
@@ -906,7 +906,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                         if (cellWidth > 0)
                         {
                             // Text is trimmed, kept on one line and cut off with an ellipsis.
-                            e.Graphics.DrawString(sz.Text.ToString().Trim(), tmpFont, new SolidBrush(foreColor), 
+                            e.Graphics.DrawString(cell.Text.ToString().Trim(), tmpFont, new SolidBrush(foreColor), 
                                 new RectangleF(tmpX + this.CellPadding.Left, (float)(tmpY + this.CellPadding.Top), 
                                     cellWidth, cellHeight), tmpFormat);
                         }
@@ -1109,14 +1109,14 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             // Ein tiefschwarzer Umweg, um ein in Wahrheit gar nicht vorhandenes Drag&Drop zu starten
             if (this.startColumnDraggingPoint != null)
             {
-                Point tmp = e.Location;
+                Point distance = e.Location;
                 // This is the per-axis difference between the mouse-down point and the current
                 // point, taken on absolute coordinates. A drag starts once either axis exceeds 3
                 // pixels.
-                tmp = new Point(Math.Abs(tmp.X) * -1, Math.Abs(tmp.Y) * -1);
-                tmp.Offset(new Point(Math.Abs(this.startColumnDraggingPoint.Value.X), Math.Abs(this.startColumnDraggingPoint.Value.Y)));
+                distance = new Point(Math.Abs(distance.X) * -1, Math.Abs(distance.Y) * -1);
+                distance.Offset(new Point(Math.Abs(this.startColumnDraggingPoint.Value.X), Math.Abs(this.startColumnDraggingPoint.Value.Y)));
 
-                if (Math.Abs(tmp.X) > 3 || Math.Abs(tmp.Y) > 3)
+                if (Math.Abs(distance.X) > 3 || Math.Abs(distance.Y) > 3)
                 {
                     if (this.columnDragging == null)
                     {
@@ -1154,9 +1154,9 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
 
                 if (e.X - this.panel.Width >= -30)
                 {
-                    int tmp = (-30 - (e.X - this.panel.Width)) / 3;
-                    tmp = Math.Min(tmp * -1, this.hScrollBar.Maximum - this.hScrollBar.Value - this.hScrollBar.LargeChange);
-                    this.hScrollBar.Value = Math.Max(this.hScrollBar.Value + tmp, 0);
+                    int scrollStep = (-30 - (e.X - this.panel.Width)) / 3;
+                    scrollStep = Math.Min(scrollStep * -1, this.hScrollBar.Maximum - this.hScrollBar.Value - this.hScrollBar.LargeChange);
+                    this.hScrollBar.Value = Math.Max(this.hScrollBar.Value + scrollStep, 0);
                 }
 
                 // Drag&Drop-Event
@@ -1440,14 +1440,14 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     // The list is reversed so the same forward walk as in PageDown moves upward.
                     List<ScreenRecord> allRecords = this.FlattenOrderedScreenRecords().Where(x => this.recordInfos[x].IsVisible).Reverse().ToList();
                     int currentPos = allRecords.IndexOf(this.lastKeyRecord);
-                    // count is the number of rows from the moving end that fit, with calc starting
+                    // count is the number of rows from the moving end that fit, with heightSum starting
                     // at headerHeight and kept below the panel height minus headerHeight. Example:
                     // panel 200, header 20, rows 20 high: the sums 40 to 160 stay below 180, so
                     // the selection moves 7 rows. Near the end, the last row in walking direction
                     // is taken.
-                    int calc = this.headerHeight;
+                    int heightSum = this.headerHeight;
                     int count = allRecords.Skip(currentPos)
-                        .TakeWhile(x => (calc += this.recordInfos[x].CurrentHeight) < this.panel.Height - this.headerHeight).Count();
+                        .TakeWhile(x => (heightSum += this.recordInfos[x].CurrentHeight) < this.panel.Height - this.headerHeight).Count();
                     ScreenRecord next = null;
                     if (allRecords.Count - currentPos > count)
                     {
@@ -1484,9 +1484,9 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     }
                     List<ScreenRecord> allRecords = this.FlattenOrderedScreenRecords().Where(x => this.recordInfos[x].IsVisible).ToList();
                     int currentPos = allRecords.IndexOf(this.lastKeyRecord);
-                    int calc = this.headerHeight;
+                    int heightSum = this.headerHeight;
                     int count = allRecords.Skip(currentPos)
-                        .TakeWhile(x => (calc += this.recordInfos[x].CurrentHeight) < this.panel.Height - this.headerHeight).Count();
+                        .TakeWhile(x => (heightSum += this.recordInfos[x].CurrentHeight) < this.panel.Height - this.headerHeight).Count();
                     ScreenRecord next = null;
                     if (allRecords.Count - currentPos > count)
                     {
@@ -1600,8 +1600,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
         {
             base.OnMouseWheel(e);
 
-            int maxDataElementLength = Math.Max(this.columnInfos.Max(x => x.Key.DataType == DataType.Memo ? x.Value.CurrentWidth : 0) - this.CellPadding.Left - this.CellPadding.Right, 0);
-            int delta = (int)Math.Ceiling(this.CellPadding.Top + Math.Max(this.blackCharSize.Height, maxDataElementLength) + this.CellPadding.Bottom);
+            int maxImageWidth = Math.Max(this.columnInfos.Max(x => x.Key.DataType == DataType.Memo ? x.Value.CurrentWidth : 0) - this.CellPadding.Left - this.CellPadding.Right, 0);
+            int delta = (int)Math.Ceiling(this.CellPadding.Top + Math.Max(this.blankCharSize.Height, maxImageWidth) + this.CellPadding.Bottom);
             if (e.Delta > 0)
             {
                 // Every wheel notch, whatever the size of Delta, scrolls by the height of one
@@ -1789,10 +1789,10 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 // The size of one space in the current font. Its Height is the line height for
                 // headers, single-line rows and the expanding area; its Width is the unit for
                 // ScreenColumn.Width.
-                this.blackCharSize = g.MeasureString(" ", this.Font);
+                this.blankCharSize = g.MeasureString(" ", this.Font);
                 // Example: padding 3 and 3 with a line height of 13.6 gives a header of 3 + 14 + 3
                 // = 20.
-                this.headerHeight = this.HeaderPadding.Top + (int)Math.Ceiling(this.blackCharSize.Height) + this.HeaderPadding.Bottom;
+                this.headerHeight = this.HeaderPadding.Top + (int)Math.Ceiling(this.blankCharSize.Height) + this.HeaderPadding.Bottom;
             }
         }
 
@@ -1833,20 +1833,20 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     // The width is the largest of: Width character cells, the short header text
                     // (both plus header padding), MeasureColumnDefaultWidth, and the widest cell
                     // text plus cell padding.
-                    float width = column.Width * this.blackCharSize.Width;
-                    SizeF ss = graphics.MeasureString(column.TextSmall, this.Font);
-                    width = this.HeaderPadding.Left + Math.Max(ss.Width, width) + this.HeaderPadding.Right;
+                    float width = column.Width * this.blankCharSize.Width;
+                    SizeF headerSize = graphics.MeasureString(column.TextSmall, this.Font);
+                    width = this.HeaderPadding.Left + Math.Max(headerSize.Width, width) + this.HeaderPadding.Right;
                     width = Math.Max(width, this.MeasureColumnDefaultWidth(column.Width));
 
                     for (int i = 0; i < this.recordInfos.Count; i++)
                     {
                         ScreenRecord sr = this.recordInfos.ElementAt(i).Key;
-                        int counter = this.ScreenContainer.Columns.IndexOf(column);
-                        if (sr.Cells.Count > (counter))
+                        int columnIndex = this.ScreenContainer.Columns.IndexOf(column);
+                        if (sr.Cells.Count > (columnIndex))
                         {
-                            ScreenCell sc = sr.Cells[this.ScreenContainer.Columns.IndexOf(column)];
-                            SizeF s = graphics.MeasureString(sc.Text, this.Font);
-                            width = Math.Max(this.CellPadding.Left + s.Width + this.CellPadding.Right, width);
+                            ScreenCell cell = sr.Cells[this.ScreenContainer.Columns.IndexOf(column)];
+                            SizeF textSize = graphics.MeasureString(cell.Text, this.Font);
+                            width = Math.Max(this.CellPadding.Left + textSize.Width + this.CellPadding.Right, width);
                         }
                     }
                     ci.CurrentWidth = (int)Math.Ceiling(width);
@@ -1868,7 +1868,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 {
                     // The expanding area is as wide as one text line plus padding. It is set only
                     // for containers that have sub-records.
-                    this.expandingAreaWidth = this.CellPadding.Left + (int)Math.Ceiling(this.blackCharSize.Height) + this.CellPadding.Right;
+                    this.expandingAreaWidth = this.CellPadding.Left + (int)Math.Ceiling(this.blankCharSize.Height) + this.CellPadding.Right;
                 }
 
                 // Heights are computed for hidden sub-records too, so expanding needs no
@@ -1877,7 +1877,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 {
                     ScreenRecord sr = this.recordInfos.ElementAt(i).Key;
                     RecordInfo ri = this.recordInfos.ElementAt(i).Value;
-                    float maxStrLength = 0;
+                    float maxContentHeight = 0;
                     for (int j = 0; j < this.columnInfos.Count; j++)
                     {
                         ScreenColumn sc = this.columnInfos.ElementAt(j).Key;
@@ -1887,22 +1887,22 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             // A Memo column's content width counts as height, which makes image
                             // rows square. Example: a width of 40 with padding 2 and 2 gives a row
                             // height of 2 + 36 + 2 = 40.
-                            maxStrLength = Math.Max(ci.CurrentWidth - this.CellPadding.Left - this.CellPadding.Right, maxStrLength);
+                            maxContentHeight = Math.Max(ci.CurrentWidth - this.CellPadding.Left - this.CellPadding.Right, maxContentHeight);
                         }
                         else
                         {
-                            int counter = this.ScreenContainer.Columns.IndexOf(sc);
-                            if (sr.Cells.Count > counter)
+                            int columnIndex = this.ScreenContainer.Columns.IndexOf(sc);
+                            if (sr.Cells.Count > columnIndex)
                             {
-                                ScreenCell sz = sr.Cells[counter];
+                                ScreenCell cell = sr.Cells[columnIndex];
                                 // MeasureString height grows with each line break, so multi-line
                                 // text gets a taller row.
-                                SizeF q = g.MeasureString(sz.Text, this.Font);
-                                maxStrLength = Math.Max(q.Height, maxStrLength);
+                                SizeF textSize = g.MeasureString(cell.Text, this.Font);
+                                maxContentHeight = Math.Max(textSize.Height, maxContentHeight);
                             }
                         }
                     }
-                    ri.CurrentHeight = this.CellPadding.Top + (int)Math.Ceiling(maxStrLength) + this.CellPadding.Bottom;
+                    ri.CurrentHeight = this.CellPadding.Top + (int)Math.Ceiling(maxContentHeight) + this.CellPadding.Bottom;
                 }
             }
         }
@@ -1946,8 +1946,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 int rightDiff = ci.CurrentWidth / 2;
                 if (index > 0)
                 {
-                    ColumnInfo prevC = this.columnInfos[this.orderedColumns[index - 1]];
-                    leftDiff = prevC.CurrentWidth / 2;
+                    ColumnInfo prevInfo = this.columnInfos[this.orderedColumns[index - 1]];
+                    leftDiff = prevInfo.CurrentWidth / 2;
                 }
                 if (calcX + rightDiff >= posX && calcX - leftDiff <= posX)
                 {
@@ -1989,8 +1989,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
 
             foreach (ScreenRecord sr in record.SubRecords)
             {
-                RecordInfo rir = this.recordInfos[sr];
-                rir.IsVisible = ri.Expanded;
+                RecordInfo subRecordInfo = this.recordInfos[sr];
+                subRecordInfo.IsVisible = ri.Expanded;
             }
         }
 
@@ -2111,13 +2111,13 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 ColumnInfo ci = this.columnInfos[sc];
                 foreach (ScreenRecord sr in this.FlattenOrderedScreenRecords())
                 {
-                    int counter = this.ScreenContainer.Columns.IndexOf(sc);
-                    if (sr.Cells.Count > counter)
+                    int columnIndex = this.ScreenContainer.Columns.IndexOf(sc);
+                    if (sr.Cells.Count > columnIndex)
                     {
-                        ScreenCell sz = sr.Cells[counter];
-                        if (sz.Image != null)
+                        ScreenCell cell = sr.Cells[columnIndex];
+                        if (cell.Image != null)
                         {
-                            sz.Image.Reload += new EventHandler(this.Image_Reload);
+                            cell.Image.Reload += new EventHandler(this.Image_Reload);
                         }
                     }
                 }
