@@ -685,14 +685,14 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             bool containsFocus = this.containsFocus ?? this.panel.ContainsFocus;
 
             // Hinweis: In dieser Methode Offsetwerte negieren
-            int tmpX = this.hScrollBar.Value * -1;
-            int tmpY = this.vScrollBar.Value * -1;
+            int drawX = this.hScrollBar.Value * -1;
+            int drawY = this.vScrollBar.Value * -1;
 
             int totalHeightOfVisibleRows = this.CalcTotalHeightOfVisibleRows();
             int totalWidthOfColumns = this.columnInfos.Sum(ci => ci.Value.CurrentWidth);
             // White only behind the rows area; outside it, the panel background shows.
             e.Graphics.FillRectangle(new SolidBrush(Color.White),
-                new Rectangle(tmpX + this.expandingAreaWidth, tmpY + this.headerHeight, totalWidthOfColumns, totalHeightOfVisibleRows));
+                new Rectangle(drawX + this.expandingAreaWidth, drawY + this.headerHeight, totalWidthOfColumns, totalHeightOfVisibleRows));
             
             // Zuerst AlternativeColors
             for (int i = 0; i < this.orderedColumns.Count; i++)
@@ -700,18 +700,18 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 ScreenColumn sc = this.orderedColumns[i];
                 ColumnInfo ci = this.columnInfos[sc];
                 // The first displayed column starts after the expanding area. Its band skips that
-                // area, while tmpX advances past both.
-                int tmpIndent = i == 0 ? this.expandingAreaWidth : 0;
+                // area, while drawX advances past both.
+                int indent = i == 0 ? this.expandingAreaWidth : 0;
                 if (sc.AlternativeColor != null)
                 {
                     e.Graphics.FillRectangle(new SolidBrush(sc.AlternativeColor.Value), 
-                        new RectangleF(tmpX + tmpIndent, tmpY + this.headerHeight, ci.CurrentWidth, totalHeightOfVisibleRows));
+                        new RectangleF(drawX + indent, drawY + this.headerHeight, ci.CurrentWidth, totalHeightOfVisibleRows));
                 }
-                tmpX += ci.CurrentWidth + tmpIndent;
+                drawX += ci.CurrentWidth + indent;
             }
 
             // Dann den Rest:
-            tmpY = this.headerHeight + this.vScrollBar.Value * -1;
+            drawY = this.headerHeight + this.vScrollBar.Value * -1;
             // Rows start below the header. Hidden sub-records are part of the flattened list and
             // are skipped.
             foreach (ScreenRecord sr in this.FlattenOrderedScreenRecords())
@@ -721,11 +721,11 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 {
                     continue;
                 }
-                // Rows lying wholly above the view only advance tmpY. A row ending exactly at the
+                // Rows lying wholly above the view only advance drawY. A row ending exactly at the
                 // top edge is still drawn.
-                if (tmpY < -ri.CurrentHeight)
+                if (drawY < -ri.CurrentHeight)
                 {
-                    tmpY += ri.CurrentHeight;
+                    drawY += ri.CurrentHeight;
                     continue;
                 }
                 Color foreColor = SystemColors.ControlText;
@@ -733,7 +733,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 // This is the height available for text and images inside the padding.
                 int cellHeight = ri.CurrentHeight - this.CellPadding.Top - this.CellPadding.Bottom;
 
-                tmpX = this.hScrollBar.Value * -1;
+                drawX = this.hScrollBar.Value * -1;
                 if (ri.Selected)
                 {
                     foreColor = SystemColors.HighlightText;
@@ -746,20 +746,20 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                         backColor = SystemColors.InactiveCaption;
                     }
                     e.Graphics.FillRectangle(new SolidBrush(backColor),
-                        new Rectangle(tmpX + this.expandingAreaWidth, tmpY, totalWidthOfColumns, ri.CurrentHeight));
+                        new Rectangle(drawX + this.expandingAreaWidth, drawY, totalWidthOfColumns, ri.CurrentHeight));
                 }
                 if (this.expandingAreaWidth > 0)
                 {
                     // lineX is the middle of the expanding area and lineY the vertical middle of
                     // the row, where the tree lines meet.
-                    int lineX = tmpX + this.expandingAreaWidth / 2 - 1;
+                    int lineX = drawX + this.expandingAreaWidth / 2 - 1;
                     int halfRowHeight = ri.CurrentHeight / 2;
-                    int lineY = tmpY + halfRowHeight - 1;
+                    int lineY = drawY + halfRowHeight - 1;
 
                     // Ausklappzeichen:
                     if (!ri.IsSubRecord && sr.SubRecords.Count > 0)
                     {
-                        Point point = new Point(tmpX + (this.expandingAreaWidth - glyphSize.Width) / 2, tmpY + (ri.CurrentHeight - glyphSize.Height) / 2);
+                        Point point = new Point(drawX + (this.expandingAreaWidth - glyphSize.Width) / 2, drawY + (ri.CurrentHeight - glyphSize.Height) / 2);
 						if(ri.Expanded)
                         {
                             // The dotted line runs from the middle of the parent row to the middle
@@ -778,7 +778,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             else
                             {
                                 // Without visual styles, a text sign stands in for the glyph.
-                                e.Graphics.DrawString("-", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX, tmpY, this.expandingAreaWidth, ri.CurrentHeight), glyphFormat);
+                                e.Graphics.DrawString("-", this.Font, new SolidBrush(Color.Black), new Rectangle(drawX, drawY, this.expandingAreaWidth, ri.CurrentHeight), glyphFormat);
                             }       
             }
             else
@@ -789,7 +789,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             }
                             else
                             {
-                                e.Graphics.DrawString("+", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX, tmpY, this.expandingAreaWidth, ri.CurrentHeight), glyphFormat);
+                                e.Graphics.DrawString("+", this.Font, new SolidBrush(Color.Black), new Rectangle(drawX, drawY, this.expandingAreaWidth, ri.CurrentHeight), glyphFormat);
 						}
                     }
                     }
@@ -797,10 +797,10 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     {
                         // Sub-records get a horizontal dotted connector from the tree line to the
                         // cells.
-                        e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, (float)lineX, (float)lineY, tmpX + this.expandingAreaWidth, (float)lineY);
+                        e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, (float)lineX, (float)lineY, drawX + this.expandingAreaWidth, (float)lineY);
                     }
                 }
-                tmpX += this.expandingAreaWidth;
+                drawX += this.expandingAreaWidth;
 
                 for (int i = 0; i < this.orderedColumns.Count; i++)
                 {
@@ -812,7 +812,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     {
                         // empty NCs occur when EditController.RegisterForEvents is not activated
                         // and the model is not updated - empty container could be emerged.
-                        tmpX += ci.CurrentWidth;
+                        drawX += ci.CurrentWidth;
                         continue;
                     }
 
@@ -824,7 +824,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                         // Memo cells with fewer than 6 content pixels stay empty.
                         if (cellWidth < 6)
                         {
-                            tmpX += ci.CurrentWidth;
+                            drawX += ci.CurrentWidth;
                             continue;
                         }
                         if (cell.Image != null && cell.Image.OriginalImage != null)
@@ -836,7 +836,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                                 Icon icon = cell.Image.OriginalImage.Icon.GetIconBySize(Math.Min(cellWidth, cellHeight));
                                 if (icon != null)
                                 {
-                                    e.Graphics.DrawIconUnstretched(icon, new Rectangle(tmpX + this.CellPadding.Left, tmpY + this.CellPadding.Top, icon.Width, icon.Height));
+                                    e.Graphics.DrawIconUnstretched(icon, new Rectangle(drawX + this.CellPadding.Left, drawY + this.CellPadding.Top, icon.Width, icon.Height));
                                 }
                             }
                             else
@@ -856,7 +856,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                                     // drawn then.
                                     if (width > 0 && height > 0)
                                     {
-                                        e.Graphics.DrawImage(image, new Rectangle(tmpX + this.CellPadding.Left, tmpY + this.CellPadding.Top, width, height), new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
+                                        e.Graphics.DrawImage(image, new Rectangle(drawX + this.CellPadding.Left, drawY + this.CellPadding.Top, width, height), new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
                                     }
                                 }
                             }
@@ -866,33 +866,33 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     {
                         // Unknown alignments keep left alignment, and unknown effects keep the
                         // regular font.
-                        StringFormat tmpFormat = leftFormat;
-                        Font tmpFont = this.Font;
+                        StringFormat cellFormat = leftFormat;
+                        Font cellFont = this.Font;
                         switch (sc.Alignment)
                         {
                             case ScreenColumnAlignment.Left:
-                                tmpFormat = leftFormat;
+                                cellFormat = leftFormat;
                                 break;
                             case ScreenColumnAlignment.Right:
-                                tmpFormat = rightFormat;
+                                cellFormat = rightFormat;
                                 break;
                             case ScreenColumnAlignment.Center:
-                                tmpFormat = centerFormat;
+                                cellFormat = centerFormat;
                                 break;
                         }
                         switch (cell.Effect)
                         {
                             case ScreenCellEffect.None:
-                                tmpFont = this.Font;
+                                cellFont = this.Font;
                                 break;
                             case ScreenCellEffect.Italic:
-                                tmpFont = this.fontItalic;
+                                cellFont = this.fontItalic;
                                 break;
                             case ScreenCellEffect.StrikeThru:
-                                tmpFont = this.fontStrikethrough;
+                                cellFont = this.fontStrikethrough;
                                 break;
                             case ScreenCellEffect.Bold:
-                                tmpFont = this.fontBold;
+                                cellFont = this.fontBold;
                                 break;
                         }
 
@@ -906,55 +906,55 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                         if (cellWidth > 0)
                         {
                             // Text is trimmed, kept on one line and cut off with an ellipsis.
-                            e.Graphics.DrawString(cell.Text.ToString().Trim(), tmpFont, new SolidBrush(foreColor), 
-                                new RectangleF(tmpX + this.CellPadding.Left, (float)(tmpY + this.CellPadding.Top), 
-                                    cellWidth, cellHeight), tmpFormat);
+                            e.Graphics.DrawString(cell.Text.ToString().Trim(), cellFont, new SolidBrush(foreColor), 
+                                new RectangleF(drawX + this.CellPadding.Left, (float)(drawY + this.CellPadding.Top), 
+                                    cellWidth, cellHeight), cellFormat);
                         }
                     }
-                    tmpX += ci.CurrentWidth;
+                    drawX += ci.CurrentWidth;
                 }
 
-                tmpX = this.hScrollBar.Value * -1;
+                drawX = this.hScrollBar.Value * -1;
                 // The row separator sits on the last pixel line of the row.
                 e.Graphics.DrawLine(new Pen(new SolidBrush(Color.LightGray), 1.0f),
-                    new Point(tmpX + this.expandingAreaWidth, tmpY + ri.CurrentHeight - 1),
-                    new Point(tmpX + this.expandingAreaWidth + totalWidthOfColumns, tmpY + ri.CurrentHeight - 1));
+                    new Point(drawX + this.expandingAreaWidth, drawY + ri.CurrentHeight - 1),
+                    new Point(drawX + this.expandingAreaWidth + totalWidthOfColumns, drawY + ri.CurrentHeight - 1));
 
-                tmpY += ri.CurrentHeight;
+                drawY += ri.CurrentHeight;
 
                 // Rows below the clip rectangle are not drawn.
-                if (tmpY > e.ClipRectangle.Bottom)
+                if (drawY > e.ClipRectangle.Bottom)
                 {
                     break;
                 }
             }
 
             // Separatoren
-            tmpX = this.hScrollBar.Value * -1;
+            drawX = this.hScrollBar.Value * -1;
             // Separators and headers are drawn last so they lie on top of the rows. Headers are
             // drawn at y 0, so they scroll only horizontally.
-            tmpY = this.vScrollBar.Value * -1;
+            drawY = this.vScrollBar.Value * -1;
             for (int i = 0; i < this.orderedColumns.Count; i++)
             {
                 ScreenColumn sc = this.orderedColumns[i];
                 ColumnInfo ci = this.columnInfos[sc];
-                int tmpIndent = i == 0 ? this.expandingAreaWidth : 0;
+                int indent = i == 0 ? this.expandingAreaWidth : 0;
 
                 // The vertical separator sits one pixel left of each column's left edge.
                 e.Graphics.DrawLine(new Pen(new SolidBrush(Color.LightGray), 1.0f),
-                    new Point(tmpX + tmpIndent - 1, tmpY + this.headerHeight),
-                    new Point(tmpX + tmpIndent - 1, tmpY + this.headerHeight + totalHeightOfVisibleRows));
+                    new Point(drawX + indent - 1, drawY + this.headerHeight),
+                    new Point(drawX + indent - 1, drawY + this.headerHeight + totalHeightOfVisibleRows));
 
-                this.PaintColumnHeader(e.Graphics, sc, new Rectangle(tmpX, 0, ci.CurrentWidth + tmpIndent, this.headerHeight), visualStyleRendering);
+                this.PaintColumnHeader(e.Graphics, sc, new Rectangle(drawX, 0, ci.CurrentWidth + indent, this.headerHeight), visualStyleRendering);
 
                 if (sc == this.columnDragging)
                 {
                     // The dragged column is covered with half-transparent gray over its header and
                     // rows.
                     e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(128, Color.Gray)),
-                        new Rectangle(tmpX, tmpY, ci.CurrentWidth + tmpIndent, this.headerHeight + totalHeightOfVisibleRows));
+                        new Rectangle(drawX, drawY, ci.CurrentWidth + indent, this.headerHeight + totalHeightOfVisibleRows));
                 }
-                tmpX += ci.CurrentWidth + tmpIndent;
+                drawX += ci.CurrentWidth + indent;
             }
         }
 
@@ -1681,18 +1681,18 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             SizeF headerSize = g.MeasureString(sc.TextWide, this.Font);
             string text = sc.TextWide;
 
-            int tmpX = rectangle.X;
-            int tmpY = rectangle.Y;
-            int tmpHeight = rectangle.Height;
-            int tmpWidth = rectangle.Width;
-            int tmpTextWidth = tmpWidth - this.HeaderPadding.Left - this.HeaderPadding.Right;
-            int tmpTextHeight = tmpHeight - this.HeaderPadding.Top - this.HeaderPadding.Bottom;
+            int x = rectangle.X;
+            int y = rectangle.Y;
+            int height = rectangle.Height;
+            int width = rectangle.Width;
+            int textWidth = width - this.HeaderPadding.Left - this.HeaderPadding.Right;
+            int textHeight = height - this.HeaderPadding.Top - this.HeaderPadding.Bottom;
             if (sc == this.columnOrdered)
             {
                 // The sorted column reserves room for the arrow.
-                tmpTextWidth -= this.arrowWidth;
+                textWidth -= this.arrowWidth;
             }
-            if (tmpTextWidth < headerSize.Width)
+            if (textWidth < headerSize.Width)
             {
                 // When the long header text does not fit, TextSmall is used instead.
                 text = sc.TextSmall;
@@ -1704,40 +1704,40 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             {
                 if (pressed != null)
                 {
-                    pressed.DrawBackground(g, new Rectangle(tmpX, tmpY, tmpWidth, tmpHeight));
+                    pressed.DrawBackground(g, new Rectangle(x, y, width, height));
                 }
                 else
                 {
-                    g.FillRectangle(new SolidBrush(Color.LightGray), tmpX, tmpY, tmpWidth - 1, tmpHeight - 1);
+                    g.FillRectangle(new SolidBrush(Color.LightGray), x, y, width - 1, height - 1);
                 }
             }
             else if (this.columnHovered == sc) // Hot
             {
                 if (hot != null)
                 {
-                    hot.DrawBackground(g, new Rectangle(tmpX, tmpY, tmpWidth, tmpHeight));
+                    hot.DrawBackground(g, new Rectangle(x, y, width, height));
                 }
             }
             else // Normal
             {
                 if (normal != null)
                 {
-                    normal.DrawBackground(g, new Rectangle(tmpX, tmpY, tmpWidth, tmpHeight));
+                    normal.DrawBackground(g, new Rectangle(x, y, width, height));
                 }
             }
 
-            if (tmpTextWidth > 0)
+            if (textWidth > 0)
             {
                 switch (sc.Alignment)
                 {
                     case ScreenColumnAlignment.Left:
-                        g.DrawString(text, this.Font, new SolidBrush(Color.Black), new RectangleF(tmpX + this.HeaderPadding.Left, tmpY + this.HeaderPadding.Top, tmpTextWidth, tmpTextHeight), leftFormat);
+                        g.DrawString(text, this.Font, new SolidBrush(Color.Black), new RectangleF(x + this.HeaderPadding.Left, y + this.HeaderPadding.Top, textWidth, textHeight), leftFormat);
                         break;
                     case ScreenColumnAlignment.Center:
-                        g.DrawString(text, this.Font, new SolidBrush(Color.Black), new RectangleF(tmpX + this.HeaderPadding.Left, tmpY + this.HeaderPadding.Top, tmpTextWidth, tmpTextHeight), centerFormat);
+                        g.DrawString(text, this.Font, new SolidBrush(Color.Black), new RectangleF(x + this.HeaderPadding.Left, y + this.HeaderPadding.Top, textWidth, textHeight), centerFormat);
                         break;
                     case ScreenColumnAlignment.Right:
-                        g.DrawString(text, this.Font, new SolidBrush(Color.Black), new RectangleF(tmpX + this.HeaderPadding.Left, tmpY + this.HeaderPadding.Top, tmpTextWidth, tmpTextHeight), rightFormat);
+                        g.DrawString(text, this.Font, new SolidBrush(Color.Black), new RectangleF(x + this.HeaderPadding.Left, y + this.HeaderPadding.Top, textWidth, textHeight), rightFormat);
                         break;
                 }
             }
@@ -1747,29 +1747,29 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 {
                     if (sortedDown != null)
                     {
-                        sortedDown.DrawBackground(g, new Rectangle(tmpX + tmpWidth - this.HeaderPadding.Right - this.arrowWidth, tmpY + this.HeaderPadding.Top, this.arrowWidth, tmpTextHeight));
+                        sortedDown.DrawBackground(g, new Rectangle(x + width - this.HeaderPadding.Right - this.arrowWidth, y + this.HeaderPadding.Top, this.arrowWidth, textHeight));
                     }
                     else
                     {
-                        g.DrawString("▲", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX + tmpWidth - this.HeaderPadding.Right - this.arrowWidth, tmpY + this.HeaderPadding.Top, this.arrowWidth, tmpTextHeight));
+                        g.DrawString("▲", this.Font, new SolidBrush(Color.Black), new Rectangle(x + width - this.HeaderPadding.Right - this.arrowWidth, y + this.HeaderPadding.Top, this.arrowWidth, textHeight));
                     }
                 }
                 else
                 {
                     if (sortedUp != null)
                     {
-                        sortedUp.DrawBackground(g, new Rectangle(tmpX + tmpWidth - this.HeaderPadding.Right - this.arrowWidth, tmpY + this.HeaderPadding.Top, this.arrowWidth, tmpTextHeight));
+                        sortedUp.DrawBackground(g, new Rectangle(x + width - this.HeaderPadding.Right - this.arrowWidth, y + this.HeaderPadding.Top, this.arrowWidth, textHeight));
                     }
                     else
                     {
-                        g.DrawString("▼", this.Font, new SolidBrush(Color.Black), new Rectangle(tmpX + tmpWidth - this.HeaderPadding.Right - this.arrowWidth, tmpY + this.HeaderPadding.Top, this.arrowWidth, tmpTextHeight));
+                        g.DrawString("▼", this.Font, new SolidBrush(Color.Black), new Rectangle(x + width - this.HeaderPadding.Right - this.arrowWidth, y + this.HeaderPadding.Top, this.arrowWidth, textHeight));
                     }
                 }
             }
 
             if (!visualStyleRendering)
             {
-                g.DrawRectangle(new Pen(new SolidBrush(Color.LightGray), 1.0f), tmpX, tmpY, tmpWidth - 1, tmpHeight - 1);
+                g.DrawRectangle(new Pen(new SolidBrush(Color.LightGray), 1.0f), x, y, width - 1, height - 1);
             }
         }
         
