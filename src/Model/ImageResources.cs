@@ -146,7 +146,6 @@ namespace ELVAZO.NetworkClient.Model
                         return this.originalImage.Image;
                     }
                     // Resizen!
-                    image = null;
                     // The flag is set before queuing, so calls that arrive before the job starts
                     // do not queue a second job.
                     this.isResizing = true;
@@ -253,8 +252,8 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         public static Image ConvertImage(Image image, int width, int height, int originalWidth, int originalHeight, bool quality)
         {
-            var xZoom = Math.Min((float)width / (float)originalWidth, 1f);
-            var yZoom = Math.Min((float)height / (float)originalHeight, 1f);
+            var xZoom = Math.Min((float)width / originalWidth, 1f);
+            var yZoom = Math.Min((float)height / originalHeight, 1f);
 
             var zoom = Math.Min(xZoom, yZoom);
             // The int cast truncates, so each side keeps at least one pixel. For example, 300x1

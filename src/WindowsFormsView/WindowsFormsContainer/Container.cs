@@ -281,9 +281,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 int idx = this.ScreenContainer.Columns.IndexOf(result.Column);
                 if (result.Record.Cells.Count > idx)
                 {
-                    ScreenCell sc = result.Record.Cells[idx];
-                    
-                    result.Cell = result.Record.Cells[this.ScreenContainer.Columns.IndexOf(result.Column)];
+                    result.Cell = result.Record.Cells[idx];
                 }
                 else
                 {
@@ -769,7 +767,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                             // parent is expanded.
                             int lastSubRecordOffset = halfRowHeight + sr.SubRecords.Sum(s => this.recordInfos[s].CurrentHeight);
                             lastSubRecordOffset = lastSubRecordOffset - this.recordInfos[sr.SubRecords.Last()].CurrentHeight / 2;
-                            e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, (float)lineX, (float)lineY, (float)lineX, lineY + lastSubRecordOffset);
+                            e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, lineX, lineY, lineX, lineY + lastSubRecordOffset);
 
                             if (opened != null)
                             {
@@ -797,7 +795,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     {
                         // Sub-records get a horizontal dotted connector from the tree line to the
                         // cells.
-                        e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, (float)lineX, (float)lineY, drawX + this.expandingAreaWidth, (float)lineY);
+                        e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Black), 1.0f) { DashStyle = DashStyle.Dot }, lineX, lineY, drawX + this.expandingAreaWidth, lineY);
                     }
                 }
                 drawX += this.expandingAreaWidth;
@@ -847,8 +845,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                                 Image image = cell.Image.GetImage(256, 256);
                                 if (image != null)
                                 {
-                                    float widthRatio = Math.Min((float)cellWidth / (float)image.Width, 1);
-                                    float heightRatio = Math.Min((float)cellHeight / (float)image.Height, 1);
+                                    float widthRatio = Math.Min((float)cellWidth / image.Width, 1);
+                                    float heightRatio = Math.Min((float)cellHeight / image.Height, 1);
                                     float ratio = Math.Min(widthRatio, heightRatio);
                                     int width = (int)(image.Width * ratio);
                                     int height = (int)(image.Height * ratio);
@@ -906,8 +904,8 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                         if (cellWidth > 0)
                         {
                             // Text is trimmed, kept on one line and cut off with an ellipsis.
-                            e.Graphics.DrawString(cell.Text.ToString().Trim(), cellFont, new SolidBrush(foreColor), 
-                                new RectangleF(drawX + this.CellPadding.Left, (float)(drawY + this.CellPadding.Top), 
+                            e.Graphics.DrawString(cell.Text.Trim(), cellFont, new SolidBrush(foreColor), 
+                                new RectangleF(drawX + this.CellPadding.Left, drawY + this.CellPadding.Top, 
                                     cellWidth, cellHeight), cellFormat);
                         }
                     }
@@ -1677,7 +1675,6 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                 Alignment = StringAlignment.Far
             };
             
-            ColumnInfo ci = this.columnInfos[sc];
             SizeF headerSize = g.MeasureString(sc.TextWide, this.Font);
             string text = sc.TextWide;
 
@@ -1842,7 +1839,7 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
                     {
                         ScreenRecord sr = this.recordInfos.ElementAt(i).Key;
                         int columnIndex = this.ScreenContainer.Columns.IndexOf(column);
-                        if (sr.Cells.Count > (columnIndex))
+                        if (sr.Cells.Count > columnIndex)
                         {
                             ScreenCell cell = sr.Cells[this.ScreenContainer.Columns.IndexOf(column)];
                             SizeF textSize = graphics.MeasureString(cell.Text, this.Font);
@@ -1921,7 +1918,6 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             RecordInfo ri = this.recordInfos[record];
             if (ri.IsVisible)
             {
-                int x = this.expandingAreaWidth;
                 int y = this.FlattenOrderedScreenRecords().Where(r => this.recordInfos[r].IsVisible).TakeWhile(r => r != record).Sum(r => this.recordInfos[r].CurrentHeight);
                 int width = this.columnInfos.Sum(ci => ci.Value.CurrentWidth);
                 return new Rectangle(expandingAreaWidth, y, width, ri.CurrentHeight);
@@ -2108,7 +2104,6 @@ namespace ELVAZO.NetworkClient.WindowsFormsView.WindowsFormsContainer
             // before rebuilding.
             foreach (ScreenColumn sc in this.orderedColumns.Where(x => x.DataType == DataType.Memo))
             {
-                ColumnInfo ci = this.columnInfos[sc];
                 foreach (ScreenRecord sr in this.FlattenOrderedScreenRecords())
                 {
                     int columnIndex = this.ScreenContainer.Columns.IndexOf(sc);
