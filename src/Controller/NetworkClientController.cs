@@ -126,7 +126,6 @@ namespace ELVAZO.NetworkClient.Controller
 							Adapter.RunTerminalServerSession (sessionData);
 							logger.Debug("Die Terminalserver Session wurde freigegeben...");
 							OnClosing (new NetworkClientEventArgs (sessionData));
-							//break while-Schleife
 							break;
 						} catch (LoginFailedException ex) {
 							logger.DebugException (ex, "Login fehlgeschlagen");
@@ -135,7 +134,6 @@ namespace ELVAZO.NetworkClient.Controller
 							View.DisplayError (sessionData, ex.Message);
 							//Login wiederholen
 							if (!sessionData.LoginManual) {
-								//break while-Schleife
 								break;
 							}
 						} catch (RemoteProcessException ex) {
@@ -145,10 +143,8 @@ namespace ELVAZO.NetworkClient.Controller
 					} else {
 						logger.Client ("Der Benutzer hat sich entschlossen, die Anmeldung abzubrechen, die Session wird hiermit beendet.");
 						OnLoginCancelled (new NetworkClientEventArgs (sessionData));
-						//break while-Schleife
 						break;
 					}
-					// ENDE while-Schleife
 				}
 			} catch (Exception) {
 				throw ;
@@ -180,12 +176,10 @@ namespace ELVAZO.NetworkClient.Controller
 		private bool CollectLoginData (SessionData sessionData)
 		{
 			var loginOk = false;
-			var configCount = 0;
 
 			logger.Debug("Die Logindaten wurden angefordert");
 
 			loginInformation = ResourceProvider.AssembleLoginInformation();
-			configCount = loginInformation.Configurations.Count;
 
 			// Wenn das Anmeldefenster übersprungen werden kann, die Werte in das SessionData übertragen
 			if (!sessionData.LoginAlwaysPrompt) {
@@ -618,8 +612,6 @@ namespace ELVAZO.NetworkClient.Controller
 		{
 			fileDownloadWriter.Close ();
 
-			var currentPath = Path.GetDirectoryName (System.Reflection.Assembly.GetEntryAssembly ().CodeBase);
-
 			bool downloadIsForAccess = false;
 			bool hasFixedTargetFile = false;
 			string targetFileType;
@@ -939,7 +931,6 @@ namespace ELVAZO.NetworkClient.Controller
 					screenStructure = sessionData.Screens.Last ();
 
 					if (screenStructure is ScreenStructureMenu) {
-						var menuStructure = screenStructure as ScreenStructureMenu;
 						//Only load CFG at the first request for menues
 						if (screenStructure.MaskPresentationConfig == null) { //VB6ClientReadMenu
 							screenStructure.MaskPresentationConfig = ResourceProvider.VB6ReadMenuMaskPresentationConfig (sessionData);
@@ -966,8 +957,7 @@ namespace ELVAZO.NetworkClient.Controller
 					screenStructure = sessionData.Screens.Last ();
 
 					if (screenStructure is ScreenStructureMenu) {
-						ScreenStructureMenu screenStructureMenu = screenStructure as ScreenStructureMenu;
-						ResourceProvider.VB6WriteMenuMaskPresentationConfig (sessionData, screenStructureMenu.MaskPresentationConfig);
+						ResourceProvider.VB6WriteMenuMaskPresentationConfig (sessionData, screenStructure.MaskPresentationConfig);
 					} else {
 						ResourceProvider.VB6WriteMaskPresentationConfig (sessionData, screenStructure.MaskPresentationConfig);
 					}
