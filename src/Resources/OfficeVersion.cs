@@ -153,8 +153,7 @@ namespace ELVAZO.NetworkClient.Resources {
                         using (RegistryKey innerKey = baseKey.OpenSubKey(innerKeyName + @"\CurVer\")) {
                             if (innerKeyName.ToUpperInvariant() == (applicationType.ToString() + ".Application").ToUpperInvariant()) {
                                 if (innerKey != null) {
-                                    string version = innerKey.GetValue("").ToString();
-                                    return version;
+                                    return innerKey.GetValue("").ToString();
                                 }
                             }
                         }

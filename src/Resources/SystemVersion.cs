@@ -85,28 +85,17 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 // GetValue returns null for a missing value, and Convert.ToString turns that into
                 // an empty string, so no property of a read result is null.
-                string s1 = Convert.ToString(localKey.GetValue("RegisteredOrganization"));
-                string s2 = Convert.ToString(localKey.GetValue("ProductName"));
-                string s3 = Convert.ToString(localKey.GetValue("RegisteredOwner"));
-                string s4 = Convert.ToString(localKey.GetValue("InstallationType"));
-                string s5 = Convert.ToString(localKey.GetValue("ProductId"));
-                string s6 = Convert.ToString(localKey.GetValue("BuildLab"));
-                string s7 = Convert.ToString(localKey.GetValue("BuildLabEx"));
-                string s8 = Convert.ToString(localKey.GetValue("CurrentVersion"));
-                string s9 = Convert.ToString(localKey.GetValue("CurrentBuild"));
-                string s10 = Convert.ToString(localKey.GetValue("EditionID"));
-
                 WindowsSystemInformation wInfo = new WindowsSystemInformation();
-                wInfo.RegisteredOrganization = s1;
-                wInfo.ProductName = s2;
-                wInfo.RegisteredOwner = s3;
-                wInfo.InstallationType = s4;
-                wInfo.ProductId = s5;
-                wInfo.BuildLab = s6;
-                wInfo.BuildLabEx = s7;
-                wInfo.CurrentVersion = s8;
-                wInfo.CurrentBuild = s9;
-                wInfo.EditionId = s10;
+                wInfo.RegisteredOrganization = Convert.ToString(localKey.GetValue("RegisteredOrganization"));
+                wInfo.ProductName = Convert.ToString(localKey.GetValue("ProductName"));
+                wInfo.RegisteredOwner = Convert.ToString(localKey.GetValue("RegisteredOwner"));
+                wInfo.InstallationType = Convert.ToString(localKey.GetValue("InstallationType"));
+                wInfo.ProductId = Convert.ToString(localKey.GetValue("ProductId"));
+                wInfo.BuildLab = Convert.ToString(localKey.GetValue("BuildLab"));
+                wInfo.BuildLabEx = Convert.ToString(localKey.GetValue("BuildLabEx"));
+                wInfo.CurrentVersion = Convert.ToString(localKey.GetValue("CurrentVersion"));
+                wInfo.CurrentBuild = Convert.ToString(localKey.GetValue("CurrentBuild"));
+                wInfo.EditionId = Convert.ToString(localKey.GetValue("EditionID"));
 
                 return wInfo;
             }
