@@ -1,4 +1,5 @@
 using System;
+using ELVAZO.NetworkClient.Resources.LegacyResources;
 using Microsoft.Win32;
 
 namespace ELVAZO.NetworkClient.Resources {
@@ -7,8 +8,8 @@ namespace ELVAZO.NetworkClient.Resources {
         const string REG_OFFICEKEY_SUFFIX = @"\Common\InstallRoot";
         public static string GetOfficePath() {
             try {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\VB and VBA Program Settings\ELVAZOClient\", false))
-                using (RegistryKey installerKey = key.OpenSubKey("Installer", false)) {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(VB6Environement.REG_BASEKEY, false))
+                using (RegistryKey installerKey = key.OpenSubKey(VB6Environement.REG_CLIENT_INSTALL, false)) {
                     string officeVersion = Convert.ToString(installerKey.GetValue("OutlookVersion"));
                     string officeKeyPath = REG_OFFICEKEY_PREFIX + officeVersion + REG_OFFICEKEY_SUFFIX;
                     using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))

@@ -64,7 +64,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
     private const string C_PATH_CONFIGDIR = "ELVAZO-iS Network Client";
 
-    private static readonly string PATH_CONFIGDIR = Path.Combine(PATH_APPDATA, "ELVAZO-iS Network Client");
+    private static readonly string PATH_CONFIGDIR = Path.Combine(PATH_APPDATA, C_PATH_CONFIGDIR);
 
     private const string C_PATH_MENUTREE4 = "MenuTree4";
 
@@ -586,7 +586,7 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
               // These flags are stored as the German words "Wahr" and "Falsch", not "1" and "0";
               // write them back the same way.
               menuMaskPresentationConfig.AutoHide = (string)hkmen.GetValue("AutoHide", "Falsch") == "Wahr";
-              menuMaskPresentationConfig.DisplayMode = (MenuDisplayMode)Convert.ToInt16(hkmen.GetValue("IconSize", 2), NumberFormatInfo.InvariantInfo);
+              menuMaskPresentationConfig.DisplayMode = (MenuDisplayMode)Convert.ToInt16(hkmen.GetValue("IconSize", (int)MenuDisplayMode.LargeIcons), NumberFormatInfo.InvariantInfo);
               menuMaskPresentationConfig.OpenGroups = (string)hkmen.GetValue("OpenGroups", "0") == "1";
               menuMaskPresentationConfig.MinimizeToSystray = (string)hkmen.GetValue("MinimizeToSystrayNET", "0") == "1";
               menuMaskPresentationConfig.WindowPosition = new Point(Convert.ToInt32(Support.TwipsToPixelsX(Convert.ToInt32(hkmen.GetValue("PosX", 0), NumberFormatInfo.InvariantInfo)), NumberFormatInfo.InvariantInfo), Convert.ToInt32(Support.TwipsToPixelsY(Convert.ToInt32(hkmen.GetValue("PosY", 0), NumberFormatInfo.InvariantInfo)), NumberFormatInfo.InvariantInfo));
