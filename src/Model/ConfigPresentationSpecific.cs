@@ -2,7 +2,7 @@
  * Keeps one presentation-settings entry per client-configuration string and hands out the stored
  * entry when the key is already known, so repeated lookups with the same key return the same
  * object. The current workstation and screen entries are plain settable references, and nothing
- * shown links them to that list. The legacy entry is simply the entry for a fixed key. ConfigOSP
+ * links them to that list. The legacy entry is simply the entry for a fixed key. ConfigOSP
  * is a plain holder for an Adressnummer, a password and a default flag.
  */
 using System.Linq;

@@ -21,7 +21,7 @@ namespace ELVAZO.NetworkClient.Model
     public abstract class ScreenElement
     {
         /// <summary>
-        /// Liste der Unterelementr
+        /// Liste der Unterelemente
         /// </summary>
         public List<ScreenElement> Elements { get; private set; }
         /// <summary>
@@ -29,7 +29,7 @@ namespace ELVAZO.NetworkClient.Model
         /// </summary>
         public bool Containable { get; protected set; }
         /// <summary>
-        /// interner eingüster Bezeichner. Wird von der lokalen Oberfläche verwendet
+        /// interner eindeutiger Bezeichner. Wird von der lokalen Oberfläche verwendet
         /// </summary>
         public virtual string Name { get; set; }
 

@@ -1,7 +1,7 @@
 namespace ELVAZO.NetworkClient.Model.Enums
 {
     /// <summary>
-    /// Markiert die Verarbeitung von Satzlisten auf der Clientseite anhand der Satzlisteninformationen. Letztendlich ist auch eine Serverunterstï¿½tzung notwendig.
+    /// Markiert die Verarbeitung von Satzlisten auf der Clientseite anhand der Satzlisteninformationen. Letztendlich ist auch eine Serverunterstützung notwendig.
     /// </summary>
     public enum RecordActionMarkierung
     {
@@ -10,11 +10,11 @@ namespace ELVAZO.NetworkClient.Model.Enums
         /// </summary>
         Einzelrecord,
         /// <summary>
-        /// Der erste Satz einer von mehreren Sï¿½tzen
+        /// Der erste Satz einer von mehreren Sätzen
         /// </summary>
         ErsterVonMehreren,
         /// <summary>
-        /// Der nachfolgende Satz einer von mehreren Sï¿½tzen
+        /// Der nachfolgende Satz einer von mehreren Sätzen
         /// </summary>
         NachfolgenderVomMehreren
     }

@@ -3,7 +3,7 @@ using System;
 namespace ELVAZO.NetworkClient.Model.Enums
 {
     /// <summary>
-    /// Dient der Abfrage der verfï¿½gbaren Servermerkmale.
+    /// Dient der Abfrage der verfügbaren Servermerkmale.
     /// </summary>
     [Flags]
     public enum ServerFeature : long
@@ -24,7 +24,7 @@ namespace ELVAZO.NetworkClient.Model.Enums
         WebImageDownload = 0x2,
 
         /// <summary>
-        /// Das Hauptmenï¿½ wird nicht verwendet und somit auch deaktiviert.
+        /// Das Hauptmenü wird nicht verwendet und somit auch deaktiviert.
         /// </summary>
         NoMenuProgram = 0x200000000,
 
